@@ -1,0 +1,37 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Buffers.Binary;
+using System.Threading.Channels;
+
+namespace SelveVio.Receiver
+{
+  /// <summary>
+  /// Callbacks from a data source: BlockReceived for each complete block, ChunkProcessed after a
+  /// whole chunk.
+  /// </summary>
+  public interface IRawDataSink
+  {
+    void ChunkProcessed(IRawDataSource source, bool DataAvailable = true);
+    /// <summary>
+    /// The span is valid only during the call; a sink that keeps data must copy it.
+    /// </summary>
+    void BlockReceived(IRawDataSource source, in Span<byte> data);
+  }
+
+  public interface IRawDataSource
+  {
+    bool IsOpened { get; }
+    ulong CurrentDCPIdent { get; }
+    uint CurrentStreamIdent { get; }
+    ByteOrder CurrentByteOrder { get; }
+    MethodKind CurrentMethod { get; }
+    uint CurrentOuting { get; }
+    uint CurrentLap { get; }
+    uint CurrentUserOuting { get; }
+    uint CurrentUserLap { get; }
+    uint LapTriggerTimeStamp { get; }
+
+    bool Open(IRawDataSink rawDataSink, string connectionInfo, int connectionPort);
+    void Close();
+  }
+}

@@ -1,0 +1,69 @@
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using System.Xml.Serialization;
+using SelveVio.DirectLink;
+using SelveVio.DirectLink.LTE65;
+
+namespace SelveVio.Telemetry
+{
+	[XmlType("WebSocket")]
+	[ComVisible(false)]
+	public sealed partial class DataSourceWebSocket : DataSourceImpl<DataSourceWebSocket>, IDirectLinkDataSource
+	{
+		[XmlAttribute]
+		public string Region { get; set; } = "USA";
+		[XmlAttribute]
+		public string Token { get; set; } = string.Empty;
+		[XmlAttribute]
+		public string Name { get; set; } = string.Empty;
+		[XmlIgnore]
+		private LTE65CarInfo CarInfo = null;
+
+		public bool IniFileContentAvailable => (CarInfo?.IniFileContent.Length ?? 0) > 0;
+
+		protected override void CopyFrom(DataSourceWebSocket src)
+		{
+			base.CopyFrom(src);
+			// Region, Token or Name changes reconnect; the region goes through SelectRegion rather
+			// than being copied as is.
+			if ((Region != src.Region) || (Token != src.Token) || (Name != src.Name))
+			{
+				((IDataSource)this).Stop().Wait();
+				Region = AppSettings.Default.Telemetry.WebSocket.SelectRegion(src.Region);
+				Token = src.Token;
+				Name = src.Name;
+			}
+			// Keeps an existing CarInfo so a running source is not detached from its message
+			// subscription.
+			if (CarInfo == null)
+			{
+				CarInfo = src.CarInfo;
+			}
+		}
+
+		[XmlIgnore]
+		public WebSocketClient WebSocketClient { get; private set; }
+
+		private protected override void OnStart()
+		{
+			WebSocketClient = WebSocketClient.Start(Region, Token);
+			CarInfo = WebSocketClient.UpdateCarDictionary<LTE65CarInfo>(Name);
+			// The car's INI content is overwritten only when auto INI content is enabled.
+			if (Car.EnableAutoIniFileContent)
+			{
+				Car.IniFileContent = CarInfo.IniFileContent;
+			}
+			CarInfo.MessageReceived += WebSocket_MessageReceived;
+		}
+
+		private protected override Task OnStop()
+		{
+			// OnStop assumes OnStart ran; CarInfo is null otherwise.
+			CarInfo.MessageReceived -= WebSocket_MessageReceived;
+			return Task.CompletedTask;
+		}
+
+		public override int GetHashCode() => Token.GetHashCode();
+	}
+}

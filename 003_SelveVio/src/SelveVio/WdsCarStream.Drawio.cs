@@ -1,0 +1,7 @@
+using Ixdalin.DFA;
+using Ixdalin.StaticLinq;
+using Ixdalin.Tools;
+
+namespace SelveVio
+{
+}
