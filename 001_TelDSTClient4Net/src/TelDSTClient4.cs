@@ -16,6 +16,7 @@ namespace TelDSTClient4.Net
     [ComImport, Guid("A2D2B6FD-0AC1-4648-8618-4AC81E3FE90F"), ClassInterface(ClassInterfaceType.None), TypeLibType(TypeLibTypeFlags.FCanCreate), ComSourceInterfaces("TelDSTClient4.Net._ITelDSTDataFlowEvents\0\0")]
     public class TelDSTDataFlow8Class : ITelDSTDataFlow8, TelDSTDataFlow8, _ITelDSTDataFlowEvents_Event
     {
+        public virtual extern event _ITelDSTDataFlowEvents_EventEventHandler Event;
         /// <summary>
         /// Every member is extern with InternalCall because the runtime routes each call to the COM
         /// object, so none of these methods can be given a managed body. Each DispId must match the
@@ -102,6 +103,7 @@ namespace TelDSTClient4.Net
     [ComImport, ClassInterface(ClassInterfaceType.None), ComSourceInterfaces("TelDSTClient4.Net._ITelDSTDataFlowEvents\0\0"), TypeLibType(TypeLibTypeFlags.FCanCreate), Guid("759FBA5D-CC7A-48E2-B9D4-BCC6FFD1AAA0")]
     public class TelDSTDataFlow9Class : ITelDSTDataFlow9, TelDSTDataFlow9, _ITelDSTDataFlowEvents_Event
     {
+        public virtual extern event _ITelDSTDataFlowEvents_EventEventHandler Event;
         /// <summary>
         /// The DispIds here repeat those of TelDSTDataFlow8Class. Members that share a name keep
         /// the same dispatch number in both classes.

@@ -11,6 +11,7 @@ namespace TelDSTClient4.Net
     [Guid("511F08ED-126B-4B61-A218-53DCD972C156"), TypeLibType(TypeLibTypeFlags.FCanCreate), ClassInterface(ClassInterfaceType.None), ComSourceInterfaces("TelDSTClient4.Net._ITelDSTDataFlowEvents\0\0"), ComImport]
     public class TelDSTDataFlow5Class : ITelDSTDataFlow5, TelDSTDataFlow5, _ITelDSTDataFlowEvents_Event
     {
+        public virtual extern event _ITelDSTDataFlowEvents_EventEventHandler Event;
         /// <summary>
         /// The runtime supplies the bodies of these extern InternalCall methods and forwards each
         /// call to the COM object, so every signature and DispId must match the server exactly.

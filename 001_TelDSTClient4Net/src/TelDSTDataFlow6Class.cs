@@ -10,6 +10,7 @@ namespace TelDSTClient4.Net
     [ComSourceInterfaces("TelDSTClient4.Net._ITelDSTDataFlowEvents\0\0"), ComImport, TypeLibType(TypeLibTypeFlags.FCanCreate), Guid("CA317D20-5F93-4926-B2B2-0D8717EE6AA8"), ClassInterface(ClassInterfaceType.None)]
     public class TelDSTDataFlow6Class : ITelDSTDataFlow6, TelDSTDataFlow6, _ITelDSTDataFlowEvents_Event
     {
+        public virtual extern event _ITelDSTDataFlowEvents_EventEventHandler Event;
         /// <summary>
         /// bNotifyEvents is passed as a 32-bit int, not as a .NET bool.
         /// </summary>

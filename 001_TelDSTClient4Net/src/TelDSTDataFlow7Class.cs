@@ -10,6 +10,7 @@ namespace TelDSTClient4.Net
     [ClassInterface(ClassInterfaceType.None), TypeLibType(TypeLibTypeFlags.FCanCreate), ComSourceInterfaces("TelDSTClient4.Net._ITelDSTDataFlowEvents\0\0"), Guid("C8354020-45C8-4A1B-B339-C8BDB15EC1ED"), ComImport]
     public class TelDSTDataFlow7Class : ITelDSTDataFlow7, TelDSTDataFlow7, _ITelDSTDataFlowEvents_Event
     {
+        public virtual extern event _ITelDSTDataFlowEvents_EventEventHandler Event;
         /// <summary>
         /// DispIds do not follow declaration order. Each must keep the server's number, because
         /// late-bound callers invoke members by id.

@@ -12,6 +12,7 @@ namespace TelDSTClient4.Net
     [ComImport, TypeLibType(TypeLibTypeFlags.FCanCreate), ClassInterface(ClassInterfaceType.None), Guid("BA5CEE5C-343B-433B-A346-708CD16EB780"), ComSourceInterfaces("TelDSTClient4.Net._ITelDSTDataFlowEvents\0\0")]
     public class TelDSTDataFlowClass : ITelDSTDataFlow, TelDSTDataFlow, _ITelDSTDataFlowEvents_Event
     {
+        public virtual extern event _ITelDSTDataFlowEvents_EventEventHandler Event;
         /// <summary>
         /// The notify flag is an int, not a bool, because it crosses the boundary as a 32-bit COM
         /// value; nonzero asks for status events, which then arrive through

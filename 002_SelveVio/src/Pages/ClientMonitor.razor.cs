@@ -6,8 +6,14 @@ using Microsoft.AspNetCore.Components.Rendering;
 using SelveVio.Sessions;
 
 [Route("/ClientMonitor")]
+[ClientMonitorRenderMode]
 public partial class ClientMonitor : ComponentBase, IDisposable
 {
+  private sealed class ClientMonitorRenderModeAttribute : RenderModeAttribute
+  {
+    public override IComponentRenderMode Mode => Microsoft.AspNetCore.Components.Web.RenderMode.InteractiveServer;
+  }
+
   private Grid<ClientHost>? Grid;
 
   private DateTime LastRefreshUtc = DateTime.UtcNow;
@@ -38,9 +44,7 @@ public partial class ClientMonitor : ComponentBase, IDisposable
       cardBuilder.AddAttribute(13, "EmptyText", "No records to display");
       cardBuilder.AddAttribute(14, "ChildContent", (RenderFragment)(gridBuilder =>
       {
-        gridBuilder.OpenComponent<GridColumns>(15);
-        gridBuilder.AddAttribute(16, "ChildContent", new RenderFragment(RenderColumns));
-        gridBuilder.CloseComponent();
+        gridBuilder.AddContent(15, new RenderFragment(RenderColumns));
       }));
       // This fills Grid, which both refresh paths rely on.
       cardBuilder.AddComponentReferenceCapture(78, value => Grid = (Grid<ClientHost>)value);
@@ -118,6 +122,30 @@ public partial class ClientMonitor : ComponentBase, IDisposable
         // Swallow everything.
       }
     });
+  }
+
+  /// <summary>
+  /// The grid's columns, each joined with its column class and cell renderer below.
+  /// </summary>
+  private void RenderColumns(RenderTreeBuilder builder)
+  {
+    AddColumn(builder, 16, "Status", null, StatusColumnClass, StatusCell);
+    AddColumn(builder, 17, "Host", nameof(ClientHost.HostName), HostColumnClass, HostCell);
+    AddColumn(builder, 18, "Application", nameof(ClientHost.FullAppName), AppColumnClass, AppCell);
+    AddColumn(builder, 19, "Cars", null, CarsColumnClass, CarsCell);
+    AddColumn(builder, 20, "Last seen", nameof(ClientHost.LastSeenLocal), LastSeenColumnClass, LastSeenCell);
+  }
+
+  private static void AddColumn(RenderTreeBuilder builder, int sequence, string headerText, string? propertyName, Func<ClientHost, string> columnClass, RenderFragment<ClientHost> cell)
+  {
+    builder.OpenRegion(sequence);
+    builder.OpenComponent<GridColumn<ClientHost>>(0);
+    builder.AddAttribute(1, "HeaderText", headerText);
+    builder.AddAttribute(2, "PropertyName", propertyName);
+    builder.AddAttribute(3, "ColumnClass", columnClass);
+    builder.AddAttribute(4, "ChildContent", cell);
+    builder.CloseComponent();
+    builder.CloseRegion();
   }
 
   #region ColClass getters

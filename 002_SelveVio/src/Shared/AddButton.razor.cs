@@ -1,6 +1,8 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Rendering;
 
-namespace SelveVio.Shared
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// Primary button with a plus icon and child content as its label, wrapped in a tooltip.

@@ -1,12 +1,14 @@
 #region using directives
 
 using BlazorBootstrap;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Server.ProtectedBrowserStorage;
 
 #endregion
 
-namespace SelveVio.Shared
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// Card with a header and a chevron toggling a collapsible body; when SessionStoreEntry is set,

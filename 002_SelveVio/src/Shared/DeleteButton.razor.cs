@@ -1,6 +1,8 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Rendering;
 
-namespace SelveVio.Shared
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// Trash icon button inside a tooltip.

@@ -1,6 +1,8 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.AspNetCore.Components.Rendering;
 
-namespace SelveVio.Shared
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// Cog icon button in a tooltip; the icon classes sit on the button itself, so it has no text

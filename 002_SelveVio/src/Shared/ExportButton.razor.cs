@@ -1,11 +1,13 @@
 #region using directives
 
 using Microsoft.AspNetCore.Components.Rendering;
-using SelveVio.Pages;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using SelveVio.Components.Pages;
 
 #endregion
 
-namespace SelveVio.Shared
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// Export button for a car. It uses a caller-supplied onclick if one is bound; otherwise it opens

@@ -1,4 +1,6 @@
-namespace SelveVio.Shared
+using System.ComponentModel.DataAnnotations;
+
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// An empty or null path counts as valid; pair with Required if a folder is mandatory.

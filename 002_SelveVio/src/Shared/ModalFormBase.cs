@@ -1,4 +1,7 @@
-namespace SelveVio.Shared
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Forms;
+
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// Base for modal form contents: subclasses implement Apply and assign ModalForm, which wires the

@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 
-namespace SelveVio.Shared;
+namespace SelveVio.Components.Shared;
 /// <summary>
 /// Button that starts or stops the stream of one car, showing a play or stop icon inside a tooltip.
 /// </summary>

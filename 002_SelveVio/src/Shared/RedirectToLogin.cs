@@ -1,4 +1,6 @@
-namespace SelveVio.Shared
+using Microsoft.AspNetCore.Components;
+
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// Sends the browser to the login page as soon as it is initialized, and renders nothing itself.
@@ -15,8 +17,8 @@ namespace SelveVio.Shared
     protected override void OnInitialized()
     {
       base.OnInitialized();
-      // Relative path, so it resolves against the app's base URI.
-      NavigationManager.NavigateTo(@"Identity/Account/Login");
+      // Relative path, so it resolves against the app's base URI; forceLoad because the login page is not a Blazor page.
+      NavigationManager.NavigateTo(@"Identity/Account/Login", forceLoad: true);
     }
 
     #endregion

@@ -6,7 +6,7 @@ using Microsoft.AspNetCore.Components.CompilerServices;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 
-namespace SelveVio.Shared;
+namespace SelveVio.Components.Shared;
 /// <summary>
 /// Text field for an optional setup-sheet path that supports two-way binding through FilePath and
 /// FilePathChanged.

@@ -1,4 +1,6 @@
-namespace SelveVio.Shared
+using System.ComponentModel.DataAnnotations;
+
+namespace SelveVio.Components.Shared
 {
   /// <summary>
   /// Checks a signature setting, but only when it is enabled; null, other types and disabled

@@ -103,6 +103,10 @@ namespace AttributeSerializer
             _Reader = new BinaryReader(dataStream, System.Text.Encoding.UTF8, true); // HACK: CanSeek 
         }
 
+        public Reader(Stream stream) : this(stream, default(SerializerArgs))
+        {
+        }
+
         public void Dispose()
         {
             _Reader.BaseStream.Close();

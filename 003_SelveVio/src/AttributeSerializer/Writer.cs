@@ -77,6 +77,16 @@ namespace AttributeSerializer {
       _Writer = new BinaryWriter(stream, UTF8Encoding ? System.Text.Encoding.UTF8 : Constants.ANSIEncoding, true);
     }
 
+    /// <summary>
+    /// UTF-8 writer that leaves the stream open; notAttOpt false leaves out members holding their
+    /// default value.
+    /// </summary>
+    public Writer(Stream stream, bool notAttOpt = true) : this(stream, new SerializerArgs { UTF8Encoding = true }, true) {
+      NotAttOpt = notAttOpt;
+    }
+
+    internal readonly bool NotAttOpt;
+
     public void Dispose() {
       Stream baseStream = _Writer.BaseStream;
       _Writer.Dispose();

@@ -1,9 +1,7 @@
-using Ixdalin.Tools;
 using System.ComponentModel;
 using System.Linq;
 using SelveVio.Settings;
 using SelveVio.Tools;
-using System.Runtime.ExceptionServices;
 using System.IO;
 using System.Reflection;
 using System.Net;
@@ -14,7 +12,6 @@ using System.Net.Sockets;
 using System.Collections.Generic;
 using System;
 using SelveVio;
-using System.Xml;
 
 namespace SelveVio
 {

@@ -34,5 +34,7 @@ namespace SelveVio
     UInt32 = 33554464, // 0x02000020
     Float = 50331680, // 0x03000020
     Double = 50331712, // 0x03000040
+    Size16 = 16, // 0x00000010
+    Dimension2 = 268566528, // 0x10020000 (Array of 2 elements)
   }
 }

@@ -6,7 +6,6 @@ using Ixdalin.DFA;
 using Ixdalin.Tools;
 using Ixdalin.Types.DCP;
 using SelveVio.Telemetry;
-using static SelveVio.Telemetry.WDSConst;
 using Byte = System.Byte;
 using double_t = System.Double;
 using int8_t = System.SByte;
@@ -370,6 +369,16 @@ namespace SelveVio.Telemetry
 		{
 			foreach (var c in Channels)
 				c.Initialize();
+		}
+
+		/// <summary>
+		/// Copies one FM40 frame of this block into Buffer and adds its time stamp and distance.
+		/// </summary>
+		internal void CopyToBuffer(uint timeStamp, ulong distance, ReadOnlySpan<byte> data)
+		{
+			data.Slice(0, Math.Min(data.Length, FM40Size)).CopyTo(Buffer);
+			TimeChannel.PutRawData(Buffer, timeStamp);
+			DistChannel?.PutRawData(Buffer, distance);
 		}
 
 		/// <summary>

@@ -1,6 +1,5 @@
 using System;
 using Ixdalin.Tools;
-using Ixdalin.Types.Driver;
 
 namespace SelveVio
 {

@@ -3,7 +3,6 @@ namespace SelveVio
     using System;
     using System.Collections.Generic;
     using Ixdalin.Tools;
-    using Ixdalin.Types.Driver;
     using System.Security;
 
     public abstract class Decoder

@@ -1,4 +1,4 @@
-using AppSettings;
+using Signature = SelveVio.AppSettings.Signature;
 using Ixdalin.Tools;
 using System;
 using System.Collections.Generic;
@@ -27,5 +27,7 @@ namespace SelveVio
     void CopyFrom(IWdsCar srcCar);
 
     event EventHandler BeginRecording;
+
+    enum eCarTypes : ushort { Unknown, Telemetrie, TelemetrieV2 = 4, TelemetrieV3, TelemetrieWinTax }
   }
 }

@@ -692,11 +692,11 @@ public partial class Service
     internal void SendServerInfo(Socket socket, IPAddress serverIP, EndPoint client)
     {
         var carsList = Config.CarsSafe.OfType<IWdsCar>()
-                                      .Where(car => car.Type != eCarProtocolType.VIRTUAL);
+                                      .Where(car => (eCarProtocolType)car.Type != eCarProtocolType.VIRTUAL);
 
         // With global protection off, cars that need protection are left out of the announcement.
         if (!AppSettings.Default.Protection.Enabled)
-            carsList = carsList.Where(car => !car.SelectActualProtection().Enabled);
+            carsList = carsList.Where(car => !car.Protection.Enabled);
 
         var cars = carsList.ToArray();
 

@@ -1,5 +1,4 @@
 using Ixdalin.DFA;
-using Ixdalin.StaticLinq;
 using Ixdalin.Tools;
 
 namespace SelveVio

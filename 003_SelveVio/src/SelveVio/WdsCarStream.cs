@@ -2,7 +2,6 @@ using System.Text;
 using System.Diagnostics;
 using Ixdalin.DFA;
 using Ixdalin.DFA.DarabFile;
-using Ixdalin.StaticLinq;
 using Ixdalin.Tools;
 using Ixdalin.Types;
 using Newtonsoft.Json;
@@ -41,6 +40,14 @@ namespace SelveVio
             public void Write(BinaryWriter writer, string name, long data)  { Write(writer, name, BitConverter.GetBytes(data)); }
             public void Write(BinaryWriter writer, string name, ulong data) { Write(writer, name, BitConverter.GetBytes(data)); }
             public void Write(BinaryWriter writer, string name, double data)  { Write(writer, name, BitConverter.GetBytes(data)); }
+            public byte[] GetBytes()
+            {
+                var bytes = new byte[Marshal.SizeOf<sHeader>()];
+                var ptr = Marshal.AllocHGlobal(bytes.Length);
+                try { Marshal.StructureToPtr(this, ptr, false); Marshal.Copy(ptr, bytes, 0, bytes.Length); }
+                finally { Marshal.FreeHGlobal(ptr); }
+                return bytes;
+            }
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -69,6 +76,9 @@ namespace SelveVio
         }   private string _FilePathBase = "";
         private DateTime LastCarDataFlushTimeUtc = DateTime.UtcNow;
         internal const int CLUSTERSIZE = 4096;
+        internal const int BinaryDataPageSize = CLUSTERSIZE;
+        // Raw packet pages of _Data.tmp; RepeatData reads one page into a 32768 byte buffer
+        private const int RawDataPageSize = 32768;
         internal Func<byte[]> GetSerializedDcpConfig;
         internal Action<BinaryWriter, sHeader> WriteHeaderInfo;
         internal Dictionary<string, IWdsChannel> Channels
@@ -257,7 +267,100 @@ namespace SelveVio
             }
         }
         internal void WriteIndexFile(bool immediate = false)
-        {}
+        {
+            if (!immediate)
+            {
+                WriteIndexFileTimer?.Start();
+                return;
+            }
+            WriteIndexFileTimer?.Stop();
+            var file = FileIndex;
+            if (file == null)
+                return;
+            // Index: raw packet count, used page clusters, then the raw data pages of _Data.tmp
+            lock (file)
+            lock (RawDataPages)
+            {
+                using var writer = new BinaryWriter(file, Constants.BOMEncoding, true);
+                file.Position = 0;
+                writer.Write(RawDataCount);
+                writer.Write(NextCluster);
+                writer.Write(RawDataPages.Count);
+                foreach (var page in RawDataPages)
+                {
+                    writer.Write(page.Index);
+                    writer.Write(page.FileOffset);
+                    writer.Write(page.PageLength);
+                }
+                writer.Flush();
+                file.SetLength(file.Position);
+            }
+        }
+        /// <summary>
+        /// Appends the block's record (RawDataHeader and buffer) to _Data.tmp and returns its packet index.
+        /// </summary>
+        internal uint StoreRawPacket(uint timestamp, ulong distance, IWdsBlock block)
+        {
+            var data = block.ReadOnlyBuffer;
+            var header = new RawDataHeader
+            {
+                BlockId     = (ushort)Array.IndexOf(Blocks, block),
+                BlockLength = (ushort)data.Length,
+                FM40Length  = (ushort)block.RawLength,
+                Sample      = (int)block.Samples - 1,
+            };
+            int recordLength = RawDataHeader.Size + data.Length;
+            uint index;
+            lock (RawDataPages)
+            {
+                index = RawDataCount++;
+                lock (FileData)
+                {
+                    if (RawDataPages.Count == 0 || RawDataPages[^1].PageLength + recordLength > RawDataPageSize)
+                        RawDataPages.Add(new RawDataPage { Index = index, FileOffset = FileData.Position });
+                    FileData.Write(MemoryMarshal.AsBytes(MemoryMarshal.CreateReadOnlySpan(ref header, 1)));
+                    FileData.Write(data);
+                }
+                var page = RawDataPages[^1];
+                page.PageLength += recordLength;
+                RawDataPages[^1] = page;
+            }
+            WriteIndexFile();
+            return index;
+        }
+        /// <summary>
+        /// Writes the dcp info of the recording followed by its serialized DCP configuration; laps and setupsheet go into additionalWDSPackets.
+        /// </summary>
+        internal bool WriteDcpInfo(DataStreamWriter stream, List<DataStreamWriter> additionalWDSPackets)
+        {
+            if (Blocks == null)
+                return false;
+            var dcpInfo = new tDcpInfo
+            {
+                ServerId     = Car.Service.ServerId,
+                CarId        = Car.Id,
+                CarStreamId  = CarStreamId,
+                CarIdValid   = true,
+                DcpVersion   = DcpVersion,
+                BlockCount   = (uint)Blocks.Length,
+                ChannelCount = (uint)Channels.Count,
+                CarDataCount = RawDataCount,
+            };
+            dcpInfo.Write(stream);
+            var dcpConfig = GetSerializedDcpConfig();
+            stream.Write(dcpConfig.Length);
+            stream.Write(dcpConfig);
+            foreach (var lap in Laps)
+            {
+                var lapStream = new DataStreamWriter(Car.ActualProtection);
+                lap.Write(lapStream);
+                additionalWDSPackets.Add(lapStream);
+            }
+            var setupsheet = Setupsheet_WDSPacket(reload: false);
+            if (setupsheet != null)
+                additionalWDSPackets.Add(setupsheet);
+            return true;
+        }
         internal void RepeatData(ClientSession clientSession, tRepeatData repeatData)
         {
             int start;
@@ -323,10 +426,13 @@ namespace SelveVio
                             }
                         }
                         index++;
-                        // Stops the page as soon as the packet after CarDataIndexEnd would be
-                        // reached; the outer loop then moves on to the next page.
+                        // Stops as soon as the packet after CarDataIndexEnd would be reached;
+                        // later pages hold only later packets, so the outer loop ends too.
                         if (index > repeatData.CarDataIndexEnd)
+                        {
+                            ok = false;
                             break;
+                        }
                         pos += rawHeader.BlockLength;
                     }
                 }
@@ -343,7 +449,7 @@ namespace SelveVio
                 return false;
             return channel.SendChannelPage(stream, request.LocalStart, request.LocalEnd + 1);
         }
-        internal bool SendCarData(ref DataStreamWriter stream, uint packetIndex, IWdsBlock block, ReadOnlySpan<byte> data, SampleIndexType sampleIndex, ClientSession clientSession)
+        internal bool SendCarData(ref DataStreamWriter stream, uint packetIndex, IWdsBlock block, ReadOnlySpan<byte> data, SampleIndexType sampleIndex, ClientSession clientSession = null)
         {
             var carData = new tCarData
             {
@@ -551,9 +657,9 @@ namespace SelveVio
             if (previousLap.LapData != null)
             {
                 previousLap.LapData.PidBlocksInLap = Blocks.Length;
-                // Blocks that can complete previous lap data receive both laps; PidBlocksInLap
-                // starts at the full block count.
-                foreach (var block in Blocks.OfType<ICompletePreviousLapData>())
+                // Blocks that can complete previous lap data receive both laps; the others count
+                // down PidBlocksInLap (from the full block count) at once, the last one exports the lap.
+                foreach (var block in Blocks.Select(b => b as ICompletePreviousLapData))
                 {
                     if (block != null)
                         block.SetLapData(previousLap.LapData, currLap);

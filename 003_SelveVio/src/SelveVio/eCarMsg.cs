@@ -13,5 +13,10 @@ namespace SelveVio
     SignatureRejected = 6,
     KeepAlive = 7,
     EnableCompression = 8,
+    WDS_CARMSG_PING = KeepAlive,
+    StreamStart = RecordingStart,
+    eCarMsgConnect = RecordingStart,
+    StreamStop = RecordingStopped,
+    eCarMsgDisconnect = RecordingStopped,
   }
 }

@@ -2,11 +2,9 @@ namespace SelveVio
 {
     using Ixdalin.Tools;
     using Ixdalin.Types.DCP;
-    using Ixdalin.DFA.DUC;
     using System;
     using System.Collections.Generic;
     using AttributeSerializer;
-    using Ixdalin.SDS.SdrTools;
 
     internal class sChannelDefinition : Ixdalin.Types.DCP.sChannelDefinition
     {
@@ -79,7 +77,7 @@ namespace SelveVio
             return Offset + value / Gain;
         }
 
-        [SerializeField((ushort)2048, null)]
+        [SerializeField((ushort)2048, (Type)null)]
         public List<uint> Clusters = new List<uint>();
     }
 }

@@ -83,6 +83,19 @@ namespace System
             return args[index] ?? string.Empty;
         }
 
+        /// <summary>
+        /// A "0x" prefix in any case reads hex, otherwise decimal; empty or unparsable text gives the
+        /// default, e.g. "0x00FF" gives 255.
+        /// </summary>
+        internal static uint ToUInt32(this string arg, uint defValue = 0)
+        {
+            if (arg.IsEmpty()) return defValue;
+            arg = arg.Trim();
+            if (arg.StartsWith("0x", true, InvariantCulture))
+                return uint.TryParse(arg.AsSpan(2), System.Globalization.NumberStyles.AllowHexSpecifier, InvariantCulture, out var hex) ? hex : defValue;
+            return uint.TryParse(arg, System.Globalization.NumberStyles.Integer, InvariantCulture, out var result) ? result : defValue;
+        }
+
         internal static uint ToUInt32(this string[] args, int index, uint defValue = 0)
         {
             return ToUInt32(args.ToString(index), defValue);
@@ -528,7 +541,7 @@ namespace System
             }
         } // class PredicateComparer<T>
 
-        public static class CollectionExtensions
+        public static class EnumerableExtensions
         {
             public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> enumerable)
             {
@@ -600,8 +613,20 @@ namespace System
                 }
             }
 
+            public static IJsonObject Deserialize(ReadOnlySpan<byte> utf8Data)
+            {
+                return Deserialize<IJsonObject>(utf8Data);
+            }
+
             public IJsonObject JsonObject { get; set; }
         } // class JsonMessage
+
+        /// <summary>
+        /// Marks the payload types a JsonMessage carries; the converter finds them by their type name.
+        /// </summary>
+        public interface IJsonObject
+        {
+        }
 
         internal class JsonMessageConverter : JsonConverter<JsonMessage>
         {

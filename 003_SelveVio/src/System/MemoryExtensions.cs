@@ -8,7 +8,7 @@ namespace System {
   /// Thin wrappers over MemoryMarshal and BinaryPrimitives for reinterpreting and decoding byte
   /// spans.
   /// </summary>
-  internal static class MemoryExtensions {
+  internal static class SpanExtensions {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static void Assign<T>(this Span<byte> dest, T value) where T : struct {
       dest.AsRef<T>() = value;

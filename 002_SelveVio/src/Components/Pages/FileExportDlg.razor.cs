@@ -38,8 +38,13 @@ public partial class FileExportDlg : ModalFormBase
       {
         ExportMessage = $"Export failed: {res.Exception!.Message}";
       }
-      ModalForm!.Buttons = ModalForm.eButton.Cancel;
-      ModalForm.CancelText = "Close";
+      // The dialog is changed on the renderer's thread, not on the export task's.
+      InvokeAsync(() =>
+      {
+        ModalForm!.Buttons = ModalForm.eButton.Cancel;
+        ModalForm.CancelText = "Close";
+        StateHasChanged();
+      });
     });
     ModalForm.DontClose = true;
     ModalForm.Buttons = ModalForm.eButton.None;

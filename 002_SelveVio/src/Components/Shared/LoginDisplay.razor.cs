@@ -10,10 +10,10 @@ namespace SelveVio.Components.Shared
         [Inject] NavigationManager NavigationManager { get; set; }
 
         /// <summary>
-        /// async void because it is bound as the form's OnSubmit. Navigation runs only after
-        /// sign-out has completed.
+        /// Bound as the form's OnSubmit, which awaits the returned task, so the sign-out cookie is
+        /// written to the form post's response. Navigation runs only after sign-out has completed.
         /// </summary>
-        async void Logout()
+        async Task Logout()
         {
             await SignInManager.SignOutAsync();
             NavigationManager.NavigateTo("/", forceLoad: false);

@@ -1,4 +1,4 @@
-using AttributeSerializer.MemberInfos;
+using static AttributeSerializer.MemberInfos;
 using System;
 using System.Runtime.InteropServices;
 

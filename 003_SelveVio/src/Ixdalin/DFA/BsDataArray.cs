@@ -97,6 +97,8 @@ internal class DataArrayInt8 : DataArray
 {
 	sbyte[] Data;
 
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
+
 	internal DataArrayInt8(SampleIndexType samples) : base(samples) => Data = new sbyte[samples];
 
 	internal override void Resize(SampleIndexType samples)
@@ -164,6 +166,8 @@ internal class DataArrayInt16 : DataArray
 {
 	short[] Data;
 
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
+
 	internal DataArrayInt16(SampleIndexType samples) : base(samples) => Data = new short[samples];
 
 	internal override void Resize(SampleIndexType samples)
@@ -221,6 +225,8 @@ internal class DataArrayInt16 : DataArray
 internal class DataArrayInt32 : DataArray
 {
 	int[] Data;
+
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
 
 	internal DataArrayInt32(SampleIndexType samples) : base(samples) => Data = new int[samples];
 
@@ -280,6 +286,8 @@ internal class DataArrayInt32 : DataArray
 internal class DataArrayInt64 : DataArray
 {
 	long[] Data;
+
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
 
 	internal DataArrayInt64(SampleIndexType samples) : base(samples) => Data = new long[samples];
 
@@ -363,6 +371,8 @@ internal class DataArrayFloat : DataArray
 
 	protected Float[] Data;
 
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
+
 	internal DataArrayFloat(SampleIndexType samples) : base(samples) => Data = new Float[samples];
 
 	internal override void Resize(SampleIndexType samples)
@@ -417,6 +427,8 @@ internal class DataArrayFloat : DataArray
 internal class DataArrayDouble : DataArray
 {
 	double[] Data;
+
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
 
 	internal DataArrayDouble(SampleIndexType samples) : base(samples) => Data = new double[samples];
 

@@ -1,4 +1,5 @@
 using Ixdalin.Types.DCP;
+using System.Runtime.InteropServices;
 
 namespace Ixdalin.DFA;
 public abstract class DataArray
@@ -81,6 +82,14 @@ public abstract class DataArray
 
 	internal abstract void Resize(SampleIndexType samples);
 
+	/// <summary>
+	/// Reads from the stream's current position (e.g. an inflating stream) until the range is full.
+	/// </summary>
+	internal void Read(int dstOffset, int dstLength, Stream stream)
+	{
+		stream.ReadExactly(DataPtr.Slice(dstOffset, dstLength));
+	}
+
 	internal void Read(int dstOffset, int dstLength, Stream stream, long streamOffset)
 	{
 		stream.LockedRead(DataPtr.Slice(dstOffset, dstLength), streamOffset);
@@ -151,6 +160,8 @@ internal abstract partial class DataArrayUIntX
 {
 	private int _BitCount;
 	protected ulong[] Data;
+
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
 
 	internal DataArrayUIntX(SampleIndexType samples, int bitCount)
 		: base(samples)
@@ -280,6 +291,8 @@ internal partial class DataArrayUInt8
 {
 	byte[] Data;
 
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
+
 	internal DataArrayUInt8(SampleIndexType samples)
 		: base(samples)
 	{
@@ -339,6 +352,8 @@ internal partial class DataArrayUInt16
 {
 	UInt16[] Data;
 
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
+
 	internal DataArrayUInt16(SampleIndexType samples)
 		: base(samples)
 	{
@@ -392,6 +407,8 @@ internal partial class DataArrayUInt32
 {
 	protected UInt32[] Data;
 
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
+
 	internal DataArrayUInt32(SampleIndexType samples)
 		: base(samples)
 	{
@@ -444,6 +461,8 @@ internal partial class DataArrayUInt64
 	: DataArray
 {
 	UInt64[] Data;
+
+	protected override Span<byte> DataPtr => MemoryMarshal.AsBytes(Data.AsSpan());
 
 	internal DataArrayUInt64(SampleIndexType samples)
 		: base(samples)
@@ -514,8 +533,8 @@ internal class DataArrayInt1
 
 	public override double GetRawValue(SampleIndexRO index)
 		=> (Data[index.Index >> 6] >> (index.Index & 63) & Mask) != 0
-			? 0
-			: -1;
+			? -1
+			: 0;
 
 	public override void SetRawData(SampleIndexRO index, ulong rawData)
 	{

@@ -25,6 +25,8 @@ public abstract partial class Quantisation
 
 	internal QuantisationDef _QuantisationDef;
 
+	internal QuantisationDef QuantisationDef => _QuantisationDef;
+
 	internal Quantisation(in QuantisationDef quantisationDef)
 	{
 		_QuantisationDef = quantisationDef;

@@ -1,5 +1,3 @@
-using Ixdalin.Types.DataBlocks;
-using Ixdalin.Types.DCP.Utils;
 using Newtonsoft.Json;
 
 namespace Ixdalin.DFA;
@@ -25,6 +23,26 @@ internal static class StreamExtensions
 	{
 		timestamp = new Timestamp(reader.ReadInt64());
 	}
+	/// <summary>
+	/// Fixed-width text field of length bytes, zero padded; the text ends at the first zero.
+	/// </summary>
+	public static void Read(this BinaryReader reader, out string text, int length)
+	{
+		var bytes = reader.ReadBytes(length);
+		var end = Array.IndexOf(bytes, (byte)0);
+		text = Constants.ANSIEncoding.GetString(bytes, 0, end < 0 ? bytes.Length : end);
+	}
+
+	/// <summary>
+	/// Longer text is cut to length bytes.
+	/// </summary>
+	public static void Write(this BinaryWriter writer, string text, int length)
+	{
+		var bytes = new byte[length];
+		Constants.ANSIEncoding.GetBytes(text, 0, Math.Min(text.Length, length), bytes, 0);
+		writer.Write(bytes);
+	}
+
 	/// <summary>
 	/// The 32-bit form truncates offset and length to int; values above int.MaxValue do not
 	/// survive.

@@ -2,7 +2,6 @@ using Ixdalin.Types.MSB;
 using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
-using SelveVio.Process;
 using System.ComponentModel;
 using System.Globalization;
 using System.Linq;

@@ -10,8 +10,6 @@ using Ixdalin.Types;
 using Ixdalin.Types.DCP;
 using Ixdalin.Types.DLS;
 using Ixdalin.Types.MSB;
-using Ixdalin.Types.XFS;
-using Ixdalin.Types.BlockConverter;
 
 namespace SelveVio.DLS
 {
@@ -378,6 +376,19 @@ namespace SelveVio.DLS
       }
     }
 
+    /// <summary>
+    /// Stores a status block's data (without its 4-byte time stamp) at the block's offset in the
+    /// dynamic state of the lap the data source is in; other laps are dropped.
+    /// </summary>
+    internal void SetDynamicStatusBlockData(DLSBlock block, Span<byte> data)
+    {
+      CheckForNextLap();
+      if (!IsPreviousLap && !IsCurrentLap) return;
+      DLSStatusBlockProperty lStatusBlockProperty = IsPreviousLap ? DynamicPrevious : DynamicCurrent;
+      data.Slice(0, Math.Min((int)block.StatusDataSize, data.Length)).CopyTo(lStatusBlockProperty.StatusBlock.AsSpan((int)block.StatusDataOffset));
+      DynamicPreviousChanged |= IsPreviousLap;
+    }
+
     void IRawDataSink.ChunkProcessed(bool packetLost)
     {
       try
@@ -553,7 +564,7 @@ namespace SelveVio.DLS
           {
             // Status channel offsets are moved from block-relative to state-buffer-relative,
             // dropping the 4-byte block prefix.
-            item.RecordingOffset += (ushort)(lBlock.StatusDataOffset - 4);
+            item.RecordingOffset += lBlock.StatusDataOffset - 4;
             item.Flags |= sChannelDefinition.sFlags.StatusblockChannel;
             lDynamicPreviousProperties.Add(new DLSDynamicProperty(DynamicPrevious, item));
             lDynamicCurrentProperties.Add(new DLSDynamicProperty(DynamicCurrent, item));

@@ -210,6 +210,8 @@ namespace SelveVio.DirectLink
             {
                 DirectLinkMessage jsonObject = JsonMessage.Deserialize<DirectLinkMessage>(messageData);
                 jsonObject.OnReceived(this, new MessageEventArgs(jsonObject, messageData.Length, this.State));
+                // The service has served this connection, so its close is a plain disconnect, not TokenInUse.
+                WebSocketTaskActive = true;
             }
             catch (Exception ex)
             {

@@ -164,8 +164,8 @@ namespace SelveVio.Export
         /// </summary>
         public void SetRangeToAll()
         {
-            // Throws when there are no laps, because SetRange reads members of a null lap. The
-            // same applies to the other SetRangeTo methods.
+            // Without laps nothing is recorded: the range stays unset and Export returns the
+            // failure. The same applies to the other SetRangeTo methods.
             tLapData beginLap = CarStream.Laps.FirstOrDefault();
             SetRange(beginLap, null);
         }
@@ -218,6 +218,7 @@ namespace SelveVio.Export
         /// </summary>
         private void SetRange(tLapData fromLap, tLapData toLap)
         {
+            if (fromLap == null) return;
             Dictionary<uint, SampleIndexType> pidBlockSamplesEnd = toLap?.PidBlockSampleBegin;
             SetRange(fromLap.BeginOfRecordingUtc, (int)fromLap.OutingNo, (int)fromLap.LapNo, 1,
                 fromLap.PidBlockSampleBegin, ref pidBlockSamplesEnd);
@@ -259,6 +260,7 @@ namespace SelveVio.Export
 
             try
             {
+                if (SampleRanges == null) throw new InvalidOperationException("Nothing recorded to export");
                 result.FilePath = FilePath;
                 // Writing to a .tmp file keeps a half-written export from ever appearing under the
                 // final name.
@@ -291,13 +293,13 @@ namespace SelveVio.Export
 
                     // Map of definitions to their destination channels
                     // The definition objects from the stream will be moved to the export file channels, that's why the definitions from the export file are overridden.
-                    Dictionary<sChannelDefinition, IWdsChannel> chnls = new Dictionary<sChannelDefinition, IWdsChannel>();
+                    Dictionary<Ixdalin.Types.DCP.sChannelDefinition, IWdsChannel> chnls = new Dictionary<Ixdalin.Types.DCP.sChannelDefinition, IWdsChannel>();
 
                     // Create channels
                     using (MemoryStream ms = new MemoryStream(CarStream.GetSerializedDcpConfig(), false))
                     {
                         dfw.Dcp.Deserialize(ms);
-                        foreach (sChannelDefinition chnlDef in dfw.Dcp.Channels)
+                        foreach (Ixdalin.Types.DCP.sChannelDefinition chnlDef in dfw.Dcp.Channels)
                         {
                             // Assign previously loaded channel to definition
                             string uniqueName = chnlDef.UniqueName;

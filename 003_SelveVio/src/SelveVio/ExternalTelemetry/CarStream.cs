@@ -48,7 +48,7 @@ internal class CarStream
 
 	private DataStreamWriter CarDataBufferStream;
 
-	private uint ForceLapTrigger;
+	private uint ForceLapTrigger = uint.MaxValue;
 
 	private DcpConfig DcpConfig { get; set; } = new();
 

@@ -1,4 +1,3 @@
-using SelveVio.Common;
 using SelveVio.Telemetry;
 
 namespace SelveVio.ExternalTelemetry;

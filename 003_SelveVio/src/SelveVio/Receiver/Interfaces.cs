@@ -9,16 +9,20 @@ namespace SelveVio.Receiver
   /// Callbacks from a data source: BlockReceived for each complete block, ChunkProcessed after a
   /// whole chunk.
   /// </summary>
-  public interface IRawDataSink
+  internal interface IRawDataSink
   {
     void ChunkProcessed(IRawDataSource source, bool DataAvailable = true);
     /// <summary>
     /// The span is valid only during the call; a sink that keeps data must copy it.
     /// </summary>
     void BlockReceived(IRawDataSource source, in Span<byte> data);
+    /// <summary>
+    /// The whole chunk, header included, after its header has set the source's Current* values.
+    /// </summary>
+    void ChunkReceived(IRawDataSource source, Span<byte> chunk);
   }
 
-  public interface IRawDataSource
+  internal interface IRawDataSource
   {
     bool IsOpened { get; }
     ulong CurrentDCPIdent { get; }

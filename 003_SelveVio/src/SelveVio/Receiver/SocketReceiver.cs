@@ -128,7 +128,7 @@ namespace SelveVio.Receiver
       catch (Exception e)
       {
         Close();
-        Logging.Write("SocketReceiver.Open", e, stackTrace: true);
+        Logging.Write("SocketReceiver.Open", e, withStackTrace: true);
         return false;
       }
       return true;
@@ -222,7 +222,7 @@ namespace SelveVio.Receiver
       }
       catch (Exception e)
       {
-        Logging.Write("SocketReceiver.ProcessChunkData", e, stackTrace: true);
+        Logging.Write("SocketReceiver.ProcessChunkData", e, withStackTrace: true);
         // Rethrown after logging, so the caller decides how a failed chunk ends.
         throw;
       }
@@ -238,7 +238,7 @@ namespace SelveVio.Receiver
       }
       catch (Exception e)
       {
-        Logging.Write("SocketReceiver.ProcessSimpleFrame", e, stackTrace: true);
+        Logging.Write("SocketReceiver.ProcessSimpleFrame", e, withStackTrace: true);
         throw;
       }
     }

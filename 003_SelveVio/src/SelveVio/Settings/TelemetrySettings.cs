@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Formats.Asn1;
 using System.Linq;
-using System.Xml;
 using System.Xml.Serialization;
 using SelveVio.Tools;
 

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System;
 
-using TelDSTClient;
 
 using Ixdalin.Tools;
 

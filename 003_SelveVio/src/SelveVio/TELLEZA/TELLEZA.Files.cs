@@ -1,5 +1,4 @@
 using Ixdalin.DFA;
-using Ixdalin.Netcodes.WDS;
 using Ixdalin.Tools;
 using Newtonsoft.Json;
 using System;

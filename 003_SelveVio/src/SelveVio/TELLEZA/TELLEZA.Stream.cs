@@ -16,5 +16,15 @@ namespace SelveVio.TELLEZA
         internal UInt32 TimestampLast;
         internal UInt32 TimestampPrev;
         internal tLapData PreviousLapData;
+
+        /// <summary>
+        /// The previous lap stays open for this block until a sample reaches its end time (see
+        /// TELLEZAStream.AppendData); a lap still open from before is closed for this block now.
+        /// </summary>
+        public void SetLapData(tLapData previous, tLapData current)
+        {
+            PreviousLapData?.DecrementPidBlocksInLap();
+            PreviousLapData = previous;
+        }
     }
 }

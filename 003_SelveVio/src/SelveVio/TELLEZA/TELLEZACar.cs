@@ -39,6 +39,8 @@ namespace SelveVio.TELLEZA
             clone.CopyFrom(this);
             return clone;
         }
+        public TELLEZACar Clone() => (TELLEZACar)((ICloneable)this).Clone();
+
         void IWdsCar.CopyFrom(IWdsCar srcCar)
         {
             TELLEZACar HSTsrcCar = srcCar as TELLEZACar;

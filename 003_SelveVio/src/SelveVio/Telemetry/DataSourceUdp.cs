@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using SelveVio.DirectLink.XCPv2;
 
 namespace SelveVio.Telemetry
 {
@@ -35,6 +34,23 @@ namespace SelveVio.Telemetry
 		private void ReceiveFromUdpClient()
 		{
 			HandleUdpClientReceive(UdpClient);
+		}
+
+		private protected override void OnStart()
+		{
+			// Multicast: bound to the port on any address (or LocalAddr) and joined to MCastAddr on LocalAddr's interface.
+			var localAddr = string.IsNullOrWhiteSpace(LocalAddr) ? IPAddress.Any : IPAddress.Parse(LocalAddr);
+			var udpClient = new UdpClient(AddressFamily.InterNetwork);
+			udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+			udpClient.Client.Bind(new IPEndPoint(string.IsNullOrWhiteSpace(MCastAddr) ? localAddr : IPAddress.Any, Port));
+			if (!string.IsNullOrWhiteSpace(MCastAddr))
+				udpClient.JoinMulticastGroup(IPAddress.Parse(MCastAddr), localAddr);
+			udpClient.IgnoreConnectionReset();
+			UdpClient = udpClient;
+			// The keep-alive goes out from the receiving socket, so the LTE65 answers to this port.
+			LTE65?.Start(udpClient);
+			UdpClientTask = new Thread(ReceiveFromUdpClient) { IsBackground = true, Name = "UDP " + Port };
+			UdpClientTask.Start();
 		}
 
 		private protected override Task OnStop()

@@ -43,11 +43,11 @@ namespace SelveVio.Telemetry
 		}
 
 		[XmlIgnore]
-		public WebSocketClient WebSocketClient { get; private set; }
+		public DirectLink.WebSocketClient WebSocketClient { get; private set; }
 
 		private protected override void OnStart()
 		{
-			WebSocketClient = WebSocketClient.Start(Region, Token);
+			WebSocketClient = DirectLink.WebSocketClient.Start(Region, Token);
 			CarInfo = WebSocketClient.UpdateCarDictionary<LTE65CarInfo>(Name);
 			// The car's INI content is overwritten only when auto INI content is enabled.
 			if (Car.EnableAutoIniFileContent)
@@ -62,6 +62,23 @@ namespace SelveVio.Telemetry
 			// OnStop assumes OnStart ran; CarInfo is null otherwise.
 			CarInfo.MessageReceived -= WebSocket_MessageReceived;
 			return Task.CompletedTask;
+		}
+
+		/// <summary>
+		/// Streaming data goes to the analyzer like UDP datagrams; a new INI file replaces the car's one and restarts the stream.
+		/// </summary>
+		private void WebSocket_MessageReceived(object sender, DirectLink.WebSocketClient.MessageEventArgs e)
+		{
+			if (e.JsonObject is TelemetryStreamingData streamingData && streamingData.Payload != null)
+			{
+				_ = System.Threading.Interlocked.Add(ref BytesReceived, streamingData.Payload.Length);
+				gq?.AppendBytes(streamingData.Payload);
+			}
+			else if (e.JsonObject is IniFileTransfer && Car.EnableAutoIniFileContent && !Car.IniFileContent.AsSpan().SequenceEqual(CarInfo.IniFileContent))
+			{
+				Car.IniFileContent = CarInfo.IniFileContent;
+				OnRestart();
+			}
 		}
 
 		public override int GetHashCode() => Token.GetHashCode();

@@ -167,6 +167,12 @@ namespace SelveVio.Telemetry
 			return true;
 		}
 
+		/// <summary>
+		/// A configured name of a built-in default channel (e.g. xtime) gets that channel's raw name (xtime_org).
+		/// </summary>
+		private static string ProtectDefChannelNames(string channelName)
+			=> channelName != null && DefChannelRawNames.TryGetValue(channelName.ToLowerInvariant(), out var rawName) ? rawName : channelName;
+
 		private void AddDefaultChannels()
 		{
 		}

@@ -11,7 +11,6 @@ using SelveVio.DirectLink;
 using System.Threading.Tasks;
 using System.IO;
 using System.Runtime.InteropServices;
-using Ixdalin.Diagnostics;
 
 namespace SelveVio.Telemetry
 {
@@ -223,6 +222,7 @@ namespace SelveVio.Telemetry
             retval.CopyFrom(this);
             return retval;
         }
+        public FM40Car Clone() => (FM40Car)((ICloneable)this).Clone();
         void IWdsCar.CopyFrom(IWdsCar srcCar)
         {
             FM40Car lSrcCar = srcCar as FM40Car;

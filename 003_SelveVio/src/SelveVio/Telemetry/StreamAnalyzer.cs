@@ -78,7 +78,7 @@ namespace SelveVio.Telemetry
                     iData = 0;
                     Crc = CRC_STARTWERT;
                     iStart++;
-                    i = iStart;
+                    i = iStart - 1;
                 }
             }
         }

@@ -52,5 +52,17 @@ namespace SelveVio.Tools
 				return Encoding.Unicode.GetString(memoryStream.ToArray());
 			}
 		}
+
+		/// <summary>
+		/// AES with key (32 bytes) and IV (16 bytes) taken from the SHA-512 hash of the key text.
+		/// </summary>
+		internal static Aes CreateAesEncryptor(string key)
+		{
+			var hash = SHA512.HashData(Encoding.Unicode.GetBytes(key));
+			Aes aes = Aes.Create();
+			aes.Key = hash[..32];
+			aes.IV = hash[32..48];
+			return aes;
+		}
 	}
 }

@@ -2,14 +2,14 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using SelveVio.Components.Shared;
 using SelveVio.DirectLink;
-using SelveVio.DirectLink.WebSocketClient;
+using static SelveVio.DirectLink.WebSocketClient;
 using SelveVio.ExternalTelemetry;
 using SelveVio.ExternalTelemetry.WinTax;
 using SelveVio.TELLEZA;
 using SelveVio.Models;
 using SelveVio.Settings;
 using SelveVio.Telemetry;
-using SelveVio.Components.Shared.ModalForm;
+using static SelveVio.Components.Shared.ModalForm;
 
 namespace SelveVio.Components.Pages.CarSettings
 {

@@ -1,6 +1,6 @@
 namespace SelveVio.Components.Pages.CarSettings;
 
-using AppSettings;
+using Signature = SelveVio.AppSettings.Signature;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -40,8 +40,8 @@ public class FM40CarSettings : ModalFormBase
             b.AddComponentParameter(2, "ValueChanged", EventCallback.Factory.Create<StreamType>(this, value => StreamType = value));
             b.AddAttribute(3, "ChildContent", (RenderFragment)(items =>
             {
-                AddDropdownItem(items, 0, StreamType.Websocket, "Ixdalin Data Stream");
-                AddDropdownItem(items, 1, StreamType.UdpProxy, "UDP Proxy");
+                AddDropdownItem(items, 0, StreamType.IxdalinDataStream, "Ixdalin Data Stream");
+                AddDropdownItem(items, 1, StreamType.UDPProxy, "UDP Proxy");
                 AddDropdownItem(items, 2, StreamType.MCastProxy, "Multicast Proxy");
             }));
             b.CloseComponent();
@@ -49,7 +49,7 @@ public class FM40CarSettings : ModalFormBase
 
         // Each StreamType shows its own fields; hidden fields are still validated, which is why
         // Validation and the RequiredIf conditions also check StreamType.
-        if (StreamType == StreamType.Websocket)
+        if (StreamType == StreamType.IxdalinDataStream)
         {
             AddLabeled(builder, 3, "Project Key", b =>
             {
@@ -92,7 +92,7 @@ public class FM40CarSettings : ModalFormBase
             builder.CloseComponent();
         }
 
-        if (StreamType == StreamType.UdpProxy)
+        if (StreamType == StreamType.UDPProxy)
         {
             AddLabeled(builder, 11, "UDP-Port", b =>
             {
@@ -124,7 +124,7 @@ public class FM40CarSettings : ModalFormBase
 
         // Forward destinations apply to both proxy types; multiple comma-separated entries arrive
         // as a single string.
-        if (StreamType != StreamType.Websocket)
+        if (StreamType != StreamType.IxdalinDataStream)
         {
             AddLabeled(builder, 15, "Forward to", b =>
             {
@@ -211,7 +211,7 @@ public class FM40CarSettings : ModalFormBase
         ShowAutoIni = false;
         switch (StreamType)
         {
-            case StreamType.UdpProxy:
+            case StreamType.UDPProxy:
             case StreamType.MCastProxy:
                 ForwardTo = Car.ForwardTo;
                 IniFolder = "";
@@ -257,7 +257,7 @@ public class FM40CarSettings : ModalFormBase
         car.StreamType = StreamType;
         switch (StreamType)
         {
-            case StreamType.UdpProxy:
+            case StreamType.UDPProxy:
             case StreamType.MCastProxy:
                 car.ForwardTo = ForwardTo;
                 // Reuses the first data source when it is already UDP so its other settings
@@ -278,7 +278,7 @@ public class FM40CarSettings : ModalFormBase
                 break;
             // Protection and IniFolder are only written for websocket cars; for proxy cars the
             // clone keeps whatever values it already had.
-            case StreamType.Websocket:
+            case StreamType.IxdalinDataStream:
                 car.Protection = Protection;
                 car.IniFolder = IniFolder;
                 break;
@@ -297,12 +297,12 @@ public class FM40CarSettings : ModalFormBase
     /// either none is available or the user has not opted in. This is read by RequiredIf, so it
     /// must stay consistent with the visibility check in BuildForm.
     /// </summary>
-    private bool IniFolderRequired => StreamType == StreamType.Websocket && (!IniFileContentAvailable || !AutoIniEnabled);
+    private bool IniFolderRequired => StreamType == StreamType.IxdalinDataStream && (!IniFileContentAvailable || !AutoIniEnabled);
 
     /// <summary>
     /// Every proxy type must forward somewhere; websocket cars never use ForwardTo.
     /// </summary>
-    private bool ForwardToRequired => StreamType != StreamType.Websocket;
+    private bool ForwardToRequired => StreamType != StreamType.IxdalinDataStream;
 
     // Stream Type
     public StreamType StreamType { get; private set; }
@@ -320,9 +320,9 @@ public class FM40CarSettings : ModalFormBase
         var form = (FM40CarSettings)context.ObjectInstance;
         switch (form.StreamType)
         {
-            case StreamType.Websocket:
+            case StreamType.IxdalinDataStream:
                 return ValidationResult.Success!;
-            case StreamType.UdpProxy:
+            case StreamType.UDPProxy:
                 if (context.MemberName == nameof(FM40CarSettings.Port))
                 {
                     // InputNumber<int> accepts any int, so the 1-65535 range check here is what

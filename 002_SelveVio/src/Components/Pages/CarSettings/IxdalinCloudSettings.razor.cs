@@ -5,7 +5,7 @@ using Microsoft.AspNetCore.Components;
 using SelveVio.Components.Shared;
 using SelveVio.DirectLink;
 using SelveVio.Models;
-using SelveVio.Settings.TelemetrySettings;
+using static SelveVio.Settings.TelemetrySettings;
 
 #nullable disable
 

@@ -1,4 +1,4 @@
-using AppSettings;
+using Signature = SelveVio.AppSettings.Signature;
 using BlazorBootstrap;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

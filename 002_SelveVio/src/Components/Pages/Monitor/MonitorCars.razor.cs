@@ -9,6 +9,7 @@ using SelveVio.ExternalTelemetry.WinTax;
 using SelveVio.TELLEZA;
 using SelveVio.Models;
 using SelveVio.Telemetry;
+using WebSocketClient = SelveVio.DirectLink.WebSocketClient;
 
 namespace SelveVio.Components.Pages.Monitor;
 
@@ -106,8 +107,8 @@ public class MonitorCars : ComponentBase, IDisposable
           if (car is FM40Car fm40Car)
           {
             // Only proxy streams show a forwarding target next to the car name.
-            if (fm40Car.StreamType == StreamType.UdpProxy || fm40Car.StreamType == StreamType.MulticastProxy)
-              content.AddContent(26, " forwarding to " + fm40Car.IniFolder);
+            if (fm40Car.StreamType == StreamType.UDPProxy || fm40Car.StreamType == StreamType.MCastProxy)
+              content.AddContent(26, " forwarding to " + fm40Car.ForwardTo);
           }
           else if (car is TELLEZACar tellezaCar)
           {
@@ -123,13 +124,13 @@ public class MonitorCars : ComponentBase, IDisposable
 
   /// <summary>
   /// Text is appended directly after the car name, hence the leading space. The ident is printed as
-  /// hex, so 255 gives " (DCP loaded: FF)". DcpLoaded and Running show the same text.
+  /// hex, so 255 gives " (DCP loaded: FF)". DcpLoaded and Data show the same text.
   /// </summary>
   private static string GetDecoderStateText(TELLEZACar car) => car.StreamState switch
   {
     DecoderState.Idle => " Idle",
-    DecoderState.DcpMissing => $" (DCP missing: {car.StreamDcpIdent:X})",
-    DecoderState.DcpLoaded or DecoderState.Running => $" (DCP loaded: {car.StreamDcpIdent:X})",
+    DecoderState.DcpNotAvailable => $" (DCP missing: {car.StreamDcpIdent:X})",
+    DecoderState.DcpLoaded or DecoderState.Data => $" (DCP loaded: {car.StreamDcpIdent:X})",
     _ => $" (Unknown state: {car.StreamState})"
   };
 
@@ -138,8 +139,8 @@ public class MonitorCars : ComponentBase, IDisposable
     // Any stream type other than the two proxies is labelled "LTE65".
     string streamType = fm40Car.StreamType switch
     {
-      StreamType.UdpProxy => "UDP Proxy",
-      StreamType.MulticastProxy => "Multicast Proxy",
+      StreamType.UDPProxy => "UDP Proxy",
+      StreamType.MCastProxy => "Multicast Proxy",
       _ => "LTE65"
     };
 
@@ -217,7 +218,7 @@ public class MonitorCars : ComponentBase, IDisposable
       rows.OpenComponent<MonitorRow>(64);
       rows.AddAttribute(65, "ChildContent", (RenderFragment)(content =>
       {
-        if (fm40Car.StreamType != StreamType.LTE65)
+        if (fm40Car.StreamType != StreamType.IxdalinDataStream)
         {
           content.OpenElement(66, "div");
           content.AddContent(67, "Forward to: ");

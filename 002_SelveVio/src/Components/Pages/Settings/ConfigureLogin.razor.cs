@@ -32,7 +32,7 @@ public partial class ConfigureLogin : ComponentBase
       // If the username has changed ... it is a new user.
       // The change of a password won't create a new user!
 
-      var user = UserManager.FindByIdAsync(credentials.Username).Result;
+      var user = UserManager.FindByNameAsync(credentials.Username).Result;
       if (user is null || user.UserName != Username)
       {
         var newUser = new IdentityUser(Username);

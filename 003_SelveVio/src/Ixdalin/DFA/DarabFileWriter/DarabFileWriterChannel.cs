@@ -141,6 +141,38 @@ namespace Ixdalin.DFA.DarabFileWriter
         }
 
 
+        /// <summary>
+        /// Wider samples are byte-sorted before deflating; a page that does not shrink is stored as
+        /// it is, which the reader tells by equal sizes.
+        /// </summary>
+        void SaveDataPage()
+        {
+            if ((int)RawDataSamples == 0)
+                return;
+
+            byte[] page = new byte[SamplesToBytes((int)RawDataSamples, BitCount)];
+            RawData.CopyTo(0, page);
+            byte[] sorted = page;
+            if (BitCount > 8)
+            {
+                sorted = new byte[page.Length];
+                Helpers.Compression.SortBytes(sorted, page, page.Length, BitCount);
+            }
+
+            using (var ms = new System.IO.MemoryStream())
+            {
+                Helpers.Compression.ZIPCompress(ms, sorted);
+                if (ms.Length < page.Length)
+                    page = ms.ToArray();
+            }
+
+            sPage p = new sPage { FileOffset = Writer.Reserve((long)page.Length), CompressedSize = page.Length };
+            Writer.Write(p.FileOffset, page);
+            Pages.Add(p);
+            ChannelDef.Samples += (int)RawDataSamples;
+            RawDataSamples = new SampleIndex(null, SampleIndexType.Zero);
+        }
+
         internal void End()
         {
             // Flushes the last, possibly partial, page before the page list is written.

@@ -77,7 +77,7 @@ namespace Ixdalin.DFA.DarabFileWriter
             Channel.AppendRawData(rawData);
         }
 
-        public void AppendTimestamp(Types.DCP.Timestamp timestamp)
+        public void AppendTimestamp(Timestamp timestamp)
         {
             // Integer division truncates, so a timestamp between two steps is stored as the lower
             // step.

@@ -134,6 +134,27 @@ namespace Ixdalin.DFA.DarabFileWriter
             foreach (var channel in Channels.Values)
                 channel.Begin();
         }
+        /// <summary>
+        /// Flushes every channel (time channels are in Channels too), appends the DCP at
+        /// ChannelInfo and rewrites the PREFACE with the final offsets.
+        /// </summary>
+        public void Close()
+        {
+            foreach (var channel in Channels.Values)
+                channel.End();
+
+            using (var ms = new System.IO.MemoryStream())
+            {
+                using (var writer = new AttributeSerializer.Writer(ms))
+                    writer.Serialize(Dcp);
+                Append(ref Preface.ChannelInfo, ms.ToArray());
+            }
+
+            Preface.Write(Stream);
+            Stream.Close();
+            Stream = null;
+        }
+
         internal ulong Reserve(ulong length)
         {
             return (ulong)Reserve((long)length);
@@ -203,7 +224,7 @@ namespace Ixdalin.DFA.DarabFileWriter
             return tl;
         }
 
-        public IDarabFileWriterChannel CreateChannel(sChannelDefinition channelDef, Types.DCP.IDarabFileWriterTimeline timeline)
+        public IDarabFileWriterChannel CreateChannel(sChannelDefinition channelDef, IDarabFileWriterTimeline timeline)
         {
             DarabFileWriterTimeline tl = timeline as DarabFileWriterTimeline;
             if (tl == null)

@@ -58,6 +58,15 @@ internal static partial class Compression
 			i++;
 		}
 	}
+	/// <summary>
+	/// Record size is the sample size in whole bytes, e.g. 16 bits give 2-byte records.
+	/// </summary>
+	public static void SortBytes(byte[] dst, byte[] src, int bytes, uint bitSize)
+		=> SortBytesX(dst, src, bytes, (bitSize + 7) / 8);
+
+	public static void UnsortBytes(byte[] dst, byte[] src, int bytes, uint bitSize)
+		=> UnsortBytesX(dst, src, bytes, (bitSize + 7) / 8);
+
 	public static void ZIPCompress(Stream stream, Span<byte> data)
 	{
 		// Writes the two-byte zlib header by hand, since DeflateStream emits raw deflate only.
@@ -79,6 +88,27 @@ internal static partial class Compression
 			stream.ReadByte();
 			using var zipStream = new DeflateStream(stream, CompressionMode.Decompress);
 			dst.Read(dstOffset, dstSize, zipStream);
+		}
+		catch
+		{
+			return false;
+		}
+
+		return true;
+	}
+
+	/// <summary>
+	/// Inflates into dst; dstSize comes back as the number of bytes inflated.
+	/// </summary>
+	public static bool ZIPUncompress(byte[] dst, ref int dstSize, byte[] src, int srcSize)
+	{
+		try
+		{
+			using var stream = new MemoryStream(src, 0, srcSize);
+			stream.ReadByte();
+			stream.ReadByte();
+			using var zipStream = new DeflateStream(stream, CompressionMode.Decompress);
+			dstSize = zipStream.ReadAtLeast(dst.AsSpan(0, dstSize), dstSize, false);
 		}
 		catch
 		{

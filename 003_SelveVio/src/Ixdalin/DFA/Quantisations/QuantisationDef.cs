@@ -1,6 +1,6 @@
 using Ixdalin.Types.DCP;
 using System.Diagnostics;
-using static Ixdalin.DFA.Quantisations.Quantisation;
+using static Ixdalin.DFA.Quantisation;
 
 namespace Ixdalin.DFA.Quantisations;
 

@@ -7,6 +7,7 @@ namespace Ixdalin.Types.DCP
     Signed = 1,
     Float = 2,
     SignedRaw = 3,
+    Intel_Word = 4,
     /// <summary>
     /// Special types sit at the top of the byte range, apart from the numeric kinds.
     /// </summary>

@@ -1,7 +1,7 @@
 #nullable disable
 namespace Ixdalin.Types.DCP
 {
-  internal interface IIndexedItem
+  public interface IIndexedItem
   {
     /// <summary>
     /// Implemented by items that expose a uint identifier.

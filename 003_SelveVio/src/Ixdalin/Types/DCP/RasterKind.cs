@@ -31,5 +31,6 @@ namespace Ixdalin.Types.DCP
     R100us,
     R200us,
     R500us,
+    Continuous,
   }
 }

@@ -1,20 +1,20 @@
-using Ixdalin.Types.DCP;
+using AttributeSerializer;
 using System;
 using System.Runtime.InteropServices;
 
 #nullable disable
-namespace Ixdalin.Types.DCPTypes
+namespace Ixdalin.Types.DCP
 {
   [Serializable]
   [StructLayout(LayoutKind.Sequential, Pack = 1)]
-  internal struct sFormat
+  public struct sFormat
   {
-    public byte Base;
-    public byte Len;
-    public byte Dec;
+    [SerializeField(1)] public byte Base;
+    [SerializeField(2)] public byte Len;
+    [SerializeField(3)] public byte Dec;
     /// <summary>
     /// Style uses the sbyte-backed SignalKind, so it takes one byte.
     /// </summary>
-    public SignalKind Style;
+    [SerializeField(4)] public SignalKind Style;
   }
 }

@@ -1,3 +1,4 @@
+using Ixdalin.Types.DCP;
 using System.Runtime.InteropServices;
 
 #nullable disable

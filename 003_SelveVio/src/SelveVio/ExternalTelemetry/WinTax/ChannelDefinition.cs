@@ -44,7 +44,8 @@ internal class ChannelDefinition : ExternalTelemetry.ChannelDefinition
         // create vtab if configured by winTax
         VTabId = GetVTabId(DcpConfig, Name!, Channel!.EnumConfiguration);
 
-        // extract carName and carNo if channelName is properly regexed
+        // extract carName and carNo if channelName is properly regexed; a master channel keeps its name
+        ChannelName = Name!;
         if (regex != null)
         {
             Match match = regex.Match(Name!);

@@ -143,7 +143,7 @@ public class WinTaxCar : Car, ICar
         dcpConfig.RecordingControl.Distance = extractChannelName(DistanceChannel);
         // One sample group per (car name, sample rate) pair; master channels have an empty car
         // name and so group separately.
-        dcpConfig.SampleGroups = channelDefs.GroupBy(a => new { a.CarName, a.SampleRate }).Select(createSampleGroup).ToList();
+        dcpConfig.SampleGroups = channelDefs.GroupBy(a => new { a.CarName, a.SampleRate }).Select(createSampleGroup).ToList<ExternalTelemetry.SampleGroup>();
     }
 
     /// <summary>

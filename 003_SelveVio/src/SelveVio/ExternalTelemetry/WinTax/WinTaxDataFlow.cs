@@ -43,6 +43,21 @@ class WinTaxDataFlow : IDisposable
     public const double DST_FRAME_RATE_NS = BASE_NS * 0.05;  //frame time in NS
     public const double DST_FRAME_RATE_S = 0.05;  //frame time in S
 
+    /// <summary>
+    /// Loads the system setup when configured and starts the data flow with the car's stream
+    /// settings; slow-rate channels are left out unless included. Lap events are notified.
+    /// </summary>
+    public void StartAcquisition(WinTaxCar car)
+    {
+        DataFlow.Event += DataFlow_Event;
+        if (!car.SystemXmlPath.IsEmpty())
+            DataFlow.LoadSystemSetup(car.SystemXmlPath);
+        DstFlow dstFlow = car.IncludeSlowRateChannels ? DstFlow.None : DstFlow.SLOWRATE_OFF;
+        DataFlow.StartAcquisition6(car.DeviceName, car.SrcIPAddr, car.MCastAddr, car.MCastPort, (int)dstFlow, car.EncryptionLibrary, car.DefaultLoggingTablePath);
+        DataFlow.GetLapProperties(out object lapProperties);
+        LapProperties = (ITelPropList)lapProperties;
+    }
+
     public void StopAcquisition()
     {
         DataFlow.StopAcquisition();

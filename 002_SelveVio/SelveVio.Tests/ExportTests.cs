@@ -1,0 +1,170 @@
+using System.Runtime.InteropServices;
+using Ixdalin.DFA;
+using Ixdalin.DFA.DarabFile;
+using Ixdalin.DFA.Helpers;
+using Ixdalin.Types.DCP;
+using SelveVio.Export;
+using Stubs;
+using Xunit;
+using static SelveVio.Tests.ServerPortTests;
+using ExtCar = SelveVio.ExternalTelemetry.Car;
+
+namespace SelveVio.Tests;
+
+// Recording of an external telemetry car (fed by the ExT stand-in) to temp files and its file exports.
+[Collection("H4 server port")]
+public class ExportTests : IDisposable
+{
+    readonly string Dir = Directory.CreateTempSubdirectory("h4-export-").FullName;
+    readonly string Name = $"Exp{Guid.NewGuid():N}"[..12];
+    readonly string OldTemplate = AppSettings.Default.Export.DefaultTemplate;
+    readonly TimeSpan OldLapTimeLimit = AppSettings.Default.Export.LapTimeLimit;
+    readonly Service Service = new();
+    readonly ExtCar Car;
+    ExtSender Sender;
+
+    public ExportTests()
+    {
+        AppSettings.Default.Export.DefaultTemplate = Path.Combine(Dir, "[Car]_[lap]_[fragment]_[n]");
+        Car = AddExtCar(Service, Name);
+    }
+
+    public void Dispose()
+    {
+        AppSettings.Default.Export.DefaultTemplate = OldTemplate;
+        AppSettings.Default.Export.LapTimeLimit = OldLapTimeLimit;
+        Sender?.Dispose();
+        Car.Stop().Wait();
+        Directory.Delete(Dir, true);
+    }
+
+    WdsCarStream StartRecording()
+    {
+        Car.Start();
+        Sender = new ExtSender(Car.ListenOnPort, false);
+        Sender.SendDcpConfig(DcpJson);
+        WaitFor(() => ((ICar)Car).CurrentStream != null);
+        return (WdsCarStream)((ICar)Car).CurrentStream;
+    }
+
+    void Feed(WdsCarStream stream, int from, int to, Func<int, int> lap)
+    {
+        for (int i = from; i < to; i++)
+            Sender.SendSampleGroup(0, Sample((uint)i * 100, (ushort)(100 + i), (ushort)lap(i)));
+        WaitFor(() => stream.GetCurrentPidBlockSamples()[0] == to);
+    }
+
+    string ExpectedPath(int lap, int fragment, int n) => Path.Combine(Dir, $"{Name}_{lap}_{fragment}_{n}.bmsbin");
+
+    /// <summary>The speed samples of a data file, read with the library's reading code, its channels and whether it is protected.</summary>
+    static (double[] Speed, string[] Channels, bool Protected) ReadBack(string path)
+    {
+        using var fs = File.OpenRead(path);
+        var preface = new PREFACE();
+        preface.Read(fs, false);
+        var info = new byte[preface.ChannelInfo.Length];
+        fs.LockedRead(info, preface.ChannelInfo.Offset);
+        var dcp = new DcpConfig();
+        dcp.Deserialize(info);
+        var ch = dcp.Channels.First(c => c.Name == "speed");
+        var dictionary = new byte[ch.m_Length];
+        fs.LockedRead(dictionary, (long)ch.m_Offset);
+        var head = MemoryMarshal.Read<sPageDictionary>(dictionary);
+        var pages = MemoryMarshal.Cast<byte, sPage>(dictionary.AsSpan(sPageDictionary.StructSize)).ToArray();
+        var data = DataArray.Create((SampleIndexType)(long)ch.Samples, ch.DataType, ch.BitCount);
+        int pageBytes = (int)(preface.CompressionPageSize * 8 / ch.BitCount * ch.BitCount / 8);
+        for (int p = 0; p < pages.Length; p++)
+        {
+            var src = new byte[pages[p].CompressedSize];
+            fs.LockedRead(src, pages[p].FileOffset);
+            int offset = p * pageBytes, size = (int)Math.Min(pageBytes, head.UncompressedSize - offset);
+            Compression.UncompressChannelData(data, offset, size, src, src.Length, ch.BitCount);
+        }
+        return (Enumerable.Range(0, (int)ch.Samples).Select(i => data.GetRawValue((SampleIndexRO)i)).ToArray(), dcp.Channels.Select(c => c.Name).ToArray(), preface.IsPasswordProtected);
+    }
+
+    static double[] Speeds(int from, int to) => Enumerable.Range(100 + from, to - from).Select(v => (double)v).ToArray();
+
+    [Fact]
+    public void RecordsToTempFilesAndExportsLapsAndRanges()
+    {
+        // Car protection applies when global protection is on as well (at the car's start)
+        var oldTemp = Path.Combine(AppSettings.Default.TempFolder, $"{Name}-old.tmp");
+        File.WriteAllText(oldTemp, "");
+        File.SetLastWriteTimeUtc(oldTemp, DateTime.UtcNow - AppSettings.Default.DeleteFilesAfter - TimeSpan.FromHours(1));
+        var globalProtection = AppSettings.Default.Protection;
+        Car.Protection = new AppSettings.Signature(true, "car", "car password");
+        AppSettings.Default.Protection = new AppSettings.Signature(true, "global", "global password");
+        WdsCarStream stream;
+        try { stream = StartRecording(); }
+        finally { AppSettings.Default.Protection = globalProtection; }
+
+        foreach (var kind in new[] { "_Data.tmp", "_Index.tmp", "_Page.tmp" })
+            Assert.Single(Directory.GetFiles(AppSettings.Default.TempFolder, $"{Name}-*{kind}"));
+
+        Feed(stream, 0, 30, i => i / 10 + 1);
+        Assert.Equal(3, stream.Laps.Count);
+
+        // Automatic export at the end of laps 1 and 2
+        WaitFor(() => File.Exists(ExpectedPath(1, 1, 1)) && File.Exists(ExpectedPath(2, 1, 1)));
+        var lap1 = ReadBack(ExpectedPath(1, 1, 1));
+        Assert.Equal(Speeds(0, 10), lap1.Speed);
+        Assert.Contains("lap", lap1.Channels);
+        Assert.Contains("Time-1", lap1.Channels);
+        Assert.True(lap1.Protected);
+
+        IExportFile Export(Action<IExportFile> setRange)
+        {
+            var export = ((ICar)Car).CurrentStream.CreateFileExport();
+            setRange(export);
+            return export;
+        }
+        var previous = Export(e => e.SetRangeToPreviousLap()).Export();
+        Assert.True(previous.Success, previous.Exception?.ToString());
+        Assert.Equal(ExpectedPath(2, 1, 2), previous.FilePath);
+        Assert.Equal(Speeds(10, 20), ReadBack(previous.FilePath).Speed);
+
+        var current = Export(e => e.SetRangeToCurrentLap()).Export();
+        Assert.Equal(ExpectedPath(3, 1, 1), current.FilePath);
+        Assert.Equal(Speeds(20, 30), ReadBack(current.FilePath).Speed);
+
+        var all = Export(e => e.SetRangeToAll()).Export();
+        Assert.Equal(ExpectedPath(1, 1, 2), all.FilePath);
+        Assert.Equal(Speeds(0, 30), ReadBack(all.FilePath).Speed);
+
+        // The end of the recording exports the last lap, then deletes its index and page files and
+        // *.tmp files older than DeleteFilesAfter
+        Car.Stop().Wait();
+        WaitFor(() => File.Exists(ExpectedPath(3, 1, 2)) && !File.Exists(oldTemp) && Directory.GetFiles(AppSettings.Default.TempFolder, $"{Name}-*_Page.tmp").Length == 0);
+    }
+
+    [Fact]
+    public void ExportsAFragmentEveryLapTimeLimit()
+    {
+        AppSettings.Default.Export.LapTimeLimit = TimeSpan.FromSeconds(1);
+        var stream = StartRecording();
+        Feed(stream, 0, 15, _ => 1);
+        ((ICarStream)stream).UpdateStatistics();
+        Feed(stream, 15, 27, _ => 1);
+        ((ICarStream)stream).UpdateStatistics();
+        ((ICarStream)stream).UpdateStatistics(); // within the limit: no fragment
+
+        WaitFor(() => File.Exists(ExpectedPath(1, 1, 1)) && File.Exists(ExpectedPath(1, 2, 1)));
+        Thread.Sleep(200);
+        Assert.Equal(2, Directory.GetFiles(Dir, "*.bmsbin").Length);
+        Assert.Equal(Speeds(0, 15), ReadBack(ExpectedPath(1, 1, 1)).Speed);
+        Assert.Equal(Speeds(15, 27), ReadBack(ExpectedPath(1, 2, 1)).Speed);
+    }
+
+    [Fact]
+    public void ExportWithNothingRecordedReturnsTheException()
+    {
+        var stream = StartRecording();
+        var export = ((ICarStream)stream).CreateFileExport();
+        export.SetRangeToAll();
+        var result = export.Export();
+        Assert.False(result.Success);
+        Assert.NotNull(result.Exception);
+        Assert.Empty(Directory.GetFiles(Dir));
+    }
+}

@@ -1,0 +1,156 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using SelveVio;
+using SelveVio.ExternalTelemetry;
+using SelveVio.ExternalTelemetry.WinTax;
+using Stubs;
+using TelDSTClient4.Net;
+using Xunit;
+
+namespace SelveVio.Tests;
+
+public class ExternalTelemetryTests
+{
+    // As a sender writes it: every list present (missing members read as their defaults, lists as null).
+    const string DcpJson = "{\"ToolInfo\":{},\"SampleGroups\":[{\"Id\":0,\"Timestamp\":{\"Type\":\"UInt32\",\"Resolution\":1000},\"Channels\":[{\"Name\":\"speed\",\"Type\":\"Single\",\"Format\":{}},{\"Name\":\"gear\",\"Type\":\"UInt8\",\"Format\":{}}]}],\"CompuMethods\":[],\"VTabs\":[],\"ChannelGroups\":[]}";
+
+    static int FreePort(bool tcp)
+    {
+        using var socket = tcp ? new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) : new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        return ((IPEndPoint)socket.LocalEndPoint).Port;
+    }
+
+    static void WaitFor(Func<bool> condition)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.ElapsedMilliseconds < 10000, "timeout");
+            Thread.Sleep(20);
+        }
+    }
+
+    /// <summary>Recorded values of the stream channel whose name starts with name.</summary>
+    static float[] Values(ICarStream carStream, string name)
+    {
+        var stream = (WdsCarStream)carStream;
+        if (stream == null) return [];
+        var channel = stream.Channels.FirstOrDefault(c => c.Key.StartsWith(name)).Value;
+        if (channel == null) return [];
+        var values = new List<float>();
+        channel.CopyDataTo(0, (int)((SelveVio.Telemetry.Channel)channel).ChannelDef.Samples, (first, count, data) => values.AddRange(MemoryMarshal.Cast<byte, float>(data).ToArray()));
+        return [.. values];
+    }
+
+    static byte[] Sample(uint timestamp, float speed, byte gear)
+        => [.. BitConverter.GetBytes(timestamp), .. BitConverter.GetBytes(speed), gear];
+
+    static (Service, Car) StartExtCar(bool tcp)
+    {
+        var service = new Service();
+        int port = FreePort(tcp);
+        var car = service.Config.AddCar(new Car { Name = $"ExT-{(tcp ? "tcp" : "udp")}-{port}", ListenOnIP = "127.0.0.1", ListenOnPort = (ushort)port, UseTCP = tcp });
+        car.Start();
+        return (service, car);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ExtCarRecordsTheSampleGroupsOfItsDcpConfig(bool tcp)
+    {
+        var (service, car) = StartExtCar(tcp);
+        try
+        {
+            using var sender = new ExtSender(car.ListenOnPort, tcp);
+            sender.SendDcpConfig(DcpJson);
+            WaitFor(() => ((ICar)car).CurrentStream != null);
+            for (uint i = 0; i < 5; i++)
+                sender.SendSampleGroup(0, Sample(i * 100, 10.5f + i, (byte)i));
+
+            var stream = ((ICar)car).CurrentStream;
+            WaitFor(() => Values(stream, "speed").Length == 5);
+            Assert.Equal([10.5f, 11.5f, 12.5f, 13.5f, 14.5f], Values(stream, "speed"));
+            Assert.Contains(((WdsCarStream)stream).Channels.Keys, name => name.StartsWith("gear"));
+        }
+        finally
+        {
+            car.Stop().Wait();
+        }
+    }
+
+    [Fact]
+    public void ExtCarSkipsMalformedSampleGroups()
+    {
+        var (service, car) = StartExtCar(false);
+        try
+        {
+            using var sender = new ExtSender(car.ListenOnPort, false);
+            sender.SendDcpConfig(DcpJson);
+            WaitFor(() => ((ICar)car).CurrentStream != null);
+            sender.SendSampleGroup(0, Sample(0, 1, 0));
+            sender.SendSampleGroup(7, Sample(100, 2, 0));              // unknown group
+            sender.SendSampleGroup(0, [.. Sample(200, 3, 0), 0]);      // size mismatch
+            sender.SendSampleGroup(0, Sample(300, 4, 0), endMark: 0x00); // end mark missing
+            sender.Send([0x01, 0x02, 0x03]);                          // no command
+            sender.SendSampleGroup(0, Sample(400, 5, 0));
+
+            var stream = ((ICar)car).CurrentStream;
+            WaitFor(() => Values(stream, "speed").Length == 2);
+            Thread.Sleep(200);
+            Assert.Equal([1f, 5f], Values(stream, "speed"));
+        }
+        finally
+        {
+            car.Stop().Wait();
+        }
+    }
+
+    [Fact]
+    public void WinTaxCarForwardsTheTelDSTChannelsSplitsSubStreamsAndEndsLaps()
+    {
+        // The TelDST stand-in plays the installed acquisition driver.
+        typeof(WinTaxCar).GetProperty(nameof(WinTaxCar.IsSupported)).SetValue(null, true);
+        var speed = new TelDSTDataFlow10Class.Channel { Name = "Speed", Units = "km/h", SampleRate = 20 };
+        var rpm = new TelDSTDataFlow10Class.Channel { Name = "Car7_7_Rpm", SampleRate = 20 };
+        for (int i = 0; i < 30; i++)
+        {
+            speed.Samples.Add(i);
+            rpm.Samples.Add(i == 5 ? float.NaN : 1000 + i);
+        }
+        TelDSTDataFlow10Class.SetTable(speed, rpm);
+        TelDSTDataFlow10Class.AddFrames(20); // 1 s: 20 samples per channel
+
+        var service = new Service();
+        var car = service.Config.AddCar(new WinTaxCar { Name = "WinTax", BackFillDelay = 0, SubStreamRegExString = @"^(?<car>Car\d+)_(?<carno>\d+)_(?<channel>.+)$" });
+        car.Start();
+        try
+        {
+            WaitFor(() => Values(((ICar)car).CurrentStream, "Speed").Length == 20);
+            Assert.Equal(Enumerable.Range(0, 20).Select(i => (float)i), Values(((ICar)car).CurrentStream, "Speed"));
+            Assert.Contains(car.DcpGeneric.DcpConfig.Channels, c => c.Name == "Speed" && c.Unit == "km/h");
+
+            var subStream = Assert.Single(car.SubStreamsSafe);
+            Assert.Equal("Car7", subStream.Name);
+            WaitFor(() => Values(((ICar)subStream).CurrentStream, "Rpm").Length == 20);
+            var subValues = Values(((ICar)subStream).CurrentStream, "Rpm");
+            Assert.Equal(1005f, subValues[5]); // the missing sample is interpolated
+            Assert.Equal(1019f, subValues[19]);
+            Assert.Equal(20, Values(((ICar)subStream).CurrentStream, "Speed").Length);
+
+            var stream = (WdsCarStream)((ICar)car).CurrentStream;
+            int laps = stream.Laps.Count;
+            TelDSTDataFlow10Class.TriggerLap();
+            TelDSTDataFlow10Class.AddFrames(10);
+            WaitFor(() => stream.Laps.Count == laps + 1);
+        }
+        finally
+        {
+            car.Stop().Wait();
+            typeof(WinTaxCar).GetProperty(nameof(WinTaxCar.IsSupported)).SetValue(null, false);
+        }
+    }
+}

@@ -1,0 +1,136 @@
+using System.Net;
+using Bunit;
+using Microsoft.AspNetCore.Components.Server.ProtectedBrowserStorage;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
+using SelveVio.Components.Pages.CarSettings;
+using SelveVio.Components.Pages.Settings;
+using SelveVio.Components.Shared;
+using SelveVio.Models;
+using SelveVio.Sessions;
+using SelveVio.Telemetry;
+using Xunit;
+
+namespace SelveVio.Tests;
+
+/// <summary>The web UI's screens, rendered through bUnit with the real Service and model.</summary>
+[Collection("AppSettings file")]
+public class UiTests : BunitContext
+{
+    private readonly Service Service = new();
+    private readonly SelveVioModel Model;
+
+    public UiTests()
+    {
+        Model = new SelveVioModel(Service);
+        Services.AddSingleton(Service);
+        Services.AddSingleton(Model);
+        Services.AddSingleton(new CarDataRateProvider(Service));
+        Services.AddDataProtection();
+        Services.AddScoped<ProtectedSessionStorage>();
+        JSInterop.Mode = JSRuntimeMode.Loose;
+        AddAuthorization().SetAuthorized("admin");
+    }
+
+    [Fact]
+    public void Dashboard_ShowsCarsRatesAndLog()
+    {
+        Model.Config.AddCar(new FM40Car { Name = "UiCar" });
+        var cut = Render<SelveVio.Pages.Monitor>();
+        Logging.Write("UiTest log line");
+
+        cut.WaitForAssertion(() => Assert.Contains("UiTest log line", cut.Markup), TimeSpan.FromSeconds(5));
+        Assert.Contains("UiCar (LTE65)", cut.Find(".card").TextContent);
+        Assert.Contains("Client Sessions", cut.Markup);
+        Assert.Contains("Data Rate Graph", cut.Markup);
+    }
+
+    [Fact]
+    public async Task Configure_AddsEditsAndDeletesAStream_AndTheFileFollows()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory("ui").FullName, "cars.config");
+        await Service.LoadConfiguration(file);
+        Program.Service = Service;
+        var cut = Render<Configure>();
+
+        cut.FindAll("a.dropdown-item").Single(a => a.TextContent == "External Telemetry").Click();
+        cut.Find("#name").Change("ExtUi1");
+        cut.Find("#listenOnPort").Change("20001");
+        cut.Find("form.modal-dialog").Submit();
+        Assert.Contains("ExtUi1", File.ReadAllText(file));
+
+        cut.Find("button.oi-cog").Click();
+        cut.Find("#name").Change("ExtUi2");
+        cut.Find("form.modal-dialog").Submit();
+        Assert.Single(Model.Config.CarsSafe);
+        Assert.Contains("ExtUi2", File.ReadAllText(file));
+        Assert.DoesNotContain("ExtUi1", File.ReadAllText(file));
+
+        cut.Find("button.oi-trash").Click();
+        Assert.Empty(Model.Config.CarsSafe);
+        Assert.DoesNotContain("ExtUi2", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void ClientMonitor_ListsClientHosts()
+    {
+        var cut = Render<SelveVio.Pages.ClientMonitor>();
+        var host = ClientHost.Seen(new tClientInfo { ClientName = "UiTestHost", AppName = "WinDarab" }, new IPEndPoint(IPAddress.Loopback, 6001), true);
+        try
+        {
+            cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("tbody tr"), row => row.TextContent.Contains("UiTestHost") && row.TextContent.Contains("WinDarab")), TimeSpan.FromSeconds(5));
+        }
+        finally
+        {
+            lock (ClientHost.ClientHosts)
+                ClientHost.ClientHosts.Remove(host);
+        }
+    }
+
+    [Fact]
+    public async Task Settings_LoginChange_TakesEffect()
+    {
+        Services.AddSingleton<IUserStore<IdentityUser>, MemoryUserStore>();
+        Services.AddIdentityCore<IdentityUser>(o => o.Password.RequireDigit = o.Password.RequireUppercase = o.Password.RequireNonAlphanumeric = false);
+        var users = Services.GetRequiredService<UserManager<IdentityUser>>();
+        var credentials = AppSettings.Default.LoginCredentials;
+        var (name, password) = (credentials.Username, credentials.Password);
+        // ConfigureLogin saves the settings file beside the assembly: keep whatever is there and put it back.
+        var path = Path.Combine(Path.GetDirectoryName(typeof(AppSettings).Assembly.Location), "SelveVio.Settings.config");
+        var backup = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        await users.CreateAsync(new IdentityUser(name), password);
+        try
+        {
+            var cut = Render<ConfigureLogin>();
+            cut.Find("#adminUsername").Change("uiadmin");
+            cut.Find("#adminPassword").Change("secret2");
+            cut.Find("form").Submit();
+
+            var user = await users.FindByNameAsync("uiadmin");
+            Assert.True(await users.CheckPasswordAsync(user, "secret2"));
+            Assert.Null(await users.FindByNameAsync(name));
+        }
+        finally
+        {
+            (credentials.Username, credentials.Password) = (name, password);
+            if (backup != null) File.WriteAllBytes(path, backup);
+            else File.Delete(path);
+        }
+    }
+
+    [Fact]
+    public async Task InternetStatus_ShowsTheRoundTripOfTheConfiguredHost()
+    {
+        var provider = new ConnectivityTestProvider();
+        Services.AddSingleton(provider);
+        var update = JSInterop.SetupVoid("blazorBootstrapChart.update", _ => true);
+        AppSettings.Default.ConnectivityTestHost = "127.0.0.1";
+        var cut = Render<InternetStatus>();
+
+        await provider.TestAsync();
+
+        Assert.True(provider.InternetOk);
+        Assert.Matches("\"data\":\\[null(,null)*,\\d+\\]", (string)update.Invocations.Last().Arguments[2]);
+        Assert.Contains("#00FF00", cut.Markup);
+    }
+}

@@ -1,0 +1,4 @@
+namespace Ixdalin.DFA;
+
+public interface INotificationSource
+{ }
