@@ -7,6 +7,8 @@ using ExtCar = SelveVio.ExternalTelemetry.Car;
 
 namespace SelveVio.Tests;
 
+// Shares the collection of the other tests that write the settings file beside the assembly.
+[Collection("AppSettings file")]
 public class ConfigurationTests : IDisposable
 {
     const string ConfigXml = """

@@ -8,6 +8,10 @@ using Xunit;
 
 namespace SelveVio.Tests
 {
+    // Not in parallel with other tests: every Service reacts to the (static) DirectLink client events, and port 4010 is fixed.
+    [CollectionDefinition("H5 telemetry", DisableParallelization = true)]
+    public class TelemetryCollection { }
+
     [Collection("H5 telemetry")]
     public class TelemetryTests : IDisposable
     {
@@ -98,6 +102,10 @@ namespace SelveVio.Tests
             var car = AddCar(port);
             using var sender = new CarStandIn(Ini, 0x1234, 1, port);
             var values = new Dictionary<string, double> { ["speed"] = 123.4, ["rpm"] = 8000, ["lapno"] = 1, ["oil"] = 90.5, ["fuel"] = 12.34 };
+            // The rates are counted per statistics window of at least a second; this one starts here.
+            Thread.Sleep(1000);
+            ((IWdsCar)car).UpdateStatistics();
+            var windowStart = DateTime.UtcNow;
             for (uint i = 0; i < 20; i++)
             {
                 if (i == 10) values["lapno"] = 2;
@@ -105,6 +113,7 @@ namespace SelveVio.Tests
                 Thread.Sleep(5);
             }
             sender.Send(1300, 1, values, badCrc: true);
+            sender.Send(1310, 1, values, badCrc: true);
 
             Assert.True(WaitFor(() => FindChannel(car, "laptrig", out var b) != null && (int)b.Samples >= 2), "lap trigger");
             Assert.Equal(123.4, Value(car, "speed"), 3);
@@ -113,9 +122,9 @@ namespace SelveVio.Tests
             Assert.Equal(90.5, Value(car, "oil"), 3);
             Assert.Equal(12.34, Value(car, "fuel"), 3);
 
-            Thread.Sleep(1100);
+            Thread.Sleep(Math.Max(0, 1050 - (int)(DateTime.UtcNow - windowStart).TotalMilliseconds));
             ((IWdsCar)car).UpdateStatistics();
-            Assert.InRange(car.PacketsPerSecond, 1, 40);
+            Assert.InRange(car.PacketsPerSecond, 1, 20);
             Assert.True(car.BytesPerSecond > 0);
             Assert.InRange(car.SkippedPacketsPerSecond, 1, 2);
         }

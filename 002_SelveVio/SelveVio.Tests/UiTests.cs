@@ -3,12 +3,14 @@ using Bunit;
 using Microsoft.AspNetCore.Components.Server.ProtectedBrowserStorage;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
+using SelveVio.Components.Pages;
 using SelveVio.Components.Pages.CarSettings;
 using SelveVio.Components.Pages.Settings;
 using SelveVio.Components.Shared;
 using SelveVio.Models;
 using SelveVio.Sessions;
 using SelveVio.Telemetry;
+using Stubs;
 using Xunit;
 
 namespace SelveVio.Tests;
@@ -69,6 +71,34 @@ public class UiTests : BunitContext
         cut.Find("button.oi-trash").Click();
         Assert.Empty(Model.Config.CarsSafe);
         Assert.DoesNotContain("ExtUi2", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public async Task FileExport_WritesTheRecordingToTheGivenFile()
+    {
+        var car = ServerPortTests.AddExtCar(Service, "UiExport");
+        var file = Path.Combine(Directory.CreateTempSubdirectory("ui").FullName, "ui.bmsbin");
+        car.Start();
+        try
+        {
+            using var sender = new ExtSender(car.ListenOnPort, false);
+            sender.SendDcpConfig(ServerPortTests.DcpJson);
+            ServerPortTests.WaitFor(() => ((ICar)car).CurrentStream != null);
+            for (uint i = 0; i < 20; i++)
+                sender.SendSampleGroup(0, ServerPortTests.Sample(i * 100, (ushort)(100 + i), 1));
+            ServerPortTests.WaitFor(() => ((ICar)car).CurrentStream.CanExport);
+            var cut = Render<FileExportDlg>(p => p.Add(d => d.Car, car));
+
+            cut.Find("#fileName").Change(file);
+            cut.Find("form.modal-dialog").Submit();
+
+            cut.WaitForAssertion(() => Assert.Contains("Export has completed.", cut.Markup), TimeSpan.FromSeconds(10));
+            Assert.True(new FileInfo(file).Length > 0);
+        }
+        finally
+        {
+            await car.Stop();
+        }
     }
 
     [Fact]

@@ -62,11 +62,12 @@ namespace SelveVio.Models
         /// <summary>Ends the connection and removes its cars from the configuration.</summary>
         public void Delete(WebsocketConnection connection)
         {
+            // Cars first: while the connection is listed, removing one car does not make a new connection for the others.
+            foreach (var car in connection.Items)
+                Config.RemoveCar(car);
             connection.WebSocketClient = null;
             lock (Connections)
                 Connections.Remove(connection);
-            foreach (var car in connection.Items)
-                Config.RemoveCar(car);
             Program.SaveConfiguration(true);
         }
 

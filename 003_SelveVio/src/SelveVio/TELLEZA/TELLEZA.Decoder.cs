@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading.Tasks;
 using System;
 
-
 using Ixdalin.Tools;
 
 using SelveVio.DirectLink;
