@@ -200,13 +200,26 @@ namespace TelDSTClient4.Net
 		[return: MarshalAs(UnmanagedType.BStr)]
 		public virtual extern string GetBitFieldConfiguration([In] int Index);
 
-		[DispId(2)] public virtual extern string Name { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
-		[DispId(3)] public virtual extern string Units { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
-		[DispId(4)] public virtual extern string Description { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
-		[DispId(5)] public virtual extern int Decimals { [MethodImpl(MethodImplOptions.InternalCall)] get; }
-		[DispId(6)] public virtual extern int SampleRate { [MethodImpl(MethodImplOptions.InternalCall)] get; }
-		[DispId(16)] public virtual extern double TimeStartOffset { [MethodImpl(MethodImplOptions.InternalCall)] get; }
-		[DispId(22)] public virtual extern TEnumEntryArray EnumConfiguration { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+		[DispId(2)]
+		public virtual extern string Name { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+		[DispId(3)]
+		public virtual extern string Units { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+		[DispId(4)]
+		public virtual extern string Description { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+		[DispId(5)]
+		public virtual extern int Decimals { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(6)]
+		public virtual extern int SampleRate { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(16)]
+		public virtual extern double TimeStartOffset { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+		[DispId(22)]
+		public virtual extern TEnumEntryArray EnumConfiguration { [MethodImpl(MethodImplOptions.InternalCall)] get; }
 	}
 
 	[TypeLibType(TypeLibTypeFlags.FCanCreate)]

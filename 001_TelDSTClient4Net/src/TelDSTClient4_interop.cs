@@ -111,20 +111,32 @@ public interface ITelDSTChannel6 : ITelDSTChannel5
     /// Channel description, read when the channel table is turned into a DCP; the DispIds fill the
     /// gaps 2 to 14, 16 and 22.
     /// </summary>
-    [DispId(2)] string Name { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
-    [DispId(3)] string Units { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
-    [DispId(4)] string Description { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
-    [DispId(5)] int Decimals { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+    [DispId(2)]
+    string Name { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+    [DispId(3)]
+    string Units { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+    [DispId(4)]
+    string Description { [MethodImpl(MethodImplOptions.InternalCall)] [return: MarshalAs(UnmanagedType.BStr)] get; }
+
+    [DispId(5)]
+    int Decimals { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
     /// <summary>Samples per second.</summary>
-    [DispId(6)] int SampleRate { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+    [DispId(6)]
+    int SampleRate { [MethodImpl(MethodImplOptions.InternalCall)] get; }
 
     [MethodImpl(MethodImplOptions.InternalCall)]
     [DispId(15)]
     new void GetInfo([MarshalAs(UnmanagedType.Struct)] ref object pInfo);
 
     /// <summary>Time of the first sample, in ns.</summary>
-    [DispId(16)] double TimeStartOffset { [MethodImpl(MethodImplOptions.InternalCall)] get; }
-    [DispId(22)] TEnumEntryArray EnumConfiguration { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+    [DispId(16)]
+    double TimeStartOffset { [MethodImpl(MethodImplOptions.InternalCall)] get; }
+
+    [DispId(22)]
+    TEnumEntryArray EnumConfiguration { [MethodImpl(MethodImplOptions.InternalCall)] get; }
 
     /// <summary>
     /// pData and pStatus are in/out VARIANTs, and lNumSamples is out-only here, unlike the ref

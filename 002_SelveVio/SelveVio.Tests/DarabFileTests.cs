@@ -10,12 +10,9 @@ namespace SelveVio.Tests;
 
 public class DarabFileTests
 {
-	// Writes a file and reads every channel back with the library's reading code: PREFACE, the DCP
-	// at ChannelInfo, each channel's page dictionary and its (deflated, byte-sorted) pages.
 	// setup creates the channels and returns what appends the samples after Create.
 	static Dictionary<string, double[]> WriteAndRead(int pageSize, Func<DarabFileWriterV2, IDarabFileWriterTimeline, Action> setup, out int deflatedPages)
 	{
-		deflatedPages = 0;
 		var path = Path.Combine(Path.GetTempPath(), $"dfa-{Guid.NewGuid():N}.dat");
 		try
 		{
@@ -29,42 +26,50 @@ public class DarabFileTests
 				append();
 				writer.Close();
 			}
-
-			using var fs = File.OpenRead(path);
-			var preface = new PREFACE();
-			preface.Read(fs, false);
-			Assert.Equal("Darab v1.00.000", preface.Intro);
-			var info = new byte[preface.ChannelInfo.Length];
-			fs.LockedRead(info, preface.ChannelInfo.Offset);
-			var dcp = new DcpConfig();
-			dcp.Deserialize(info);
-
-			var result = new Dictionary<string, double[]>();
-			foreach (var ch in dcp.Channels)
-			{
-				var dictionary = new byte[ch.m_Length];
-				fs.LockedRead(dictionary, (long)ch.m_Offset);
-				var head = MemoryMarshal.Read<sPageDictionary>(dictionary);
-				var pages = MemoryMarshal.Cast<byte, sPage>(dictionary.AsSpan(sPageDictionary.StructSize)).ToArray();
-				Assert.Equal(head.Count, pages.Length);
-				var data = DataArray.Create((SampleIndexType)(long)ch.Samples, ch.DataType, ch.BitCount);
-				int pageBytes = (int)(preface.CompressionPageSize * 8 / ch.BitCount * ch.BitCount / 8);
-				for (int p = 0; p < pages.Length; p++)
-				{
-					var src = new byte[pages[p].CompressedSize];
-					fs.LockedRead(src, pages[p].FileOffset);
-					int offset = p * pageBytes, size = (int)Math.Min(pageBytes, head.UncompressedSize - offset);
-					deflatedPages += size != src.Length ? 1 : 0;
-					Compression.UncompressChannelData(data, offset, size, src, src.Length, ch.BitCount);
-				}
-				result[ch.Name] = Enumerable.Range(0, (int)ch.Samples).Select(i => data.GetRawValue((SampleIndexRO)i)).ToArray();
-			}
-			return result;
+			return Read(path, out deflatedPages, out _);
 		}
 		finally
 		{
 			File.Delete(path);
 		}
+	}
+
+	// Reads every channel back with the library's reading code: PREFACE, the DCP at ChannelInfo,
+	// each channel's page dictionary and its (deflated, byte-sorted) pages.
+	internal static Dictionary<string, double[]> Read(string path, out int deflatedPages, out bool isProtected)
+	{
+		deflatedPages = 0;
+		using var fs = File.OpenRead(path);
+		var preface = new PREFACE();
+		preface.Read(fs, false);
+		Assert.Equal("Darab v1.00.000", preface.Intro);
+		var info = new byte[preface.ChannelInfo.Length];
+		fs.LockedRead(info, preface.ChannelInfo.Offset);
+		var dcp = new DcpConfig();
+		dcp.Deserialize(info);
+
+		var result = new Dictionary<string, double[]>();
+		foreach (var ch in dcp.Channels)
+		{
+			var dictionary = new byte[ch.m_Length];
+			fs.LockedRead(dictionary, (long)ch.m_Offset);
+			var head = MemoryMarshal.Read<sPageDictionary>(dictionary);
+			var pages = MemoryMarshal.Cast<byte, sPage>(dictionary.AsSpan(sPageDictionary.StructSize)).ToArray();
+			Assert.Equal(head.Count, pages.Length);
+			var data = DataArray.Create((SampleIndexType)(long)ch.Samples, ch.DataType, ch.BitCount);
+			int pageBytes = (int)(preface.CompressionPageSize * 8 / ch.BitCount * ch.BitCount / 8);
+			for (int p = 0; p < pages.Length; p++)
+			{
+				var src = new byte[pages[p].CompressedSize];
+				fs.LockedRead(src, pages[p].FileOffset);
+				int offset = p * pageBytes, size = (int)Math.Min(pageBytes, head.UncompressedSize - offset);
+				deflatedPages += size != src.Length ? 1 : 0;
+				Compression.UncompressChannelData(data, offset, size, src, src.Length, ch.BitCount);
+			}
+			result[ch.Name] = Enumerable.Range(0, (int)ch.Samples).Select(i => data.GetRawValue((SampleIndexRO)i)).ToArray();
+		}
+		isProtected = preface.IsPasswordProtected;
+		return result;
 	}
 
 	[Fact]

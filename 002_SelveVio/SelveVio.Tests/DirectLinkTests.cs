@@ -11,7 +11,7 @@ using static SelveVio.Tests.TelemetryTests;
 
 namespace SelveVio.Tests
 {
-    [Collection("H5 telemetry")]
+    [Collection("Telemetry")]
     public class DirectLinkTests : IDisposable
     {
         readonly DirectLinkCloudStandIn Cloud = new();
@@ -57,7 +57,7 @@ namespace SelveVio.Tests
             var service = new Service();
             try
             {
-                var car = new CarStandIn(Ini, 0x1234, 1, 0);
+                using var car = new CarStandIn(Ini, 0x1234, 1, 0);
                 Cloud.AddMessages(Token, DirectLinkCloudStandIn.IniFileTransfer("A", Ini));
                 var carA = service.Config.AddCar(new FM40Car { Name = "A", ProjectKey = "1234", XmlDataSources = [new DataSourceWebSocket { Region = Cloud.Url, Token = Token, Name = "A" }] });
                 carA.Start();

@@ -1,8 +1,3 @@
-using System.Runtime.InteropServices;
-using Ixdalin.DFA;
-using Ixdalin.DFA.DarabFile;
-using Ixdalin.DFA.Helpers;
-using Ixdalin.Types.DCP;
 using SelveVio.Export;
 using Stubs;
 using Xunit;
@@ -59,28 +54,8 @@ public class ExportTests : IDisposable
     /// <summary>The speed samples of a data file, read with the library's reading code, its channels and whether it is protected.</summary>
     static (double[] Speed, string[] Channels, bool Protected) ReadBack(string path)
     {
-        using var fs = File.OpenRead(path);
-        var preface = new PREFACE();
-        preface.Read(fs, false);
-        var info = new byte[preface.ChannelInfo.Length];
-        fs.LockedRead(info, preface.ChannelInfo.Offset);
-        var dcp = new DcpConfig();
-        dcp.Deserialize(info);
-        var ch = dcp.Channels.First(c => c.Name == "speed");
-        var dictionary = new byte[ch.m_Length];
-        fs.LockedRead(dictionary, (long)ch.m_Offset);
-        var head = MemoryMarshal.Read<sPageDictionary>(dictionary);
-        var pages = MemoryMarshal.Cast<byte, sPage>(dictionary.AsSpan(sPageDictionary.StructSize)).ToArray();
-        var data = DataArray.Create((SampleIndexType)(long)ch.Samples, ch.DataType, ch.BitCount);
-        int pageBytes = (int)(preface.CompressionPageSize * 8 / ch.BitCount * ch.BitCount / 8);
-        for (int p = 0; p < pages.Length; p++)
-        {
-            var src = new byte[pages[p].CompressedSize];
-            fs.LockedRead(src, pages[p].FileOffset);
-            int offset = p * pageBytes, size = (int)Math.Min(pageBytes, head.UncompressedSize - offset);
-            Compression.UncompressChannelData(data, offset, size, src, src.Length, ch.BitCount);
-        }
-        return (Enumerable.Range(0, (int)ch.Samples).Select(i => data.GetRawValue((SampleIndexRO)i)).ToArray(), dcp.Channels.Select(c => c.Name).ToArray(), preface.IsPasswordProtected);
+        var channels = DarabFileTests.Read(path, out _, out var isProtected);
+        return (channels["speed"], channels.Keys.ToArray(), isProtected);
     }
 
     static double[] Speeds(int from, int to) => Enumerable.Range(100 + from, to - from).Select(v => (double)v).ToArray();

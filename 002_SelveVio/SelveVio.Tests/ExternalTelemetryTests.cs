@@ -45,31 +45,36 @@ public class ExternalTelemetryTests
         return [.. values];
     }
 
-    static byte[] Sample(uint timestamp, float speed, byte gear)
-        => [.. BitConverter.GetBytes(timestamp), .. BitConverter.GetBytes(speed), gear];
+    static byte[] Sample(uint timestamp, float speed, byte gear, bool bigEndian = false)
+    {
+        byte[] t = BitConverter.GetBytes(timestamp), s = BitConverter.GetBytes(speed);
+        if (bigEndian) { Array.Reverse(t); Array.Reverse(s); }
+        return [.. t, .. s, gear];
+    }
 
-    static (Service, Car) StartExtCar(bool tcp)
+    static Car StartExtCar(bool tcp)
     {
         var service = new Service();
         int port = FreePort(tcp);
         var car = service.Config.AddCar(new Car { Name = $"ExT-{(tcp ? "tcp" : "udp")}-{port}", ListenOnIP = "127.0.0.1", ListenOnPort = (ushort)port, UseTCP = tcp });
         car.Start();
-        return (service, car);
+        return car;
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void ExtCarRecordsTheSampleGroupsOfItsDcpConfig(bool tcp)
+    [InlineData(false, false)]
+    [InlineData(true, false)]
+    [InlineData(false, true)] // big-endian sender: every field is swapped
+    public void ExtCarRecordsTheSampleGroupsOfItsDcpConfig(bool tcp, bool bigEndian)
     {
-        var (service, car) = StartExtCar(tcp);
+        var car = StartExtCar(tcp);
         try
         {
             using var sender = new ExtSender(car.ListenOnPort, tcp);
-            sender.SendDcpConfig(DcpJson);
+            sender.SendDcpConfig(bigEndian ? "{\"ByteOrder\":\"BigEndian\"," + DcpJson[1..] : DcpJson);
             WaitFor(() => ((ICar)car).CurrentStream != null);
             for (uint i = 0; i < 5; i++)
-                sender.SendSampleGroup(0, Sample(i * 100, 10.5f + i, (byte)i));
+                sender.SendSampleGroup(0, Sample(i * 100, 10.5f + i, (byte)i, bigEndian));
 
             var stream = ((ICar)car).CurrentStream;
             WaitFor(() => Values(stream, "speed").Length == 5);
@@ -85,7 +90,7 @@ public class ExternalTelemetryTests
     [Fact]
     public void ExtCarSkipsMalformedSampleGroups()
     {
-        var (service, car) = StartExtCar(false);
+        var car = StartExtCar(false);
         try
         {
             using var sender = new ExtSender(car.ListenOnPort, false);

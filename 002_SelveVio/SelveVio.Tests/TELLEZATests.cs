@@ -9,14 +9,15 @@ using SelveVio.DLS;
 using SelveVio.TELLEZA;
 using Stubs;
 using Xunit;
+using static SelveVio.Tests.TelemetryTests;
 
 namespace SelveVio.Tests
 {
-    [Collection("H6 telleza")]
+    [Collection("TELLEZA")]
     public class TELLEZATests : IDisposable
     {
         const ulong DcpIdent = 0xABC1;
-        readonly string Folder = Directory.CreateTempSubdirectory("h6-telleza").FullName;
+        readonly string Folder = Directory.CreateTempSubdirectory("telleza").FullName;
         readonly Service Service = new();
         DlsLoggerStandIn Logger;
         TELLEZACar Car;
@@ -31,14 +32,14 @@ namespace SelveVio.Tests
 
         /// <summary>
         /// The logger's DCP info (zlib): 1 ms time, PID block 0 (id 1) with speed (0.1 km/h) and rpm,
-        /// status PID block 1 (id 2) with fuel (0.01 l) at state offset 4.
+        /// status PID block 1 (id 2) with fuel (0.01 l) at state offset 0.
         /// </summary>
         static byte[] DcpInfo()
         {
             var dcp = new DcpConfig();
             dcp.DCPBlockDefinitions.Add(new sDCPBlockDefinition { DcpBlockId = 1, MeasRaster = RasterKind.R10ms, MeasFactor = 1 });
             dcp.PIDBlockDefinitions.Add(new sPIDBlockDefinition { PidBlockNr = 0, DcpBlockId = 1 });
-            dcp.PIDBlockDefinitions.Add(new sPIDBlockDefinition { PidBlockNr = 1, DcpBlockId = 1, StatusDataOffset = 4, StatusDataSize = 2 });
+            dcp.PIDBlockDefinitions.Add(new sPIDBlockDefinition { PidBlockNr = 1, DcpBlockId = 1, StatusDataOffset = 0, StatusDataSize = 2 });
             uint id = 1;
             foreach (var (name, block, offset, bits, gain) in new[] { ("time", uint.MaxValue, 0u, 32u, 0.001), ("speed", 0u, 4u, 16u, 0.1), ("rpm", 0u, 6u, 16u, 1.0), ("fuel", 1u, 4u, 16u, 0.01) })
                 dcp.Channels.Add(new sChannelDefinition { Id = id++, Name = name, DataType = DarabDataType.Unsigned, BitCount = bits, RecordingPidBlockNr = block, RecordingOffset = offset, Gain = gain, ArrayElementSize = 2, ViewMax = 1000 });
@@ -55,17 +56,6 @@ namespace SelveVio.Tests
             BinaryPrimitives.WriteUInt32BigEndian(r, ts);
             for (int i = 0; i < values.Length; i++) BinaryPrimitives.WriteUInt16BigEndian(r.AsSpan(4 + 2 * i), values[i]);
             return r;
-        }
-
-        static bool WaitFor(Func<bool> condition, int timeoutMs = 5000)
-        {
-            var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) return false;
-                Thread.Sleep(20);
-            }
-            return true;
         }
 
         WdsCarStream CarStream => (WdsCarStream)((ICar)Car).CurrentStream;
@@ -159,7 +149,7 @@ namespace SelveVio.Tests
         public void DirectLinkChunksAreDecodedWithTheDcpConfigOfTheLink()
         {
             using var cloud = new DirectLinkCloudStandIn();
-            const string token = "h6-token";
+            const string token = "telleza-token";
             cloud.AddMessages(token, DirectLinkCloudStandIn.TELLEZADcpConfig("T", DcpIdent, DcpInfo()));
             Car = Service.Config.AddCar(new TELLEZACar { Name = "T", DirectLinkName = "T", DirectLinkRegion = cloud.Url, DirectLinkToken = token, UserConfigFolder = Folder });
             ((ICar)Car).Start();

@@ -9,10 +9,10 @@ using Xunit;
 namespace SelveVio.Tests
 {
     // Not in parallel with other tests: every Service reacts to the (static) DirectLink client events, and port 4010 is fixed.
-    [CollectionDefinition("H5 telemetry", DisableParallelization = true)]
+    [CollectionDefinition("Telemetry", DisableParallelization = true)]
     public class TelemetryCollection { }
 
-    [Collection("H5 telemetry")]
+    [Collection("Telemetry")]
     public class TelemetryTests : IDisposable
     {
         internal const string Ini = """
@@ -35,7 +35,7 @@ namespace SelveVio.Tests
             ByteOrder=LSB
             """;
 
-        readonly string IniFolder = Directory.CreateTempSubdirectory("h5-ini").FullName;
+        readonly string IniFolder = Directory.CreateTempSubdirectory("ini").FullName;
         readonly Service Service = new();
 
         public void Dispose()
@@ -127,6 +127,21 @@ namespace SelveVio.Tests
             Assert.InRange(car.PacketsPerSecond, 1, 20);
             Assert.True(car.BytesPerSecond > 0);
             Assert.InRange(car.SkippedPacketsPerSecond, 1, 2);
+        }
+
+        [Fact]
+        public void FrameAfterBytesThatLookLikeAFrameStartIsFound()
+        {
+            File.WriteAllText(Path.Combine(IniFolder, "dcp_1234_01.ini"), Ini);
+            int port = FreeUdpPort();
+            var car = AddCar(port);
+            using var sender = new CarStandIn(Ini, 0x1234, 1, port);
+            using var udp = new UdpClient();
+            var values = new Dictionary<string, double> { ["speed"] = 10 };
+            // Two bytes like a ProjectKey, then a frame, in one datagram: the analyzer must resync to the frame.
+            udp.Send([0x34, 0x12, .. sender.BuildFrame(100, 0, values)], new IPEndPoint(IPAddress.Loopback, port));
+            sender.Send(110, 0, values);
+            Assert.True(WaitFor(() => FindChannel(car, "speed", out _)?.ChannelDef.Samples == 2));
         }
 
         [Fact]

@@ -21,6 +21,7 @@ public class UiTests : BunitContext
 {
     private readonly Service Service = new();
     private readonly SelveVioModel Model;
+    private readonly string TempDir = Directory.CreateTempSubdirectory("ui").FullName;
 
     public UiTests()
     {
@@ -32,6 +33,12 @@ public class UiTests : BunitContext
         Services.AddScoped<ProtectedSessionStorage>();
         JSInterop.Mode = JSRuntimeMode.Loose;
         AddAuthorization().SetAuthorized("admin");
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        base.Dispose(disposing);
+        Directory.Delete(TempDir, true);
     }
 
     [Fact]
@@ -50,7 +57,7 @@ public class UiTests : BunitContext
     [Fact]
     public async Task Configure_AddsEditsAndDeletesAStream_AndTheFileFollows()
     {
-        var file = Path.Combine(Directory.CreateTempSubdirectory("ui").FullName, "cars.config");
+        var file = Path.Combine(TempDir, "cars.config");
         await Service.LoadConfiguration(file);
         Program.Service = Service;
         var cut = Render<Configure>();
@@ -77,7 +84,7 @@ public class UiTests : BunitContext
     public async Task FileExport_WritesTheRecordingToTheGivenFile()
     {
         var car = ServerPortTests.AddExtCar(Service, "UiExport");
-        var file = Path.Combine(Directory.CreateTempSubdirectory("ui").FullName, "ui.bmsbin");
+        var file = Path.Combine(TempDir, "ui.bmsbin");
         car.Start();
         try
         {
@@ -118,7 +125,19 @@ public class UiTests : BunitContext
     }
 
     [Fact]
-    public async Task Settings_LoginChange_TakesEffect()
+    public void WinTaxDialog_AddsTheCar()
+    {
+        var cut = Render<WinTaxCarSettings>(p => p.Add(d => d.Car, new SelveVio.ExternalTelemetry.WinTax.WinTaxCar()));
+        cut.FindAll("input.form-control")[0].Change("WinTaxUi");
+        cut.FindAll("input.form-control")[2].Change("20005");
+        cut.Find("form.modal-dialog").Submit();
+
+        var car = Assert.IsType<SelveVio.ExternalTelemetry.WinTax.WinTaxCar>(Assert.Single(Model.Config.CarsSafe));
+        Assert.Equal(("WinTaxUi", 20005), (car.Name, car.MCastPort));
+    }
+
+    [Fact]
+    public async Task Settings_PageFormsSave_AndTheLoginChangeTakesEffect()
     {
         Services.AddSingleton<IUserStore<IdentityUser>, MemoryUserStore>();
         Services.AddIdentityCore<IdentityUser>(o => o.Password.RequireDigit = o.Password.RequireUppercase = o.Password.RequireNonAlphanumeric = false);
@@ -131,10 +150,13 @@ public class UiTests : BunitContext
         await users.CreateAsync(new IdentityUser(name), password);
         try
         {
-            var cut = Render<ConfigureLogin>();
+            var cut = Render<SettingsPage>();
+            cut.Find("#ProxyUrl").Change("http://127.0.0.1:3128");
+            cut.FindComponent<ConfigureProxy>().Find("form").Submit();
+            Assert.Contains("http://127.0.0.1:3128", File.ReadAllText(path));
             cut.Find("#adminUsername").Change("uiadmin");
             cut.Find("#adminPassword").Change("secret2");
-            cut.Find("form").Submit();
+            cut.FindComponent<ConfigureLogin>().Find("form").Submit();
 
             var user = await users.FindByNameAsync("uiadmin");
             Assert.True(await users.CheckPasswordAsync(user, "secret2"));
@@ -143,6 +165,7 @@ public class UiTests : BunitContext
         finally
         {
             (credentials.Username, credentials.Password) = (name, password);
+            AppSettings.Default.Proxy.Url = "";
             if (backup != null) File.WriteAllBytes(path, backup);
             else File.Delete(path);
         }

@@ -29,8 +29,8 @@ public class LineChartDataset : IChartDataset
     public bool Hidden { get; set; }
 }
 
-public enum InteractionMode { Index, Nearest, Point }
-public enum TicksAlignment { Center, Start, End }
+public enum InteractionMode { Index }
+public enum TicksAlignment { Center, Start }
 
 public class Interaction { public InteractionMode Mode { get; set; } }
 
@@ -99,7 +99,7 @@ public class LineChart : BlazorBootstrapComponentBase
         builder.OpenElement(0, "div");
         builder.AddMultipleAttributes(1, AdditionalAttributes);
         builder.AddAttribute(2, "class", Class);
-        builder.AddAttribute(3, "style", JoinClasses(Style, Height == null ? null : $"position:relative;height:{Height}px"));
+        builder.AddAttribute(3, "style", Height == null ? Style : $"position:relative;height:{Height}px;{Style}");
         builder.OpenElement(4, "canvas");
         builder.AddAttribute(5, "id", Id);
         builder.CloseElement();

@@ -32,9 +32,9 @@ public abstract class BlazorBootstrapComponentBase : ComponentBase
 
 public enum CardColor { None, Dark }
 public enum ButtonColor { None, Primary }
-public enum ButtonSize { None, ExtraSmall, Small }
+public enum ButtonSize { None, ExtraSmall }
 public enum IconColor { None, Success, Danger }
-public enum IconName { None, CheckCircleFill, CircleFill, Eye, EyeFill, EyeSlash }
+public enum IconName { None, CheckCircleFill, CircleFill, EyeFill, EyeSlash }
 
 public class Card : BlazorBootstrapComponentBase
 {
@@ -69,7 +69,6 @@ public class Tooltip : BlazorBootstrapComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         OpenRoot(builder, "span");
-        builder.AddAttribute(5, "data-bs-toggle", "tooltip");
         builder.AddAttribute(6, "title", Title);
         builder.AddContent(7, ChildContent);
         builder.CloseElement();
@@ -109,7 +108,7 @@ public class Button : BlazorBootstrapComponentBase
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         var color = Color == ButtonColor.None ? null : (Outline ? "btn-outline-" : "btn-") + ToKebab(Color);
-        var size = Size switch { ButtonSize.Small => "btn-sm", ButtonSize.ExtraSmall => "btn-sm py-0 px-1", _ => null };
+        var size = Size == ButtonSize.ExtraSmall ? "btn-sm py-0 px-1" : null;
         OpenRoot(builder, "button", "btn", color, size);
         builder.AddAttribute(5, "type", "button");
         builder.AddContent(6, ChildContent);

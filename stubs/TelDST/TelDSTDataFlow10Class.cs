@@ -80,7 +80,6 @@ public class TelDSTDataFlow10Class : TelDSTDataFlow10
         lock (Sync) { RefreshedTable = Table; RefreshedFrames = Frames; RefreshedLapStart = LapStartFrame; }
     }
     public void GetChan(int iChanIndex, out object pChan) => pChan = RefreshedTable[iChanIndex];
-    public int GetChanIndex(string sName) => Array.FindIndex(RefreshedTable, c => c.Name == sName);
     public int ChanCount => RefreshedTable.Length;
     public int TotalFrames => RefreshedFrames;
     public int LapCount => Laps;
@@ -94,6 +93,7 @@ public class TelDSTDataFlow10Class : TelDSTDataFlow10
     public object GetAcquisitionStatus() => new uint[] { (uint)AcquisitionStatusBitmask };
 
     public void StartAcquisition(int bNotifyEvents, int nDSTFlow) => throw new NotSupportedException();
+    public int GetChanIndex(string sName) => throw new NotSupportedException();
     public void StartAcquisition2(string bsDeviceName, object vOpt1, object vOpt2) => throw new NotSupportedException();
     public void StartAcquisition3(object vParam1, object vParam2, object vParam3, object vParam4, object vParam5, object vParam6, object vParam7) => throw new NotSupportedException();
     public void StartAcquisition4(object vParam1, object vParam2, object vParam3, object vParam4, object vParam5, object vParam6, object vParam7, object vParam8, object vParam9, object vParam10) => throw new NotSupportedException();

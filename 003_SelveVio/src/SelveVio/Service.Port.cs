@@ -19,9 +19,9 @@ public partial class Service
 
     private void ProcessServiceRequest(UdpClient udpClient, UdpReceiveResult message)
     {
-        var reader = ClientSession.OpenPacket(message.Buffer, out var header);
-        using (reader)
+        using (var reader = new DataStreamReader(message.Buffer))
         {
+            var header = reader.Header;
             switch (header.Cmd)
             {
                 case WDSCommand.WDS_ClientInfo:

@@ -40,14 +40,7 @@ namespace SelveVio
             public void Write(BinaryWriter writer, string name, long data)  { Write(writer, name, BitConverter.GetBytes(data)); }
             public void Write(BinaryWriter writer, string name, ulong data) { Write(writer, name, BitConverter.GetBytes(data)); }
             public void Write(BinaryWriter writer, string name, double data)  { Write(writer, name, BitConverter.GetBytes(data)); }
-            public byte[] GetBytes()
-            {
-                var bytes = new byte[Marshal.SizeOf<sHeader>()];
-                var ptr = Marshal.AllocHGlobal(bytes.Length);
-                try { Marshal.StructureToPtr(this, ptr, false); Marshal.Copy(ptr, bytes, 0, bytes.Length); }
-                finally { Marshal.FreeHGlobal(ptr); }
-                return bytes;
-            }
+            public byte[] GetBytes() => Extract.GetBytes(this);
         }
 
         [StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -17,7 +17,7 @@ namespace Ixdalin.Tools
 
         public DataStreamWriter(in AppSettings.Signature protection, bool compress = false) : base(new MemoryStream(), Constants.ANSIEncoding)
         {
-            Protection = protection ?? AppSettings.Signature.Empty;
+            Protection = protection;
             IsCompressed = compress;
         }
 

@@ -39,7 +39,6 @@ public class Car : TraceableObject, IWdsCar, Data.IDataSourceOwner
     internal DcpConfigEx DcpGeneric { get; private set; }
     internal CarStream CurrentStream { get; private set; }
     byte[] DcpConfigData;
-    IStreamAnalyzer Analyzer;
     int PacketsReceived, LastPacketsReceived;
     DateTime StatisticsTimeUtc = DateTime.UtcNow;
 
@@ -91,9 +90,9 @@ public class Car : TraceableObject, IWdsCar, Data.IDataSourceOwner
 
     Data.IStreamAnalyzer Data.IDataSourceOwner.CreateStreamAnalyzer(Data.IDataSource dataSource)
     {
-        Analyzer = CreateStreamAnalyzer(dataSource);
-        if (Analyzer != null) Analyzer.DataReceived += Analyzer_DataReceived;
-        return Analyzer;
+        var analyzer = CreateStreamAnalyzer(dataSource);
+        analyzer.DataReceived += Analyzer_DataReceived;
+        return analyzer;
     }
     bool Data.IDataSourceOwner.EnableAutoIniFileContent => false;
     byte[] Data.IDataSourceOwner.IniFileContent { get; set; }

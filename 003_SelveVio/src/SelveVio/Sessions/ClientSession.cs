@@ -84,7 +84,8 @@ public class ClientSession
 
     private void Process(byte[] packet)
     {
-        using var reader = OpenPacket(packet, out var header);
+        using var reader = new DataStreamReader(packet);
+        var header = reader.Header;
         switch (header.Cmd)
         {
             case WDSCommand.WDS_CarMsg:
@@ -149,13 +150,6 @@ public class ClientSession
         }
         WdsCar = car;
         Service.SendDcpInfo(car, carId, this);
-    }
-
-    internal static DataStreamReader OpenPacket(byte[] packet, out tPacketHeader header)
-    {
-        var reader = new DataStreamReader(packet);
-        header = reader.Header;
-        return reader;
     }
 
     /// <summary>

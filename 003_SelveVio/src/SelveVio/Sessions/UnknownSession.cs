@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Ixdalin.Tools;
 
 namespace SelveVio.Sessions;
 
@@ -17,11 +18,11 @@ internal class UnknownSession(Service service, TcpClient tcpClient)
             var packet = await ClientSession.ReadPacketAsync(tcpClient.GetStream(), cancel.Token).ConfigureAwait(false);
             if (packet != null)
             {
-                using var reader = ClientSession.OpenPacket(packet, out var header);
-                if (header.Cmd is WDSCommand.WDS_ClientInfo or WDSCommand.WDS_ClientInfoV3)
+                using var reader = new DataStreamReader(packet);
+                if (reader.Header.Cmd is WDSCommand.WDS_ClientInfo or WDSCommand.WDS_ClientInfoV3)
                 {
                     var clientInfo = new tClientInfo();
-                    clientInfo.Read(reader, header.Version);
+                    clientInfo.Read(reader, reader.Header.Version);
 
                     // Only clients the network settings permit get a session
                     var remote = (IPEndPoint)tcpClient.Client.RemoteEndPoint;
@@ -35,7 +36,7 @@ internal class UnknownSession(Service service, TcpClient tcpClient)
                     }
                 }
                 else
-                    Logging.Write($"Client session: unexpected first command {header.Cmd} from {tcpClient.Client.RemoteEndPoint}", ConsoleColor.Yellow);
+                    Logging.Write($"Client session: unexpected first command {reader.Header.Cmd} from {tcpClient.Client.RemoteEndPoint}", ConsoleColor.Yellow);
             }
         }
         catch (Exception ex)

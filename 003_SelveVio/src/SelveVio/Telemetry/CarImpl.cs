@@ -26,7 +26,7 @@ namespace SelveVio.Telemetry
 
         internal readonly object SyncAppendData = new();
         internal uint CurrTimeStamp { get; private set; }
-        internal DateTime CurrTimeStampRealTimeUtc { get; private set; } = DateTime.UtcNow;
+        internal DateTime CurrTimeStampRealTimeUtc { get; private set; }
         ulong CurrDistance;
         ulong? LapNo;
 
@@ -37,8 +37,7 @@ namespace SelveVio.Telemetry
         internal int BytesPerSecond { get; private set; }
         internal bool ReceiptionIsActive => DateTime.UtcNow.Subtract(CurrTimeStampRealTimeUtc).TotalSeconds < 2;
 
-        IStreamAnalyzer IDataSourceOwner.CreateStreamAnalyzer(IDataSource dataSource) => CreateStreamAnalyzer(dataSource);
-        internal IStreamAnalyzer CreateStreamAnalyzer(IDataSource dataSource)
+        public IStreamAnalyzer CreateStreamAnalyzer(IDataSource dataSource)
         {
             if (Callback.StreamType == StreamType.IxdalinDataStream)
                 return new StreamAnalyzer(this);

@@ -10,6 +10,5 @@ namespace SelveVio.Telemetry
         public ReadOnlySpan<byte> Header => Buffer.AsSpan(0, HeaderLen);
         public ReadOnlySpan<byte> HiData => Buffer.AsSpan(HeaderLen, HiLen);
         public ReadOnlySpan<byte> LoData => Buffer.AsSpan(HeaderLen + HiLen, LoLen);
-        public ReadOnlySpan<byte> RawData => Buffer.AsSpan(0, RawDataLen);
     }
 }

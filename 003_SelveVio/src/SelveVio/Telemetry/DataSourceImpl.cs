@@ -65,7 +65,7 @@ namespace SelveVio.Telemetry
             catch (Exception ex)
             {
                 Logging.Write($"{Car.Name}: cannot start data source {GetType().Name}", ex, false);
-                gq.Dispose();
+                gq?.Dispose();
                 gq = null;
             }
         }

@@ -38,13 +38,15 @@ namespace SelveVio.Telemetry
 
 		private protected override void OnStart()
 		{
-			// Multicast: bound to the port on any address (or LocalAddr) and joined to MCastAddr on LocalAddr's interface.
+			// Unicast binds to LocalAddr (or any); multicast binds the port shared on any address and joins MCastAddr on LocalAddr's interface.
 			var localAddr = string.IsNullOrWhiteSpace(LocalAddr) ? IPAddress.Any : IPAddress.Parse(LocalAddr);
+			var mcastAddr = string.IsNullOrWhiteSpace(MCastAddr) ? null : IPAddress.Parse(MCastAddr);
 			var udpClient = new UdpClient(AddressFamily.InterNetwork);
-			udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-			udpClient.Client.Bind(new IPEndPoint(string.IsNullOrWhiteSpace(MCastAddr) ? localAddr : IPAddress.Any, Port));
-			if (!string.IsNullOrWhiteSpace(MCastAddr))
-				udpClient.JoinMulticastGroup(IPAddress.Parse(MCastAddr), localAddr);
+			if (mcastAddr != null)
+				udpClient.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+			udpClient.Client.Bind(new IPEndPoint(mcastAddr == null ? localAddr : IPAddress.Any, Port));
+			if (mcastAddr != null)
+				udpClient.JoinMulticastGroup(mcastAddr, localAddr);
 			udpClient.IgnoreConnectionReset();
 			UdpClient = udpClient;
 			// The keep-alive goes out from the receiving socket, so the LTE65 answers to this port.

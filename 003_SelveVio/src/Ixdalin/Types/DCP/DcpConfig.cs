@@ -1,4 +1,3 @@
-using System.IO;
 using AttributeSerializer;
 
 namespace Ixdalin.Types.DCP

@@ -1,5 +1,3 @@
-using Ixdalin.Types.MSB;
-
 namespace Ixdalin.Types.DLS
 {
   /// <summary>
