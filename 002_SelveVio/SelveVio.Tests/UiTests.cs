@@ -137,6 +137,20 @@ public class UiTests : BunitContext
     }
 
     [Fact]
+    public void Lte65Dialog_SavesANewUdpProxyWithItsPort()
+    {
+        var cut = Render<FM40CarSettings>(p => p.Add(d => d.Car, new FM40Car()));
+        cut.Find("#carName").Change("ProxyUi");
+        cut.FindAll("a.dropdown-item").Single(a => a.TextContent == "UDP Proxy").Click();
+        cut.Find("#udpPort").Change("20503");
+        cut.Find("#forwardTo").Change("127.0.0.1:20504");
+        cut.Find("form.modal-dialog").Submit();
+
+        var car = Assert.IsType<FM40Car>(Assert.Single(Model.Config.CarsSafe));
+        Assert.Equal(20503, Assert.IsType<DataSourceUdp>(Assert.Single(car.XmlDataSources)).Port);
+    }
+
+    [Fact]
     public async Task Settings_PageFormsSave_AndTheLoginChangeTakesEffect()
     {
         Services.AddSingleton<IUserStore<IdentityUser>, MemoryUserStore>();
@@ -161,9 +175,20 @@ public class UiTests : BunitContext
             var user = await users.FindByNameAsync("uiadmin");
             Assert.True(await users.CheckPasswordAsync(user, "secret2"));
             Assert.Null(await users.FindByNameAsync(name));
+
+            var signature = cut.FindComponent<Signature>();
+            signature.Find("#btnEnableProtection").Change(true);
+            signature.Find("#edSignatureHint").Change("hint1");
+            signature.Find("#edSignaturePwd").Change("pw1");
+            signature.Find("form").Submit();
+            signature.Find("#edSignatureHint").Input("hint2");
+            signature.Find("#edSignatureHint").Change("hint2");
+            signature.Find("form").Submit();
+            Assert.Contains("Hint=\"hint2\"", File.ReadAllText(path));
         }
         finally
         {
+            AppSettings.Default.Protection = AppSettings.Signature.Empty;
             (credentials.Username, credentials.Password) = (name, password);
             AppSettings.Default.Proxy.Url = "";
             if (backup != null) File.WriteAllBytes(path, backup);

@@ -26,7 +26,8 @@ namespace SelveVio.Components.Shared
       // Write only when a field differs from the stored settings.
       if (oldProtection.Enabled != Protection.Enabled || oldProtection.Hint != Protection.Hint || oldProtection.Password != Protection.Password)
       {
-        AppSettings.Default.Protection = Protection;
+        // Store a copy, so the form keeps editing its own instance.
+        AppSettings.Default.Protection = new AppSettings.Signature(Protection.Enabled, Protection.Hint, Protection.Password);
         AppSettings.Save();
       }
       // Runs even without a write, disabling Apply again.

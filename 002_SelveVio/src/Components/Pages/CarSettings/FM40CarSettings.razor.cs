@@ -262,12 +262,12 @@ public class FM40CarSettings : ModalFormBase
                 car.ForwardTo = ForwardTo;
                 // Reuses the first data source when it is already UDP so its other settings
                 // survive; otherwise a new UDP source is appended via AddDataSource, which leaves
-                // any earlier sources in the list.
-                if (car.XmlDataSources.FirstOrDefault() is not DataSourceUdp udpSource)
-                {
+                // any earlier sources in the list. AddDataSource copies the source, so it is
+                // added only after its fields are set.
+                var udpSource = car.XmlDataSources.FirstOrDefault() as DataSourceUdp;
+                bool newSource = udpSource == null;
+                if (newSource)
                     udpSource = new DataSourceUdp();
-                    car.AddDataSource(udpSource);
-                }
                 // The cast relies on Validation having limited Port to 1-65535 for both proxy
                 // types before Apply runs.
                 udpSource.Port = (ushort)Port;
@@ -275,6 +275,8 @@ public class FM40CarSettings : ModalFormBase
                     MCastAddr : "";
                 udpSource.LocalAddr = (StreamType == StreamType.MCastProxy) ?
                     LocalAddr : "";
+                if (newSource)
+                    car.AddDataSource(udpSource);
                 break;
             // Protection and IniFolder are only written for websocket cars; for proxy cars the
             // clone keeps whatever values it already had.
