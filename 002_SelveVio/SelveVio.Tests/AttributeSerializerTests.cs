@@ -23,6 +23,7 @@ public class AttributeSerializerTests
 			new SelveVio.sChannelDefinition { Name = "laptrig", BitCount = 8, RecordingMask = 1 },
 		]);
 		config.Channels[0].Samples = 70000;
+		config.Channels[1].Samples = 200; // stored as UInt8
 
 		var export = new Ixdalin.Types.DCP.DcpConfig();
 		using (var ms = new MemoryStream(config.SynchronizeAndSerialize(config, new object()), false))
@@ -42,7 +43,7 @@ public class AttributeSerializerTests
 			Assert.Equal((5, 1, Ixdalin.Types.DCP.SignalKind.Digital), (ch.Format.Len, ch.Format.Dec, ch.Format.Style));
 			Assert.Equal(Ixdalin.Types.DCP.sChannelDefinition.sFlags.ConverselyProportional, ch.Flags);
 		}
-		Assert.Equal((2u, 2u, 1u, 1.0), (export.Channels[1].Id, export.Channels[1].RecordingOffset, export.Channels[1].RecordingMask, export.Channels[1].Gain));
+		Assert.Equal((2u, 2u, 1u, 1.0, 200L), (export.Channels[1].Id, export.Channels[1].RecordingOffset, export.Channels[1].RecordingMask, export.Channels[1].Gain, export.Channels[1].Samples));
 		Assert.Empty(fromExport.Channels[0].Clusters);
 		Assert.Equal(new uint[] { 3, 9 }, copy.Channels[0].Clusters);
 	}

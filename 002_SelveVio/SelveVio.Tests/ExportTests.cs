@@ -1,4 +1,5 @@
 using SelveVio.Export;
+using SelveVio.Telemetry;
 using Stubs;
 using Xunit;
 using static SelveVio.Tests.ServerPortTests;
@@ -49,7 +50,7 @@ public class ExportTests : IDisposable
         WaitFor(() => stream.GetCurrentPidBlockSamples()[0] == to);
     }
 
-    string ExpectedPath(int lap, int fragment, int n) => Path.Combine(Dir, $"{Name}_{lap}_{fragment}_{n}.bmsbin");
+    string ExpectedPath(int lap, int fragment, int n, string name = null) => Path.Combine(Dir, $"{name ?? Name}_{lap}_{fragment}_{n}.bmsbin");
 
     /// <summary>The speed samples of a data file, read with the library's reading code, its channels and whether it is protected.</summary>
     static (double[] Speed, string[] Channels, bool Protected) ReadBack(string path)
@@ -111,6 +112,49 @@ public class ExportTests : IDisposable
         // *.tmp files older than DeleteFilesAfter
         Car.Stop().Wait();
         WaitFor(() => File.Exists(ExpectedPath(3, 1, 2)) && !File.Exists(oldTemp) && Directory.GetFiles(AppSettings.Default.TempFolder, $"{Name}-*_Page.tmp").Length == 0);
+    }
+
+    // An LTE65 car: its first lap number starts lap 1, each lap holds exactly its samples, and a
+    // range inside a page already on disk (16-bit speed: 2048 samples a page) ends at its end.
+    [Fact]
+    public void Lte65CarExportsLapOneAndExactLapsAlsoFromDisk()
+    {
+        var iniFolder = Directory.CreateDirectory(Path.Combine(Dir, "ini")).FullName;
+        File.WriteAllText(Path.Combine(iniFolder, "dcp_1234_01.ini"), TelemetryTests.Ini);
+        int port = TelemetryTests.FreeUdpPort();
+        var name = Name + "L";
+        var car = Service.Config.AddCar(new FM40Car { Name = name, ProjectKey = "1234", IniFolder = iniFolder,
+            XmlDataSources = [new DataSourceUdp { Port = (ushort)port, LocalAddr = "127.0.0.1" }] });
+        car.Start();
+        try
+        {
+            using var sender = new CarStandIn(TelemetryTests.Ini, 0x1234, 1, port);
+            using var udp = new System.Net.Sockets.UdpClient();
+            for (int i = 0; i < 2100; i += 50)
+            {
+                // 50 frames a datagram: lap 1 is samples 0-999, lap 2 1000-1499, lap 3 from 1500
+                var frames = Enumerable.Range(i, 50).SelectMany(j => sender.BuildFrame((uint)j * 20, 1,
+                    new Dictionary<string, double> { ["speed"] = j * 0.1, ["lapno"] = j < 1000 ? 1 : j < 1500 ? 2 : 3 })).ToArray();
+                udp.Send(frames, frames.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, port));
+                Thread.Sleep(5);
+            }
+            WaitFor(() => TelemetryTests.FindChannel(car, "speed", out _)?.ChannelDef.Samples == 2100);
+
+            double[] Raw(int from, int to) => Enumerable.Range(from, to - from).Select(v => (double)v).ToArray();
+            WaitFor(() => File.Exists(ExpectedPath(1, 1, 1, name)) && File.Exists(ExpectedPath(2, 1, 1, name)));
+            Assert.Equal(Raw(0, 1000), ReadBack(ExpectedPath(1, 1, 1, name)).Speed);
+            Assert.Equal(Raw(1000, 1500), ReadBack(ExpectedPath(2, 1, 1, name)).Speed);
+
+            var export = ((ICar)car).CurrentStream.CreateFileExport();
+            export.SetRangeToPreviousLap();
+            var previous = export.Export();
+            Assert.True(previous.Success, previous.Exception?.ToString());
+            Assert.Equal(Raw(1000, 1500), ReadBack(previous.FilePath).Speed);
+        }
+        finally
+        {
+            ((ICar)car).Stop().Wait();
+        }
     }
 
     [Fact]

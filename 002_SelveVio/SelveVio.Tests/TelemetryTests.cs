@@ -115,7 +115,8 @@ namespace SelveVio.Tests
             sender.Send(1300, 1, values, badCrc: true);
             sender.Send(1310, 1, values, badCrc: true);
 
-            Assert.True(WaitFor(() => FindChannel(car, "laptrig", out var b) != null && (int)b.Samples >= 2), "lap trigger");
+            // The first lap number starts lap 1, its change to 2 ends it: two trigger pulses
+            Assert.True(WaitFor(() => FindChannel(car, "laptrig", out var b) != null && (int)b.Samples >= 4), "lap trigger");
             Assert.Equal(123.4, Value(car, "speed"), 3);
             Assert.Equal(8000, Value(car, "rpm"));
             Assert.Equal(2, Value(car, "lapno"));

@@ -350,14 +350,15 @@ namespace AttributeSerializer
             switch (attrType.Type)
             {
                 case AttributeDataType.UInt8:
-                case AttributeDataType.SInt8:
-                    // The value is read signed at its stored width, so an 8-bit 0xFF becomes -1
-                    // whichever sign the tag gives.
-                    return _Reader.ReadSByte();
                 case AttributeDataType.UInt16:
+                case AttributeDataType.UInt32:
+                    // Unsigned tags are read unsigned, so an 8-bit 0xFF is 255 as UInt8 and -1
+                    // as SInt8.
+                    return (long)ReadUInt(attrType);
+                case AttributeDataType.SInt8:
+                    return _Reader.ReadSByte();
                 case AttributeDataType.SInt16:
                     return _Reader.ReadInt16();
-                case AttributeDataType.UInt32:
                 case AttributeDataType.SInt32:
                     return _Reader.ReadInt32();
                 case AttributeDataType.UInt64:

@@ -159,17 +159,18 @@ namespace SelveVio.Telemetry
             var distDef = CarStream.DistSourceChannelDef;
             if (distDef != null && distDef.RecordingPidBlockNr == blockId)
                 CurrDistance = ChannelBase.GetRawData(data, distDef);
-            CarStream.AppendData(timeStamp, CurrDistance, blockId, data);
 
-            // A change of the lap number ends the lap.
+            // The first lap number starts the first lap, a change of it ends the lap; the block
+            // then belongs to the new lap.
             var lapNoDef = CarStream.LapNoChannelDef;
             if (lapNoDef != null && lapNoDef.RecordingPidBlockNr == blockId)
             {
                 var lapNo = ChannelBase.GetRawData(data, lapNoDef);
-                if (LapNo != null && LapNo != lapNo)
+                if (LapNo != lapNo)
                     CarStream.AddLapTrigger(timeStamp, lapNo);
                 LapNo = lapNo;
             }
+            CarStream.AppendData(timeStamp, CurrDistance, blockId, data);
             return true;
         }
     }

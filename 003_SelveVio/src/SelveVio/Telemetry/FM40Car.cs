@@ -656,7 +656,7 @@ namespace SelveVio.Telemetry
                     int clusterReadStart = (int)(seek - clusterStart);
                     // The read stops at the page end or at localEndByte, whichever is nearer; the
                     // loop then continues with the next cluster or the cache.
-                    int clusterReadLen = Math.Min((int)WdsCarStream.BinaryDataPageSize - clusterReadStart, (int)(localEndByte - clusterStart));
+                    int clusterReadLen = Math.Min((int)WdsCarStream.BinaryDataPageSize - clusterReadStart, (int)(localEndByte - seek));
 
                     copyDataTo(
                         ChannelBase.SampleFromOffset(this.BitSize, seek),
