@@ -75,8 +75,13 @@ namespace SelveVio.Tests
                 Assert.Equal(Token, ((DataSourceWebSocket)carB.XmlDataSources.Single()).Token);
                 Assert.True(WaitFor(() => service.Config.Cars.OfType<TELLEZACar>().Any(c => c.DirectLinkName == "T" && c.DirectLinkToken == Token)));
 
-                // Car B leaves the connection as an LTE65 (it comes back as a TELLEZA car).
+                // Car B takes its project key from the INI it received, and its data is decoded.
                 carB.Start();
+                Assert.Equal("1234", carB.ProjectKey);
+                Cloud.SendAsync(Token, DirectLinkCloudStandIn.TelemetryStreamingData("B", car.BuildFrame(200, 0, values))).Wait();
+                Assert.True(WaitFor(() => FindChannel(carB, "speed", out _) != null && Value(carB, "speed") == 55.5));
+
+                // Car B leaves the connection as an LTE65 (it comes back as a TELLEZA car).
                 Cloud.SendAsync(Token, DirectLinkCloudStandIn.TELLEZAStreamData("B", [0])).Wait();
                 Thread.Sleep(500);
                 Assert.Contains(carB, service.Config.Cars);

@@ -150,6 +150,10 @@ public class ExportTests : IDisposable
             var previous = export.Export();
             Assert.True(previous.Success, previous.Exception?.ToString());
             Assert.Equal(Raw(1000, 1500), ReadBack(previous.FilePath).Speed);
+
+            // The end of the recording exports lap 3
+            ((ICar)car).Stop().Wait();
+            WaitFor(() => File.Exists(ExpectedPath(3, 1, 1, name)));
         }
         finally
         {

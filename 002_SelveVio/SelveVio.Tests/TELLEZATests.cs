@@ -78,11 +78,11 @@ namespace SelveVio.Tests
         /// <summary>
         /// A TELLEZACar listening on a free loopback port, and a logger that has sent it the DCP info.
         /// </summary>
-        void StartWithDcp()
+        void StartWithDcp(string userConfigFolder = null)
         {
             int port;
             using (var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)udp.Client.LocalEndPoint).Port;
-            Car = Service.Config.AddCar(new TELLEZACar { Name = "Logger" + port, ListenOnIP = "127.0.0.1", ListenOnPort = (ushort)port, UserConfigFolder = Folder });
+            Car = Service.Config.AddCar(new TELLEZACar { Name = "Logger" + port, ListenOnIP = "127.0.0.1", ListenOnPort = (ushort)port, UserConfigFolder = userConfigFolder ?? Folder });
             ((ICar)Car).Start();
             Assert.Equal(DecoderState.Idle, Car.StreamState);
             Logger = new DlsLoggerStandIn(port, DcpIdent) { TimeStamp = 1000 };
@@ -110,8 +110,10 @@ namespace SelveVio.Tests
         [Fact]
         public void LoggerStreamIsDecodedWithTheEmbeddedDcpIntoChannelsStatusAndLaps()
         {
-            StartWithDcp();
-            Assert.True(File.Exists(Path.Combine(Folder, "ABC1.bmsdcp")));
+            // No DCP folder entered: the embedded DCP is kept in the temp folder's StreamConfigs
+            var start = DateTime.UtcNow.AddSeconds(-1);
+            StartWithDcp("");
+            Assert.True(File.GetLastWriteTimeUtc(Path.Combine(Path.GetTempPath(), "StreamConfigs", "ABC1.bmsdcp")) > start);
             Assert.Equal(DcpIdent, Car.StreamDcpIdent);
 
             SendLaps();

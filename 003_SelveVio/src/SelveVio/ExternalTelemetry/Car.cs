@@ -96,6 +96,7 @@ public class Car : TraceableObject, IWdsCar, Data.IDataSourceOwner
     }
     bool Data.IDataSourceOwner.EnableAutoIniFileContent => false;
     byte[] Data.IDataSourceOwner.IniFileContent { get; set; }
+    ushort Data.IDataSourceOwner.ProjectKey { get; set; }
 
     void Analyzer_DataReceived(object sender, DataReceivedEventArgs e)
     {

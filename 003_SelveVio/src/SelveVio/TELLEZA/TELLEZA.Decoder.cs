@@ -75,9 +75,9 @@ namespace SelveVio.TELLEZA
         private ushort _ListenOnPort;
 
         /// <summary>
-        /// A null value selects a StreamConfigs folder under the system temp path instead.
+        /// A null or empty value, or none set, selects a StreamConfigs folder under the system temp path instead.
         /// </summary>
-        internal string StreamConfigFolder { get => _StreamConfigFolder; set => _StreamConfigFolder = value != null ? value : Path.Combine(Path.GetTempPath(), "StreamConfigs"); }
+        internal string StreamConfigFolder { get => string.IsNullOrEmpty(_StreamConfigFolder) ? Path.Combine(Path.GetTempPath(), "StreamConfigs") : _StreamConfigFolder; set => _StreamConfigFolder = value; }
         private string _StreamConfigFolder;
         #endregion
 

@@ -52,7 +52,7 @@ namespace SelveVio.Telemetry
 			// The car's INI content is overwritten only when auto INI content is enabled.
 			if (Car.EnableAutoIniFileContent)
 			{
-				Car.IniFileContent = CarInfo.IniFileContent;
+				TakeIniFile();
 			}
 			CarInfo.MessageReceived += WebSocket_MessageReceived;
 		}
@@ -76,9 +76,19 @@ namespace SelveVio.Telemetry
 			}
 			else if (e.JsonObject is IniFileTransfer && Car.EnableAutoIniFileContent && !Car.IniFileContent.AsSpan().SequenceEqual(CarInfo.IniFileContent))
 			{
-				Car.IniFileContent = CarInfo.IniFileContent;
+				TakeIniFile();
 				OnRestart();
 			}
+		}
+
+		/// <summary>
+		/// The received INI replaces the car's one; its [Global] ProjectKey, when it has one, becomes the car's.
+		/// </summary>
+		private void TakeIniFile()
+		{
+			Car.IniFileContent = CarInfo.IniFileContent;
+			if (ushort.TryParse(CarInfo.ProjectKey, System.Globalization.NumberStyles.HexNumber, null, out var projectKey))
+				Car.ProjectKey = projectKey;
 		}
 
 		public override int GetHashCode() => Token.GetHashCode();

@@ -12,5 +12,7 @@ namespace SelveVio.Telemetry
     /// Settable, so the owner's stored INI content can be replaced.
     /// </summary>
     internal byte[] IniFileContent { get; set; }
+
+    internal ushort ProjectKey { get; set; }
   }
 }

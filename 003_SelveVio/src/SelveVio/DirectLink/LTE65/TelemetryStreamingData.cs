@@ -41,6 +41,7 @@ namespace SelveVio.DirectLink.LTE65
                     var versions = tempIni.Sections.Select(section => System.Text.RegularExpressions.Regex.Match(section.Name, @"^Blocks\.(?<version>[0-9A-F]*)$"));
                     var activeVersion = versions.FirstOrDefault(m => m.Success);
                     var projectKey = tempIni.GetString("Global", "ProjectKey", "").ToUpper();
+                    carInfo.ProjectKey = projectKey;
                     var version = activeVersion != null ? activeVersion.Groups["version"].Value.ToUpper() : "<not found>";
 
                     Logging.Write($"{Name} - DCP-Configuration {projectKey} Version {version} received", ConsoleColor.Yellow);
@@ -54,6 +55,7 @@ namespace SelveVio.DirectLink.LTE65
     internal class LTE65CarInfo : WebSocketClient.CarInfo
     {
         public byte[] IniFileContent { get; set; } = Array.Empty<byte>();
+        public string ProjectKey { get; set; } = "";
         public override CarType Type => CarType.LTE65;
     }
 }
