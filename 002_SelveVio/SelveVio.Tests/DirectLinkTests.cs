@@ -1,4 +1,5 @@
 using System.Net.WebSockets;
+using Ixdalin.Tools;
 using System.Text;
 using SelveVio.DirectLink;
 using SelveVio.DirectLink.LTE65;
@@ -52,9 +53,12 @@ namespace SelveVio.Tests
         }
 
         [Fact]
-        public void ServiceAddsNewCarsDecodesTheirDataAndRemovesCarsThatLeave()
+        public void ServiceAddsNewCarsSavesThemDecodesTheirDataAndRemovesCarsThatLeave()
         {
             var service = new Service();
+            var folder = Directory.CreateTempSubdirectory("directlink").FullName;
+            var configFile = Path.Combine(folder, "SelveVio.config");
+            service.LoadConfiguration(configFile).Wait(10000);
             try
             {
                 using var car = new CarStandIn(Ini, 0x1234, 1, 0);
@@ -75,6 +79,14 @@ namespace SelveVio.Tests
                 Assert.Equal(Token, ((DataSourceWebSocket)carB.XmlDataSources.Single()).Token);
                 Assert.True(WaitFor(() => service.Config.Cars.OfType<TELLEZACar>().Any(c => c.DirectLinkName == "T" && c.DirectLinkToken == Token)));
 
+                // The cars the service added are saved with their connection.
+                ServiceConfig saved = null;
+                // (a file read while it is being written throws and is read again)
+                Assert.True(WaitFor(() => { try { return (saved = XmlHelper.Deserialize<ServiceConfig>(configFile)).Cars.Count == 3; } catch { return false; } }, 3000));
+                var savedB = (DataSourceWebSocket)saved.Cars.OfType<FM40Car>().Single(c => c.Name == "B").XmlDataSources.Single();
+                Assert.Equal((Cloud.Url, Token), (savedB.Region, savedB.Token));
+                Assert.Contains(saved.Cars.OfType<TELLEZACar>(), c => c.DirectLinkName == "T" && c.DirectLinkRegion == Cloud.Url && c.DirectLinkToken == Token);
+
                 // Car B takes its project key from the INI it received, and its data is decoded.
                 carB.Start();
                 Assert.Equal("1234", carB.ProjectKey);
@@ -91,6 +103,7 @@ namespace SelveVio.Tests
             {
                 foreach (var c in service.Config.Cars.ToArray())
                     service.Config.RemoveCar(c);
+                Directory.Delete(folder, true);
             }
         }
     }

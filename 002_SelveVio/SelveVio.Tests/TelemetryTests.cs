@@ -187,9 +187,9 @@ namespace SelveVio.Tests
             int port = FreeUdpPort();
             AddCar(port, StreamType.UDPProxy, iniFolder: "tcp://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
             using var tcp = listener.AcceptTcpClientAsync(new CancellationTokenSource(3000).Token).AsTask().Result;
-            Thread.Sleep(200);
             using var sender = new UdpClient();
-            sender.Send([5, 6, 7], 3, new IPEndPoint(IPAddress.Loopback, port));
+            // Sent again until it arrives, as the UDP source may still be binding its port.
+            Assert.True(WaitFor(() => { sender.Send([5, 6, 7], 3, new IPEndPoint(IPAddress.Loopback, port)); Thread.Sleep(50); return tcp.Available >= 3; }));
             var buffer = new byte[3];
             tcp.GetStream().ReadTimeout = 3000;
             tcp.GetStream().ReadExactly(buffer);

@@ -621,6 +621,7 @@ public partial class Service
         };
 
         Config.AddCar(newCar);
+        SaveConfiguration(false);
     }
 
     private void AddTELLEZACar(WebSocketClient webSocketClient, string carName)
@@ -638,6 +639,7 @@ public partial class Service
         };
 
         Config.AddCar(newCar);
+        SaveConfiguration(false);
     }
 
     private ClientSession[] SelectClientSessions(Func<ClientSession, bool> pred)
