@@ -131,6 +131,23 @@ namespace SelveVio.Tests
         }
 
         [Fact]
+        public void WithoutTimeChannelTheDefaultGainTimesBlocksAndStatistics()
+        {
+            File.WriteAllText(Path.Combine(IniFolder, "dcp_1234_01.ini"), string.Join("\n", Ini.Split('\n').Where(l => !l.Contains("xtime"))));
+            int port = FreeUdpPort();
+            var car = AddCar(port);
+            using var sender = new CarStandIn(Ini, 0x1234, 1, port);
+            sender.Send(1500, 1, new Dictionary<string, double> { ["speed"] = 10 });
+            // 1500 ticks of 0.001 s
+            Assert.True(WaitFor(() => ((ICar)car).CurrentTimestamp.Time == 15_000_000), "current timestamp");
+            Thread.Sleep(1000);
+            sender.Send(1510, 1, new Dictionary<string, double> { ["speed"] = 10 });
+            Assert.True(WaitFor(() => FindChannel(car, "speed", out _)?.ChannelDef.Samples == 2));
+            ((IWdsCar)car).UpdateStatistics();
+            Assert.Equal(1, (int)FindChannel(car, "quality", out _).ChannelDef.Samples);
+        }
+
+        [Fact]
         public void FrameAfterBytesThatLookLikeAFrameStartIsFound()
         {
             File.WriteAllText(Path.Combine(IniFolder, "dcp_1234_01.ini"), Ini);

@@ -466,7 +466,7 @@ namespace SelveVio.Telemetry
 
             base.AppendData(currTimeStamp, currDistance, block, blockData);
 
-            CurrentTimestamp = new tTimestamp(currTimeStamp, TimeChannelDef.Gain);
+            CurrentTimestamp = new tTimestamp(currTimeStamp, TimeChannelGain);
 
             // LapData complete? => Send
             if (PreviousLap.LapData != null)

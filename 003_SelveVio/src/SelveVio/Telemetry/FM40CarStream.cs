@@ -359,7 +359,7 @@ public abstract class FM40CarStream : IWdsCarStream, IDisposable
             // The timestamp is extrapolated from the last logger time. With gain 0.001, 0.25 s
             // elapsed adds 250 ticks.
             var currTimeStamp = carImpl.CurrTimeStamp
-                + (uint)(nowUtc.Subtract(carImpl.CurrTimeStampRealTimeUtc).TotalSeconds / TimeChannelDef.Gain);
+                + (uint)(nowUtc.Subtract(carImpl.CurrTimeStampRealTimeUtc).TotalSeconds / (TimeChannelDef?.Gain ?? 0.001));
             var statisticBlock = Blocks[StatisticBlockDef.Id];
             Span<sStatisticdDataBlock> statisticdDataBlocks = stackalloc sStatisticdDataBlock[1];
             ((int)carImpl.BlocksPerSec).AssignTo(out statisticdDataBlocks[0].Quality);
