@@ -171,9 +171,12 @@ namespace SelveVio.Telemetry
 
 			internal void Start(UdpClient udpClient)
 			{
-				UdpClient = udpClient;
-				if (Enable)
-					Timer = new Timer((o) => OnTimer(), null, KeepAlivePeriod, KeepAlivePeriod);
+				lock (this)
+				{
+					UdpClient = udpClient;
+					if (Enable)
+						Timer = new Timer((o) => OnTimer(), null, KeepAlivePeriod, KeepAlivePeriod);
+				}
 			}
 
 			internal void Stop()

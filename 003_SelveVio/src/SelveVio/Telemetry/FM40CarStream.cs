@@ -143,6 +143,7 @@ public abstract class FM40CarStream : IWdsCarStream, IDisposable
 
         // Blocks is indexed by PidBlockNr. So block numbers must run from 0 to Count-1.
         Blocks = new Block[DcpConfig.PIDBlockDefinitions.Count];
+        Channels.Clear();
         foreach (var pidBlockDef in DcpConfig.PIDBlockDefinitions)
         {
             Block block = CreateBlock();

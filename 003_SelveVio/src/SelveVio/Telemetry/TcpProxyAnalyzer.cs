@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -89,6 +90,16 @@ namespace SelveVio.Telemetry
         /// <summary>
         /// Bytes that arrive while there is no connection are dropped, not queued.
         /// </summary>
-        public void AppendBytes(Span<byte> bytes) => TcpClient?.GetStream().Write(bytes);
+        public void AppendBytes(Span<byte> bytes)
+        {
+            try
+            {
+                TcpClient?.GetStream().Write(bytes);
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException)
+            {
+                // The connection closed or was disposed under the write: the bytes are dropped too.
+            }
+        }
     }
 }
