@@ -67,7 +67,8 @@ namespace SelveVio.Tests
             block = null;
             var stream = (IWdsCarStream)car.CurrentCarStream;
             if (stream?.Blocks == null) return null;
-            foreach (var b in stream.Blocks)
+            // The blocks are filled in while the configuration loads.
+            foreach (var b in stream.Blocks.OfType<IBlock>())
                 foreach (var channel in b.Channels)
                     if (channel.ChannelDef.Name == name) { block = b; return channel; }
             return null;
@@ -160,6 +161,11 @@ namespace SelveVio.Tests
             udp.Send([0x34, 0x12, .. sender.BuildFrame(100, 0, values)], new IPEndPoint(IPAddress.Loopback, port));
             sender.Send(110, 0, values);
             Assert.True(WaitFor(() => FindChannel(car, "speed", out _)?.ChannelDef.Samples == 2));
+            // A frame claiming 40 bytes fails its CRC; on the replay a frame start inside it claims 18 bytes and
+            // fails too, and the real frame that starts 2 bytes after that one must still be found.
+            udp.Send([0x34, 0x12, 1, 40, 0, 0, 0, 0, 0, 0, 0x34, 0x12, .. sender.BuildFrame(120, 0, values), .. new byte[22]], new IPEndPoint(IPAddress.Loopback, port));
+            sender.Send(130, 0, values);
+            Assert.True(WaitFor(() => FindChannel(car, "speed", out _)?.ChannelDef.Samples == 4));
         }
 
         [Fact]

@@ -62,8 +62,11 @@ namespace SelveVio.Telemetry
 
             // Offset 0 is dropped: it was the start of the block that just failed.
             int iStart = 1;
-            // Keep the count before iData is cleared, because replaying refills the same Buffer.
+            // Keep the count and a copy of the bytes before iData is cleared, because replaying
+            // refills the same Buffer from its start.
             int iCount = iData;
+            Span<byte> replay = stackalloc byte[iCount];
+            Buffer.AsSpan(0, iCount).CopyTo(replay);
             iData = 0;
             // The checksum must restart from its start value, or replayed bytes would be checked
             // against the rejected block's state.
@@ -71,7 +74,7 @@ namespace SelveVio.Telemetry
 
             for (int i = iStart; i < iCount; i++)
             {
-                if (!AppendByteImpl(Buffer[i]))
+                if (!AppendByteImpl(replay[i]))
                 {
                     // Another failure during the replay means this start offset is also wrong, so
                     // clear the state and move the start one byte further.
