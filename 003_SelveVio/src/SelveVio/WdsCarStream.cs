@@ -229,7 +229,7 @@ namespace SelveVio
                 var pidBlockSamples = GetCurrentPidBlockSamples();
                 var lap = Laps.Last();
                 // The last lap is exported on stop only if samples arrived since it began.
-                if (!pidBlockSamples.Equals(lap.PidBlockSampleBegin))
+                if (!pidBlockSamples.SequenceEqual(lap.PidBlockSampleBegin))
                     ExportLapAsync(lap);
             }
         }
