@@ -341,7 +341,11 @@ namespace SelveVio.Export
                             srcChannel.CopyDataTo(sampleRange.Begin, sampleRange.End,
                                 (_sampleBegin, _sampleCount, _sampleData) =>
                                 {
-                                    dstChannel.AppendBytes(_sampleData);
+                                    // Clipped to the overlap with the range as below, in whole bytes.
+                                    var start = Math.Max((int)(sampleRange.Begin - (int)_sampleBegin), 0);
+                                    var end = Math.Min((int)(sampleRange.End - (int)_sampleBegin), (int)_sampleCount);
+                                    if (start < end)
+                                        dstChannel.AppendBytes(_sampleData[(int)(start * dstChannel.BitCount / 8)..(int)((end * dstChannel.BitCount + 7) / 8)]);
                                 });
                         }
                         else
