@@ -115,18 +115,59 @@ public class ExternalTelemetryTests
     }
 
     [Fact]
+    public void ExtCarPlacesTheQualityBlockAfterAFirstRecordAtZero()
+    {
+        var car = StartExtCar(false);
+        try
+        {
+            using var sender = new ExtSender(car.ListenOnPort, false);
+            sender.SendDcpConfig(DcpJson);
+            WaitFor(() => ((ICar)car).CurrentStream != null);
+            sender.SendSampleGroup(0, Sample(0, 1, 0));
+            WaitFor(() => car.CurrentStream.PacketCount == 1);
+            ((IWdsCar)car).UpdateStatistics();
+            Assert.InRange((double)((ICar)car).CurrentTimestamp, 0, 60);
+        }
+        finally
+        {
+            car.Stop().Wait();
+        }
+    }
+
+    [Fact]
+    public void DcpConfigLinksCompuMethodsAndVTabsByNameAndWritesTheTimestampInItsType()
+    {
+        // Conversion methods and value tables with a Name but no Id are found by that name
+        const string json = "{\"SampleGroups\":[{\"Id\":0,\"Timestamp\":{\"Type\":\"UInt32\",\"Resolution\":1000},\"Channels\":[{\"Name\":\"speed\",\"Type\":\"UInt16\",\"Format\":{},\"CompuMethodId\":\"kmh\"},{\"Name\":\"gear\",\"Type\":\"UInt8\",\"Format\":{},\"CompuMethodId\":\"one\",\"VTabId\":\"gears\"}]}],\"CompuMethods\":[{\"Name\":\"kmh\",\"Method\":\"Linear\",\"Parameters\":[0,2]},{\"Name\":\"one\",\"Method\":\"Linear\",\"Parameters\":[0,1]}],\"VTabs\":[{\"Name\":\"gears\",\"Entries\":[{\"Value\":0,\"Text\":\"N\"}]}],\"ChannelGroups\":[]}";
+        var config = SelveVio.ExternalTelemetry.DcpConfigEx.Deserialize(new Car { Name = "Json" }, System.Text.Encoding.UTF8.GetBytes(json)).ToDcpConfig();
+        Assert.Equal(config.CompuTabs.Single(t => t.Name == "kmh").Id, config.Channels.Single(c => c.Name == "speed").CompuMethodId);
+        Assert.Equal(config.CompuTabs.Single(t => t.Name == "one").Id, config.Channels.Single(c => c.Name == "gear").CompuMethodId);
+        Assert.Equal(config.VTabs.Single().Id, config.Channels.Single(c => c.Name == "gear").VTabId);
+
+        // A 16-bit timestamp leaves the channel after it alone
+        var group = new SelveVio.ExternalTelemetry.SampleGroup { Timestamp = new() { Type = typeof(ushort) },
+            Channels = [new SelveVio.ExternalTelemetry.ChannelDefinition { Name = "a", Type = typeof(byte) }, new SelveVio.ExternalTelemetry.ChannelDefinition { Name = "b", Type = typeof(byte) }] };
+        group.CalculateBinaryDataLayout();
+        group.Data[2] = 7;
+        group.SetTimestamp(1.0);
+        Assert.Equal([0xE8, 0x03, 7, 0], group.Data);
+    }
+
+    [Fact]
     public void WinTaxCarForwardsTheTelDSTChannelsSplitsSubStreamsAndEndsLaps()
     {
         // The TelDST stand-in plays the installed acquisition driver.
         typeof(WinTaxCar).GetProperty(nameof(WinTaxCar.IsSupported)).SetValue(null, true);
         var speed = new TelDSTDataFlow10Class.Channel { Name = "Speed", Units = "km/h", SampleRate = 20 };
         var rpm = new TelDSTDataFlow10Class.Channel { Name = "Car7_7_Rpm", SampleRate = 20 };
-        for (int i = 0; i < 30; i++)
+        var gear = new TelDSTDataFlow10Class.Channel { Name = "Car7_7_Gear", SampleRate = 20, EnumConfiguration = new() { EnumConfigurations = [new() { Value = 0, Text = "N" }] } };
+        for (int i = 0; i < 40; i++)
         {
             speed.Samples.Add(i);
             rpm.Samples.Add(i == 5 ? float.NaN : 1000 + i);
+            gear.Samples.Add(0);
         }
-        TelDSTDataFlow10Class.SetTable(speed, rpm);
+        TelDSTDataFlow10Class.SetTable(speed, rpm, gear);
         TelDSTDataFlow10Class.AddFrames(20); // 1 s: 20 samples per channel
 
         var service = new Service();
@@ -145,11 +186,20 @@ public class ExternalTelemetryTests
             Assert.Equal(1005f, subValues[5]); // the missing sample is interpolated
             Assert.Equal(1019f, subValues[19]);
             Assert.Equal(20, Values(((ICar)subStream).CurrentStream, "Speed").Length);
+            // The sub-stream keeps the value table of its enum channel
+            Assert.NotEqual(0u, subStream.DcpGeneric.DcpConfig.Channels.Single(c => c.Name == "Gear").VTabId);
 
+            // A lap trigger ahead of the samples forwarded so far (BackFillDelay holds them back)
+            // ends the lap once the samples reach it
             var stream = (WdsCarStream)((ICar)car).CurrentStream;
             int laps = stream.Laps.Count;
+            car.BackFillDelay = 0.5;
+            TelDSTDataFlow10Class.AddFrames(10);
             TelDSTDataFlow10Class.TriggerLap();
             TelDSTDataFlow10Class.AddFrames(10);
+            WaitFor(() => Values(stream, "Speed").Length == 30);
+            Assert.Equal(laps, stream.Laps.Count);
+            car.BackFillDelay = 0;
             WaitFor(() => stream.Laps.Count == laps + 1);
         }
         finally

@@ -187,17 +187,17 @@ internal class CarStream
 
 	internal virtual void AppendData(uint PIDBlockId, Span<byte> data)
 	{
-		if (WdsCarStream == null)
-		{
-			return;
-		}
-
-		// The raw packet is written before validation, so packets later dropped as duplicates
-		// still appear in the stream file.
-		WriteDataToStreamFile(PIDBlockId, data);
-
 		lock (SyncAppendData)
 		{
+			if (WdsCarStream == null)
+			{
+				return;
+			}
+
+			// The raw packet is written before validation, so packets later dropped as duplicates
+			// still appear in the stream file.
+			WriteDataToStreamFile(PIDBlockId, data);
+
 			var block = Blocks[PIDBlockId];
 			// The raw time value is rebased by the offset collected from earlier jumps back.
 			var timestamp = (uint)(block.TimeChannel.GetRawData(data) + TimestampOffset);
@@ -251,6 +251,7 @@ internal class CarStream
 		{
 			FirstRecordDateTime = currDateTime;
 			FirstRecordTimestamp = timestamp;
+			LastRecordDateTime = currDateTime;
 		}
 
 		if (LastRecordTimestamp < timestamp)
@@ -395,7 +396,7 @@ internal class CarStream
 		if (LapBeaconTimestamp == uint.MaxValue)
 		{
 			var lapTrigger = ForceLapTriggerTimestamp;
-			if ((lapTrigger != uint.MaxValue && lapTrigger >= timestamp) ||
+			if ((lapTrigger != uint.MaxValue && lapTrigger <= timestamp) ||
 			    LapNo != lapNo || OutingNo != outingNo ||
 			    (!HasFirstLapBeacon && LapNoChannel == null && OutingNoChannel == null)) // enforce first lap in any case
 			{

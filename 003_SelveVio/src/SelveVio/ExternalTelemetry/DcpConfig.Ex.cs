@@ -142,13 +142,13 @@ internal class DcpConfigEx
 		foreach (var compuMethod in CompuMethods)
 		{
 			// Keyed by Id, else by Name; a duplicate key replaces the earlier entry.
-			dictCompuMethods[compuMethod.Id ?? compuMethod.Name] = compuMethod;
+			dictCompuMethods[compuMethod.Id.IsEmpty() ? compuMethod.Name : compuMethod.Id] = compuMethod;
 			DcpConfig.CompuTabs.Add(compuMethod.ToDcpCompuTab(DcpConfig.CompuTabs.NextId<sCompuTab>()));
 		}
 
 		foreach (var vtab in VTabs)
 		{
-			dictVTabs[vtab.Id ?? vtab.Name] = vtab;
+			dictVTabs[vtab.Id.IsEmpty() ? vtab.Name : vtab.Id] = vtab;
 			DcpConfig.VTabs.Add(vtab.ToDcpVTab(DcpConfig.VTabs.NextId));
 		}
 

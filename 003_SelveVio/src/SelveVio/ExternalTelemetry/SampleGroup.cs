@@ -218,9 +218,9 @@ internal class SampleGroup
 
     internal void SetTimestamp(double timestamp)
     {
-        // Always writes a uint regardless of Timestamp.Type; Data must already be allocated by
+        // Writes Timestamp.Type's size; Data must already be allocated by
         // CalculateBinaryDataLayout.
-        Data!.AsRef<uint>((int)Timestamp.RecordingOffset) = (uint)(timestamp * Timestamp.Resolution);
+        RawData.Get(Timestamp.Type, 0).PutRawData(Data!.AsSpan((int)Timestamp.RecordingOffset), (ulong)(timestamp * Timestamp.Resolution));
     }
     internal bool TryGetChannel(string id, out ChannelDefinition channel)
     {

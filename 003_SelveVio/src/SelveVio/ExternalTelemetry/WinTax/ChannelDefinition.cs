@@ -113,6 +113,7 @@ internal class ChannelDefinition : ExternalTelemetry.ChannelDefinition
 
         VTab vtab = new()
         {
+            Id = name!,
             Name = name,
             Entries = [.. winTaxEnum.EnumConfigurations!.Cast<TEnumEntry>().Select(entry => new VTab.Entry { Text = entry.Text, Value = entry.Value })],
             Default = "<Unknown>"

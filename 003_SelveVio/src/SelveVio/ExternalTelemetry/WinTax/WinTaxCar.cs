@@ -195,7 +195,7 @@ public class WinTaxCar : Car, ICar
                 car = ServiceConfig.AddCar(new WinTaxChildCar { Name = carName });
             }
             car.WinTaxCar = this;
-            SubStreams.Add(car);
+            lock (SubStreams) { SubStreams.Add(car); }
             // Persisted before starting so a newly added sub-stream is saved even if start fails.
             Service.SaveConfiguration(false);
             if (!car.IsStarted)
