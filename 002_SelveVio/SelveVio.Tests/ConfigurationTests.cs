@@ -1,5 +1,7 @@
+using System.Net;
 using System.Net.NetworkInformation;
 using Ixdalin.Tools;
+using SelveVio.Settings;
 using SelveVio.Telemetry;
 using SelveVio.TELLEZA;
 using Xunit;
@@ -158,6 +160,33 @@ public class ConfigurationTests : IDisposable
         var active = loaded.Network.Interfaces.Where(i => i.Active).ToArray();
         Assert.NotEmpty(active);
         Assert.All(active, i => Assert.Equal(NetworkInterfaceType.Loopback, i.InterfaceType));
+    }
+
+    [Fact]
+    public void GrantedSubnets_KeepOnlyIPv4SubnetsInsideAPrivateRange()
+    {
+        var network = new AppSettings.NetworkSettings { XmlGrantedSubnets = "192.168.1.10/32, 172.0.0.0/11, 10.1.0.0/16, fe80::/10" };
+
+        Assert.Equal("192.168.1.10/32, 10.1.0.0/16", network.XmlGrantedSubnets);
+        Assert.True(network.IsGrantedSubnet(IPAddress.Parse("192.168.1.10")));
+        Assert.False(network.IsGrantedSubnet(IPAddress.Parse("192.168.1.11")));
+    }
+
+    [Fact]
+    public void DeleteTempFiles_CreatesAMissingTempFolder()
+    {
+        var settings = new AppSettings { TempFolder = Path.Combine(TempDir, "missing") };
+        settings.DeleteTempFiles();
+        Assert.True(Directory.Exists(settings.TempFolder));
+    }
+
+    [Fact]
+    public void ManualProxy_IsBypassedForAListedHost()
+    {
+        var proxy = new ProxySettings { UseSystemProxy = false, Url = "http://127.0.0.1:3128", BypassLocal = false, Bypass = ["bypassed\\.test"] };
+
+        Assert.Null(proxy.GetProxy(new Uri("wss://bypassed.test/api")));
+        Assert.Equal(new Uri("http://127.0.0.1:3128"), proxy.GetProxy(new Uri("wss://other.test/api")).GetProxy(new Uri("https://other.test/api")));
     }
 
     [Fact]

@@ -168,6 +168,14 @@ public class ServerPortTests
     }
 
     [Fact]
+    public void AnIPv6ClientIsCheckedAgainstTheIPv6AddressesOfTheSelectedInterfaces()
+    {
+        SelectLoopback(true);
+        Assert.True(AppSettings.Default.Network.IsClientEndpointValid(IPAddress.IPv6Loopback, out var serverIP));
+        Assert.Equal(IPAddress.IPv6Loopback, serverIP);
+    }
+
+    [Fact]
     public void ServerInfoIsBroadcastToTheLoopbackBroadcastAddress()
     {
         using var listener = new UdpClient();

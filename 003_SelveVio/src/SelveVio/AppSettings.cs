@@ -326,21 +326,22 @@ namespace SelveVio
                 public static bool TryParse(string text, out Subnet subnet)
                 {
                     subnet = null;
-                    // The text must be "address/prefix" with exactly one slash and a prefix from 0
-                    // to 32.
+                    // The text must be "address/prefix" with exactly one slash, an IPv4 address and a
+                    // prefix from 0 to 32.
                     var r = text.Split('/', StringSplitOptions.None);
 
                     if(r.Length != 2)
                         return false;
-                    if(!IPAddress.TryParse(r[0], out var addr) || addr == null)
+                    if(!IPAddress.TryParse(r[0], out var addr) || addr.AddressFamily != AddressFamily.InterNetwork)
                         return false;
                     if(!int.TryParse(r[1], out var mask) || mask < 0 || mask > 32)
                         return false;
 
-                    // Builds the mask from the prefix. For /24, -1 << 8 gives 0xFFFFFF00.
-                    // HostToNetworkOrder puts the bytes in the order IPAddress(long) expects,
-                    // which yields 255.255.255.0.
-                    var m = IPAddress.HostToNetworkOrder(-1 << 32 - mask);
+                    // Builds the mask from the prefix. For /24, -1 << 8 gives 0xFFFFFF00; the shift is
+                    // done in 64 bits so that /0 gives 0. HostToNetworkOrder puts the bytes in the
+                    // order IPAddress(long) expects, which yields 255.255.255.0; the unsigned cast
+                    // keeps /25 to /32, whose last mask byte has its top bit set, positive.
+                    var m = (uint)IPAddress.HostToNetworkOrder((int)(-1L << 32 - mask));
 
                     subnet = new Subnet
                     {
@@ -410,7 +411,8 @@ namespace SelveVio
                         if(!Subnet.TryParse(word, out var subnet)) return null;
                         return subnet;
                     })
-                    .Where(subnet => subnet != null && IsPermitted(PrivateSubNets, MakeBroadbastIP(subnet.Addr, subnet.Mask)))
+                    .Where(subnet => subnet != null && IsPermitted(PrivateSubNets, MakeSubnetIP(subnet.Addr, subnet.Mask))
+                                                    && IsPermitted(PrivateSubNets, MakeBroadbastIP(subnet.Addr, subnet.Mask)))
                     .ToList();
             }
 
@@ -467,8 +469,8 @@ namespace SelveVio
                         .Where(a =>
                         {
                             var ifAddr = a.Address.GetAddressBytes();
-                            var ifMask = a.IPv4Mask.GetAddressBytes();
-                            return Enumerable.Range(0, addrBytes.Length).All(i => (addrBytes[i] & ifMask[i]) == (ifAddr[i] & ifMask[i]));
+                            // The prefix length serves both families; IPv4Mask has four bytes only.
+                            return Enumerable.Range(0, a.PrefixLength).All(i => ((addrBytes[i / 8] ^ ifAddr[i / 8]) & 0x80 >> i % 8) == 0);
                         })
                         .Select(a => a.Address)
                         .FirstOrDefault();
@@ -546,6 +548,9 @@ namespace SelveVio
         public void DeleteTempFiles()
         {
             var oldestDate = DateTime.UtcNow - DeleteFilesAfter;
+            // A folder named by the settings file may not exist yet; it is created here, as the
+            // constructor creates the default one.
+            Directory.CreateDirectory(TempFolder);
             foreach(var file in Directory.EnumerateFiles(TempFolder, "*.tmp"))
             {
                 // Only .tmp files older than DeleteFilesAfter are removed. Files that cannot be

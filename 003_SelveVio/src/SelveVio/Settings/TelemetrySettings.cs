@@ -176,8 +176,8 @@ namespace SelveVio.Settings
 					{
 						try
 						{
-							// Each bypass entry gets a leading ';'.
-							var bypass = Bypass?.Select(s => ";" + s).ToArray();
+							// Each bypass entry is passed as it is, as one pattern.
+							var bypass = Bypass?.ToArray();
 							// An invalid or empty Url throws here. The exception is swallowed, so
 							// the cache stays null and the build is retried on the next access.
 							_WebProxy = new System.Net.WebProxy(new Uri(Url), _BypassLocal, bypass, credentials);
