@@ -106,7 +106,9 @@ public partial class Service
         {
             // This snapshot is taken before cancellation, so tasks started by cars waiting on
             // CancelSource would block here; cars are stopped first for that reason.
-            Task.WaitAll(Tasks.ToArray());
+            Task[] tasks;
+            lock (Tasks) tasks = Tasks.ToArray();
+            Task.WaitAll(tasks);
         }
 
         ConfigFileWatcher?.Dispose();
@@ -176,15 +178,15 @@ public partial class Service
     internal Task RunTask(Action action) => AddTask(Task.Run(action));
 
     /// <summary>
-    /// Tasks is modified here under the lock, but the continuation removes finished tasks without
-    /// taking it, so a removal can overlap with the snapshot Stop takes.
+    /// Tasks is modified only under its lock, here and in the continuation that removes finished
+    /// tasks, and Stop takes its snapshot under the same lock.
     /// </summary>
     private taskType AddTask<taskType>(taskType task) where taskType : Task
     {
         lock (Tasks)
         {
             Tasks.Add(task);
-            _ = task.ContinueWith(t => Tasks.Remove(t));
+            _ = task.ContinueWith(t => { lock (Tasks) Tasks.Remove(t); });
             return task;
         }
     }
@@ -446,7 +448,8 @@ public partial class Service
         finally
         {
             // The client is cleared under the ClientSessions lock, the same lock SendWDSPacketTo
-            // uses for its null check.
+            // uses for its null check, and under the Interfaces lock, which a broadcast holds.
+            lock (AppSettings.Default.Network.Interfaces)
             lock (ClientSessions)
             {
                 ServiceUdpClient?.Dispose();
@@ -670,7 +673,7 @@ public partial class Service
         lock (AppSettings.Default.Network.Interfaces)
         {
             // Do this under lock to prevent cancellation of broadcast socket
-            if (CancelSource.IsCancellationRequested)
+            if (CancelSource.IsCancellationRequested || ServiceUdpClient == null)
                 return;
 
             foreach (var ipAddr in AppSettings.Default.Network.IPv4Addresses)
@@ -680,8 +683,8 @@ public partial class Service
                 // 6066, which is also announced in AlternativeBcastPort.
                 var remoteEP = new IPEndPoint(bcastAddr, 6001);
 
-                // ServiceUdpClient is not checked for null here; the timer runs only while the
-                // sockets are open.
+                // ServiceUdpClient is checked above: the UDP socket can close before the TCP
+                // listener ends and the timer is disposed; it is disposed under this lock too.
                 SendServerInfo(ServiceUdpClient.Client, ipAddr.Address, remoteEP);
 
                 remoteEP = new IPEndPoint(bcastAddr, 6066);

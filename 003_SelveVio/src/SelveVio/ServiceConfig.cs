@@ -120,7 +120,11 @@ namespace SelveVio
         /// </summary>
         public T? AddCar<T>(T? car) where T : class, ICar
         {
-            return AddCar(car as IWdsCar) as T;
+            // Under the same lock as CarsSafe and RemoveCar, so the list never changes under them.
+            lock (this)
+            {
+                return AddCar(car as IWdsCar) as T;
+            }
         }
 
         private IWdsCar? AddCar(IWdsCar? srcCar)

@@ -19,7 +19,7 @@ namespace System {
     internal static void MeasureSpinWait() {
       Stopwatch stopwatch = Stopwatch.StartNew();
       Thread.SpinWait(200000);
-      SpinPerMicrosecond = (int)(stopwatch.ElapsedTicks * 5000L / Stopwatch.Frequency);
+      SpinPerMicrosecond = (int)(Stopwatch.Frequency / (stopwatch.ElapsedTicks * 5L));
     }
 
     internal static void WaitMicroseconds(int microSeconds) {
