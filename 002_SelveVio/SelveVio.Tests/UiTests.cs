@@ -9,6 +9,7 @@ using SelveVio.Components.Pages.Settings;
 using SelveVio.Components.Shared;
 using SelveVio.Models;
 using SelveVio.Sessions;
+using SelveVio.TELLEZA;
 using SelveVio.Telemetry;
 using Stubs;
 using Xunit;
@@ -78,6 +79,13 @@ public class UiTests : BunitContext
         cut.Find("button.oi-trash").Click();
         Assert.Empty(Model.Config.CarsSafe);
         Assert.DoesNotContain("ExtUi2", File.ReadAllText(file));
+    }
+
+    [Fact]
+    public void DeleteButton_IsHiddenWhenNotVisible()
+    {
+        var cut = Render<DeleteButton>(p => p.Add(b => b.Visible, false));
+        Assert.Contains("d-none", cut.Find("button.oi-trash").ClassList);
     }
 
     [Fact]
@@ -151,6 +159,53 @@ public class UiTests : BunitContext
     }
 
     [Fact]
+    public void Lte65Dialog_OpensAWebsocketCarThatWasAProxy_WithTheIniCheckbox()
+    {
+        var car = new FM40Car { Name = "WsUi", XmlDataSources = [new DataSourceWebSocket { Region = "ws://127.0.0.1:9", Token = "t", Name = "WsUi" }, new DataSourceUdp { Port = 20505 }] };
+        var cut = Render<FM40CarSettings>(p => p.Add(d => d.Car, car));
+        Assert.NotNull(cut.Find("#AutoIniEnabled"));
+    }
+
+    [Fact]
+    public void LoggingStreamDialog_CancelLeavesTheCarUntouched()
+    {
+        var car = Model.Config.AddCar(new TELLEZACar { Name = "LogUi", ListenOnIP = "127.0.0.1", ListenOnPort = 20506, DistSources = { new DistSource { DistSourceKind = DistSourceKind.Speed, Name = "vCar" } } });
+        var cut = Render<TELLEZACarSettings>(p => p.Add(d => d.Car, car));
+        cut.Find("#listenOnIP").Change("127.0.0.9");
+        cut.Find("table input").Change("vWheel");
+        cut.FindAll("button").Single(b => b.TextContent == "Cancel").Click();
+
+        Assert.Equal("127.0.0.1", car.ListenOnIP);
+        Assert.Equal("vCar", Assert.Single(car.DistSources).Name);
+    }
+
+    [Fact]
+    public void CarDialogs_SaveTheCarsOwnProtection()
+    {
+        // Global protection off: an untouched ExT car keeps its own protection.
+        var extCar = Model.Config.AddCar(new SelveVio.ExternalTelemetry.Car { Name = "ExtProt", ListenOnPort = 20507, Protection = new AppSettings.Signature(true, "chint", "cpw") });
+        Render<ExTCarSettings>(p => p.Add(d => d.Car, extCar)).Find("form.modal-dialog").Submit();
+        Assert.True(extCar.Protection.Enabled);
+
+        // Global protection on: a logging stream saves the protection entered.
+        AppSettings.Default.Protection = new AppSettings.Signature(true, "ghint", "gpw");
+        try
+        {
+            var car = Model.Config.AddCar(new TELLEZACar { Name = "LogProt", ListenOnPort = 20508 });
+            var cut = Render<TELLEZACarSettings>(p => p.Add(d => d.Car, car));
+            cut.Find("#btnEnableProtection").Change(true);
+            cut.Find("#edSignatureHint").Change("thint");
+            cut.Find("#edSignaturePwd").Change("tpw");
+            cut.Find("form.modal-dialog").Submit();
+            Assert.Equal(("thint", "tpw"), (car.Protection.Hint, car.Protection.Password));
+        }
+        finally
+        {
+            AppSettings.Default.Protection = AppSettings.Signature.Empty;
+        }
+    }
+
+    [Fact]
     public async Task Settings_PageFormsSave_AndTheLoginChangeTakesEffect()
     {
         Services.AddSingleton<IUserStore<IdentityUser>, MemoryUserStore>();
@@ -175,6 +230,15 @@ public class UiTests : BunitContext
             var user = await users.FindByNameAsync("uiadmin");
             Assert.True(await users.CheckPasswordAsync(user, "secret2"));
             Assert.Null(await users.FindByNameAsync(name));
+            // A new user or a new password that the password policy rejects keeps the current login.
+            foreach (var newName in new[] { "uiadmin2", "uiadmin" })
+            {
+                cut.Find("#adminUsername").Change(newName);
+                cut.Find("#adminPassword").Change("abc");
+                cut.FindComponent<ConfigureLogin>().Find("form").Submit();
+                Assert.True(await users.CheckPasswordAsync(await users.FindByNameAsync("uiadmin"), "secret2"));
+                Assert.Equal(("uiadmin", "secret2"), (credentials.Username, credentials.Password));
+            }
 
             var signature = cut.FindComponent<Signature>();
             signature.Find("#btnEnableProtection").Change(true);

@@ -86,9 +86,9 @@ public partial class ClientMonitor : ComponentBase, IDisposable
     }
 
     LastRefreshUtc = DateTime.UtcNow;
-    // Grid is assigned by the reference capture during the first render, so this timer path
-    // expects that render to have happened already.
-    Grid!.RefreshDataAsync();
+    // The reload runs on the renderer's dispatcher; before the first render has assigned Grid
+    // there is nothing to reload.
+    InvokeAsync(() => Grid?.RefreshDataAsync() ?? Task.CompletedTask);
   }
 
   private void OnCollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs args)

@@ -151,16 +151,19 @@ namespace SelveVio.Pages
       LastSampleTimeUtc = DateTime.UtcNow;
 
 
-      foreach (var kvp in CarDataRates)
+      lock (CarDataRates)
       {
-        var carDataRate = kvp.Value;
-        var car = kvp.Key;
+        foreach (var kvp in CarDataRates)
+        {
+          var carDataRate = kvp.Value;
+          var car = kvp.Key;
 
-        // Remove oldest value
-        carDataRate.DataSet.Data.RemoveAt(0);
+          // Remove oldest value
+          carDataRate.DataSet.Data.RemoveAt(0);
 
-        // Add newest value
-        kvp.Value.DataSet.Data.Add(car.IsStarted ? (double?)car.BytesPerSecond : null);
+          // Add newest value, in KB/s like the provider's samples
+          kvp.Value.DataSet.Data.Add(car.IsStarted ? (double?)car.BytesPerSecond * 0.001 : null);
+        }
       }
 
       Refresh();

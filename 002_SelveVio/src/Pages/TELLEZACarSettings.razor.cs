@@ -30,25 +30,33 @@ public partial class TELLEZACarSettings : SelveVio.Shared.ModalFormBase
       if(this._Car == null && value != null)
       {
         this._Car = value.Clone();
+        // The clone shares the channel list with the car passed in, so the rows are copied too.
+        this._Car.DistSources = value.DistSources.Select(ds => new DistSource() { DistSourceKind = ds.DistSourceKind, Name = ds.Name }).ToList();
 
         // Ensures one blank dist channel row exists so the table always offers a slot for a new
         // entry.
         this.OnDistSourceChanged();
 
+        this.ListenOnPort = this._Car.ListenOnPort;
+
         this.SetupsheetPath = this._Car.SetupsheetFilePath;
 
         this.UserConfigFolder = this._Car.UserConfigFolder;
 
-        // Protection is shown as enabled only when it is enabled both globally and on this car.
-        this.Protection = new Signature(AppSettings.Default.Protection.Enabled && this.Car.Protection.Enabled, this.Car.Protection.Hint, this.Car.Protection.Password);
+        // Protection shows the car's own flag; it only takes effect while protection is enabled
+        // globally too.
+        this.Protection = new Signature(this.Car.Protection.Enabled, this.Car.Protection.Hint, this.Car.Protection.Password);
       }
     }
   }
 
   protected override void Apply()
   {
+    // ValidateListenOnPort has kept the port within 1..65535, so the cast keeps the value.
+    this.Car.ListenOnPort = (ushort)this.ListenOnPort;
     this.Car.SetupsheetFilePath = this.SetupsheetPath;
     this.Car.UserConfigFolder = this.UserConfigFolder;
+    this.Car.Protection = this.Protection;
 
     // Drops the blank placeholder row and any channel without a name before saving.
     this.Car.DistSources.RemoveRange(this.Car.DistSources.Where(ds => ds.DistSourceKind == DistSourceKind.None || string.IsNullOrWhiteSpace(ds.Name)).ToArray());
@@ -64,12 +72,7 @@ public partial class TELLEZACarSettings : SelveVio.Shared.ModalFormBase
   }
 
   [CustomValidation(typeof(TELLEZACarSettings), nameof(TELLEZACarSettings.ValidateListenOnPort))]
-  public int ListenOnPort
-  {
-    get => this.Car.ListenOnPort;
-    // The cast does not range-check; values outside 1..65535 are caught by ValidateListenOnPort.
-    set => this.Car.ListenOnPort = (ushort)value;
-  }
+  public int ListenOnPort { get; set; }
 
   public static ValidationResult ValidateListenOnPort(object value, ValidationContext context)
   {

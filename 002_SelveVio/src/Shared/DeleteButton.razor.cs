@@ -15,7 +15,7 @@ namespace SelveVio.Components.Shared
     public EventCallback<MouseEventArgs> onclick { get; set; }
 
     [Parameter]
-    public bool Visible { get; set; }
+    public bool Visible { get; set; } = true;
 
     [Parameter]
     public string Tooltip { get; set; }
@@ -34,7 +34,7 @@ namespace SelveVio.Components.Shared
       {
         content.OpenElement(5, "button");
         // The Visible flag only appends a class name; the button is rendered either way.
-        content.AddAttribute(6, "class", "btn btn-sm oi oi-trash px-1 " + (Visible ? "" : ".d-block"));
+        content.AddAttribute(6, "class", "btn btn-sm oi oi-trash px-1 " + (Visible ? "" : "d-none"));
         content.AddAttribute(7, "aria-hidden", "true");
         // Forwarding onclick through a callback created with this as receiver keeps the re-render
         // tied to this component.

@@ -148,8 +148,8 @@ public class Signature : ComponentBase
       if (protect.Enabled != Protection.Enabled ||
           protect.Hint != Protection.Hint ||
           protect.Password != Protection.Password) {
-         // Update settings if changed
-         AppSettings.Default.Protection = Protection;
+         // Update settings if changed; a copy, so the form keeps editing its own instance
+         AppSettings.Default.Protection = new(Protection.Enabled, Protection.Hint, Protection.Password);
          AppSettings.Save();
       }
 

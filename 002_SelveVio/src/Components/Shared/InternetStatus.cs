@@ -108,19 +108,21 @@ namespace SelveVio.Components.Shared
         private void OnDataChanged(object sender, EventArgs e)
         {
             var ds = (LineChartDataset)ChartDatasets[0];
-            var data = INetTestService.GetRoundTripTimes(TimeRangeSeconds);
+            // Read once, so a range switched on the render thread meanwhile cannot mix two ranges.
+            var timeRange = TimeRangeSeconds;
+            var data = INetTestService.GetRoundTripTimes(timeRange);
             // For ranges longer than 61 samples, 60 averaged buckets plus the newest raw sample
             // are plotted. For 301: partSize 5, bucket i starts at sample i*5.
-            if (TimeRangeSeconds != 61)
+            if (timeRange != 61)
             {
-                var partSize = (TimeRangeSeconds - 1) / 60;
+                var partSize = (timeRange - 1) / 60;
                 data = Enumerable.Range(0, 60).
                     Select(i =>
                     {
                         // The start is computed as i*(range-1)/60 and not i*partSize, so bucket
                         // starts stay spread over the whole range even when range-1 is not a
                         // multiple of 60.
-                        var part = data.Skip(i * (TimeRangeSeconds - 1) / 60).Take(partSize).ToArray();
+                        var part = data.Skip(i * (timeRange - 1) / 60).Take(partSize).ToArray();
                         // A bucket that holds any missing sample is plotted as a gap, not averaged
                         // over fewer points.
                         return part.Any(v => !v.HasValue) ? null : (double?)part.Average();

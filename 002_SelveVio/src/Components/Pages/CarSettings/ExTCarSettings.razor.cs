@@ -33,9 +33,9 @@ public partial class ExTCarSettings : ModalFormBase
         ListenOnPort = Car.ListenOnPort;
         SetupsheetPath = Car.SetupsheetFilePath;
 
-        // Protection is shown as enabled only when both the global and the car's protection are
-        // enabled; hint and password come from the car.
-        Protection = new AppSettings.Signature(AppSettings.Default.Protection.Enabled && Car.Protection.Enabled, Car.Protection.Hint, Car.Protection.Password) ;
+        // Protection shows the car's own setting; it only takes effect while the global protection
+        // is enabled. Hint and password come from the car.
+        Protection = new AppSettings.Signature(Car.Protection.Enabled, Car.Protection.Hint, Car.Protection.Password) ;
         base.OnParametersSet();
     }
 

@@ -57,7 +57,7 @@ public class FM40CarSettings : ModalFormBase
                 b.AddMarkupContent(1, "<small class=\"form-text text-muted\">Find this value in your Racecon project.</small>");
             });
 
-            if (!ShowAutoIni)
+            if (ShowAutoIni)
             {
                 AddLabeled(builder, 4, "Use DCP Ini File", b =>
                 {
@@ -227,20 +227,19 @@ public class FM40CarSettings : ModalFormBase
             default:
                 IniFolder = Car.IniFolder;
                 ForwardTo = "";
-                // SingleOrDefault yields null for zero sources but throws if the car has more than
-                // one, unlike the FirstOrDefault used in the proxy branch.
-                if (Car.XmlDataSources.SingleOrDefault() is DataSourceWebSocket wds)
+                // Like the proxy branch, only the first source is looked at; a UDP source appended
+                // while the car was a proxy stays behind it.
+                if (Car.XmlDataSources.FirstOrDefault() is DataSourceWebSocket wds)
                 {
                     IniFileContentAvailable = wds.IniFileContentAvailable;
-                    // ShowAutoIni is only set once a websocket data source exists, and BuildForm
-                    // shows the checkbox when it is false, so the two are read in opposite senses.
+                    // BuildForm shows the checkbox only for a car with a websocket data source.
                     ShowAutoIni = true;
                 }
                 break;
         }
-        // Protection is only on when both the global setting and the car's own flag are enabled;
-        // hint and password are carried over either way.
-        Protection = new Signature(AppSettings.Default.Protection.Enabled && Car.Protection.Enabled,
+        // Protection shows the car's own flag, which only takes effect while the global setting is
+        // enabled; hint and password are carried over either way.
+        Protection = new Signature(Car.Protection.Enabled,
             Car.Protection.Hint, Car.Protection.Password);
         base.OnParametersSet();
     }

@@ -46,8 +46,6 @@ namespace SelveVio.Components.Pages.CarSettings
       builder.CloseElement();
 
       // IP and port only apply when the stream is received over UDP, not over a direct link.
-      // Car.ListenOnIP is bound straight to the car rather than to a dialog field, so Apply's
-      // clone already contains it.
       if (!Car.IsDirectLink)
       {
         // Listen on IP
@@ -63,9 +61,9 @@ namespace SelveVio.Components.Pages.CarSettings
         builder.OpenComponent<InputText>(25);
         builder.AddComponentParameter(26, "id", "listenOnIP");
         builder.AddComponentParameter(27, "class", "form-control");
-        builder.AddComponentParameter(28, "Value", Car.ListenOnIP);
-        builder.AddComponentParameter(29, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { Car.ListenOnIP = value; }));
-        builder.AddComponentParameter(30, "ValueExpression", (Expression<Func<string>>)(() => Car.ListenOnIP));
+        builder.AddComponentParameter(28, "Value", ListenOnIP);
+        builder.AddComponentParameter(29, "ValueChanged", EventCallback.Factory.Create<string>(this, value => { ListenOnIP = value; }));
+        builder.AddComponentParameter(30, "ValueExpression", (Expression<Func<string>>)(() => ListenOnIP));
         builder.CloseComponent();
         builder.CloseElement();
         builder.CloseElement();
@@ -143,7 +141,7 @@ namespace SelveVio.Components.Pages.CarSettings
       // Rows reuse the same sequence numbers on each loop pass and have no @key. Blazor matches
       // them by position, so removing rows from the middle of the list would move input state to
       // other rows.
-      foreach (var distSource in Car.DistSources)
+      foreach (var distSource in DistSources)
       {
         builder.OpenElement(79, "tr");
         builder.OpenElement(80, "td");
@@ -152,8 +150,7 @@ namespace SelveVio.Components.Pages.CarSettings
         // as the last one is complete.
         builder.AddComponentParameter(82, "OnSelected", EventCallback.Factory.Create<DistSourceKind>(this, OnDistSourceChanged));
         builder.AddComponentParameter(83, "value", distSource.DistSourceKind);
-        // The ValueChanged handler writes straight into the DistSource objects in Car.DistSources,
-        // not into dialog fields.
+        // The ValueChanged handler writes into the dialog's copies of the DistSource objects.
         builder.AddComponentParameter(84, "ValueChanged", EventCallback.Factory.Create<DistSourceKind>(this, value => { distSource.DistSourceKind = value; }));
         builder.AddAttribute(85, "InitialTip", (RenderFragment)(tip => tip.AddContent(86, distSource.DistSourceKind.ToString())));
         builder.AddAttribute(87, "ChildContent", (RenderFragment)(items =>
@@ -193,35 +190,39 @@ namespace SelveVio.Components.Pages.CarSettings
 
     protected override void OnParametersSet()
     {
-      // Runs before the fields are copied, so the table already shows the blank entry row on first
-      // render. This adds the row to the Car instance passed in, not to a copy.
+      // The rows are edited as copies, so the car passed in keeps its channels until Apply.
+      DistSources = Car.DistSources.Select(ds => new DistSource { DistSourceKind = ds.DistSourceKind, Name = ds.Name }).ToList();
+      // Runs before the other fields are copied, so the table already shows the blank entry row on
+      // first render.
       OnDistSourceChanged();
 
       Name = Car.Name;
 
+      ListenOnIP = Car.ListenOnIP;
       ListenOnPort = Car.ListenOnPort;
       SetupsheetPath = Car.SetupsheetFilePath;
       UserConfigFolder = Car.UserConfigFolder;
-      // Protection shows as enabled only when it is enabled both globally in AppSettings and on
-      // this car. A car flagged as protected while the global switch is off opens unprotected, and
-      // Apply does not copy Protection onto the clone.
-      Protection = new Signature(AppSettings.Default.Protection.Enabled && Car.Protection.Enabled, Car.Protection.Hint, Car.Protection.Password);
+      // Protection shows the car's own flag, which only takes effect while protection is also
+      // enabled globally in AppSettings.
+      Protection = new Signature(Car.Protection.Enabled, Car.Protection.Hint, Car.Protection.Password);
 
       base.OnParametersSet();
     }
 
     protected override void Apply()
     {
-      // Edits go to a clone, so Car itself keeps its values until AddCar runs. If the dialog is
-      // dismissed, the only change left on Car is the empty placeholder dist source row.
+      // Edits go to a clone, so Car itself keeps its values until AddCar runs.
       var car = Car.Clone();
 
       car.Name = Name;
+      car.ListenOnIP = ListenOnIP;
       // The narrowing cast relies on ValidateListenOnPort having kept the value within 1..65535. A
       // value outside that range would wrap; 65536, for example, becomes 0.
       car.ListenOnPort = (ushort)ListenOnPort;
       car.SetupsheetFilePath = SetupsheetPath;
       car.UserConfigFolder = UserConfigFolder;
+      car.Protection = Protection;
+      car.DistSources = DistSources.ToList();
       // Drops the empty placeholder row added by OnDistSourceChanged, and any row the user left
       // with kind None or a blank name. Without this, incomplete channels would be saved into the
       // configuration.
@@ -229,6 +230,10 @@ namespace SelveVio.Components.Pages.CarSettings
 
       Model.Config.AddCar(car);
     }
+
+    // Listen on IP
+
+    public string ListenOnIP { get; private set; } = string.Empty;
 
     // Listen on Port
 
@@ -270,14 +275,16 @@ namespace SelveVio.Components.Pages.CarSettings
 
     // Dist source
 
+    private List<DistSource> DistSources { get; set; } = new();
+
     private void OnDistSourceChanged()
     {
       // Keeps exactly one blank row at the end of the table as the entry row for a new channel. A
       // row is added only when every existing row has both a kind and a name, so repeated calls do
       // not stack blank rows.
-      if (Car.DistSources.All(ds => ds.DistSourceKind != DistSourceKind.None && !string.IsNullOrWhiteSpace(ds.Name)))
+      if (DistSources.All(ds => ds.DistSourceKind != DistSourceKind.None && !string.IsNullOrWhiteSpace(ds.Name)))
       {
-        Car.DistSources.Add(new DistSource() { DistSourceKind = DistSourceKind.None });
+        DistSources.Add(new DistSource() { DistSourceKind = DistSourceKind.None });
       }
     }
 

@@ -70,7 +70,8 @@ public class MonitorClientSessions : ComponentBase, IDisposable
 
   private void ClientSessions_Changed(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs args)
   {
-    // Asks the grid to reload Data. The returned task is not awaited.
-    Grid.RefreshDataAsync();
+    // Asks the grid to reload Data on the renderer's dispatcher. Before the grid has rendered
+    // there is nothing to reload: its first render reads Data itself.
+    InvokeAsync(() => Grid?.RefreshDataAsync() ?? Task.CompletedTask);
   }
 }

@@ -235,13 +235,17 @@ namespace SelveVio.Components.Pages.Monitor
                 return;
             LastSampleTimeUtc = DateTime.UtcNow;
 
-            foreach (var entry in CarDataRates)
+            lock (CarDataRates)
             {
-                var car = entry.Key;
-                // Dropping the oldest sample and adding one keeps the count equal to the label
-                // count; a stopped car adds null, which leaves a gap in its line.
-                entry.Value.DataSet.Data.RemoveAt(0);
-                entry.Value.DataSet.Data.Add(car.IsStarted ? car.BytesPerSecond : null);
+                foreach (var entry in CarDataRates)
+                {
+                    var car = entry.Key;
+                    // Dropping the oldest sample and adding one keeps the count equal to the label
+                    // count; a stopped car adds null, which leaves a gap in its line. Samples are
+                    // in KB/s, like the provider's.
+                    entry.Value.DataSet.Data.RemoveAt(0);
+                    entry.Value.DataSet.Data.Add(car.IsStarted ? car.BytesPerSecond * 0.001 : null);
+                }
             }
             Refresh();
         }

@@ -37,7 +37,12 @@ public partial class ConfigureLogin : ComponentBase
       {
         var newUser = new IdentityUser(Username);
         newUser.EmailConfirmed = true;
-        UserManager.CreateAsync(newUser, Password).Wait();
+        var created = UserManager.CreateAsync(newUser, Password).Result;
+        // A rejected user (e.g. a password the policy refuses) keeps the old one and the settings.
+        if (!created.Succeeded)
+        {
+          throw new InvalidOperationException(string.Join(" ", created.Errors.Select(e => e.Description)));
+        }
         if (user is not null)
         {
           UserManager.DeleteAsync(user).Wait();
@@ -45,6 +50,15 @@ public partial class ConfigureLogin : ComponentBase
       }
       else // Change password
       {
+        // A password the policy refuses keeps the old one and the settings, as for a new user.
+        foreach (var validator in UserManager.PasswordValidators)
+        {
+          var validated = validator.ValidateAsync(UserManager, user, Password).Result;
+          if (!validated.Succeeded)
+          {
+            throw new InvalidOperationException(string.Join(" ", validated.Errors.Select(e => e.Description)));
+          }
+        }
         var hasher = new PasswordHasher<IdentityUser>();
         user.PasswordHash = hasher.HashPassword(user, Password);
       }
@@ -52,6 +66,7 @@ public partial class ConfigureLogin : ComponentBase
     catch (Exception ex)
     {
       System.Logging.Write("Failed to change Login user!", ex);
+      return;
     }
 
     credentials.Username = Username;
