@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Runtime.InteropServices;
 using Ixdalin.DFA;
 using Ixdalin.DFA.DarabFile;
@@ -11,7 +12,7 @@ namespace SelveVio.Tests;
 public class DarabFileTests
 {
 	// setup creates the channels and returns what appends the samples after Create.
-	static Dictionary<string, double[]> WriteAndRead(int pageSize, Func<DarabFileWriterV2, IDarabFileWriterTimeline, Action> setup, out int deflatedPages)
+	static Dictionary<string, double[]> WriteAndRead(int pageSize, Func<DarabFileWriterV2, IDarabFileWriterTimeline, Action> setup, out int deflatedPages, double resolution = 0.001)
 	{
 		var path = Path.Combine(Path.GetTempPath(), $"dfa-{Guid.NewGuid():N}.dat");
 		try
@@ -20,7 +21,7 @@ public class DarabFileTests
 			{
 				writer.Initialize();
 				writer.Preface.CompressionPageSize = pageSize;
-				var timeline = writer.CreateDiscreteTimeline(DarabDataType.Unsigned, 32, 0.001);
+				var timeline = writer.CreateDiscreteTimeline(DarabDataType.Unsigned, 32, resolution);
 				var append = setup(writer, timeline);
 				writer.Create(path);
 				append();
@@ -109,5 +110,112 @@ public class DarabFileTests
 		}, out _);
 
 		Assert.Equal(values, channels["Flag"]);
+	}
+
+	// A timeline with a period above one second keeps one tick per second; bytes short of a whole
+	// sample end an AppendBytes call.
+	[Fact]
+	public void LongPeriodTimelineAndPartialSampleBytesAreWritten()
+	{
+		var channels = WriteAndRead(256, (writer, timeline) =>
+		{
+			var speed = writer.CreateChannel(new sChannelDefinition { Name = "Speed", DataType = DarabDataType.Unsigned, BitCount = 16, Gain = 1 }, timeline);
+			return () =>
+			{
+				timeline.AppendTimestamps([new Timestamp(0), new Timestamp(20_000_000L), new Timestamp(40_000_000L)]);
+				Assert.True(Task.Run(() => speed.AppendBytes(new byte[] { 1, 0, 2, 0, 3, 0, 4 })).Wait(5000));
+			};
+		}, out _, 2.0);
+
+		Assert.Equal([0.0, 2, 4], channels["Time-1"]);
+		Assert.Equal([1.0, 2, 3], channels["Speed"]);
+	}
+
+	// A PID block of a loaded configuration that has no time channel gets one from its resolution.
+	[Fact]
+	public void LoadedBlockWithoutTimeChannelGetsOne()
+	{
+		var channels = WriteAndRead(256, (writer, _) =>
+		{
+			writer.Dcp.DCPBlockDefinitions.Add(new sDCPBlockDefinition { DcpBlockId = 2 });
+			writer.Dcp.PIDBlockDefinitions.Add(new sPIDBlockDefinition { PidBlockNr = 1, DcpBlockId = 2, TimestampResolution = 100 });
+			writer.Dcp.Channels.Add(new sChannelDefinition { Id = writer.Dcp.Channels.NextId, Name = "Gear", BitCount = 8, RecordingPidBlockNr = 1 });
+			writer.InitializeFromDcp();
+			return () =>
+			{
+				((IDarabFileWriterTimeline)writer.Timelines[1]).AppendTimestamps([new Timestamp(0), new Timestamp(100_000L)]);
+				writer.Channels.Values.Single(c => c.Definition.Name == "Gear").AppendRawValues([3, 4]);
+			};
+		}, out _);
+
+		Assert.Equal([0.0, 1], channels["Time-2"]);
+		Assert.Equal([3.0, 4], channels["Gear"]);
+	}
+
+	// Signed raw data comes back sign-extended and a double keeps its full precision.
+	[Fact]
+	public void RawDataAndValuesRoundTrip()
+	{
+		var index = (SampleIndexRO)0;
+		foreach (var bits in new uint[] { 8, 16 })
+		{
+			var data = DataArray.Create(1, DarabDataType.Signed, bits);
+			data.SetRawData(index, 5);
+			Assert.Equal(5ul, data.GetRawData(index));
+		}
+		var doubles = DataArray.Create(1, DarabDataType.Float, 64);
+		doubles.SetRawValue(index, 0.1);
+		Assert.Equal(0.1, doubles.GetRawValue(index));
+	}
+
+	// Equal definitions share one cached quantisation; a rational with only p[4] in the denominator
+	// is reciprocal, and a descending table is searched in its own direction.
+	[Fact]
+	public void QuantisationsAreCachedAndConvertRationalsAndDescendingTables()
+	{
+		Assert.Same(Quantisation.Get(QuantisationKind.Linear, [1, 2]), Quantisation.Get(QuantisationKind.Linear, [1, 2]));
+		Assert.Equal(2, Quantisation.Get(QuantisationKind.Rational, [0, 2, 6, 0, 2, 0]).RawToPhysical(3));
+		Assert.Equal(50, Quantisation.Get(QuantisationKind.InterpolatedTable, [10, 100, 0, 0]).RawToPhysical(5));
+	}
+
+	// Page and serializer compression ends with the Adler-32 trailer a standard zlib reader needs.
+	[Fact]
+	public void CompressedDataReadsBackThroughAZlibReader()
+	{
+		var data = Enumerable.Range(0, 1000).Select(i => (byte)(i % 7)).ToArray();
+		var page = new MemoryStream();
+		Compression.ZIPCompress(page, data);
+		var serialized = new MemoryStream();
+		using (var zip = Compression.CreateZipStream(serialized, true))
+			zip.Write(data);
+		uint a = 1, b = 0;
+		foreach (var d in data)
+			b = (b + (a = (a + d) % 65521)) % 65521;
+		foreach (var ms in new[] { page, serialized })
+		{
+			Assert.Equal(b << 16 | a, System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(ms.ToArray().AsSpan()[^4..]));
+			ms.Position = 0;
+			using var zlib = new ZLibStream(ms, CompressionMode.Decompress);
+			var back = new MemoryStream();
+			zlib.CopyTo(back);
+			Assert.Equal(data, back.ToArray());
+		}
+	}
+
+	// An old header is written back without the extended preface that would overwrite its ECU header;
+	// a string goes out as ushort length, text and trailing zero.
+	[Fact]
+	public void OldPrefaceKeepsEcuHeaderAndStringsHaveOneLength()
+	{
+		using var file = new MemoryStream();
+		file.Write([.. new byte[128], 1, 2, 3, 4]);
+		var preface = new PREFACE { Intro = "Darab v1.00.000", FileVersion = PREFACE.FILE_V04, EcuHeader = new FileIndex(128, 4) };
+		Assert.Equal(128, preface.Write(file));
+		Assert.Equal(new byte[] { 1, 2, 3, 4 }, file.ToArray()[128..]);
+
+		var text = new MemoryStream();
+		using (var writer = new BinaryWriter(text))
+			Ixdalin.DFA.StreamExtensions.Write(writer, "ab");
+		Assert.Equal(new byte[] { 3, 0, (byte)'a', (byte)'b', 0 }, text.ToArray());
 	}
 }

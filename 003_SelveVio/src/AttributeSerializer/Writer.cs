@@ -253,8 +253,8 @@ namespace AttributeSerializer {
       // concrete type.
       if (dynamicSerialization != null && dynamicSerialization.Classname != null) {
         WriteString(0, dynamicSerialization.Classname);
-        SerializeInternal(value);
       }
+      SerializeInternal(value);
     }
 
     internal void WriteObject(ushort attrId, object value) {

@@ -117,10 +117,10 @@ internal class DataArrayInt8 : DataArray
 	public override int ByteLength => Samples.Index;
 
 	/// <summary>
-	/// Raw data is the offset-binary form: stored 0 maps to 0xFFFF...FF80 after the unchecked
+	/// Raw data is the sign-extended true value: stored 0 maps to 0xFFFF...FF80 after the unchecked
 	/// widening.
 	/// </summary>
-	public override ulong GetRawData(SampleIndexRO index) => unchecked((ulong)(Data[index] + sbyte.MinValue));
+	public override ulong GetRawData(SampleIndexRO index) => unchecked((ulong)(sbyte)(Data[index] - sbyte.MinValue));
 
 	/// <summary>
 	/// Flipping the sign bit back yields the true signed value, for example stored 0 gives -128 and
@@ -188,7 +188,7 @@ internal class DataArrayInt16 : DataArray
 	/// </summary>
 	public override int ByteLength => Samples.Index * 2;
 
-	public override ulong GetRawData(SampleIndexRO index) => unchecked((ulong)(Data[index] + short.MinValue));
+	public override ulong GetRawData(SampleIndexRO index) => unchecked((ulong)(short)(Data[index] - short.MinValue));
 
 	public override double GetRawValue(SampleIndexRO index) => (short)(Data[index] - short.MinValue);
 
@@ -454,7 +454,7 @@ internal class DataArrayDouble : DataArray
 	public override void SetRawData(SampleIndexRO index, ulong rawData) => Data[index] = BitConverter.Int64BitsToDouble((long)rawData);
 
 	/// <summary>
-	/// The value is rounded to float precision before being stored.
+	/// The value is stored at full double precision.
 	/// </summary>
-	public override void SetRawValue(SampleIndexRO index, double rawValue) => Data[index] = (float)rawValue;
+	public override void SetRawValue(SampleIndexRO index, double rawValue) => Data[index] = rawValue;
 }

@@ -165,15 +165,16 @@ public abstract partial class Quantisation
 					case QuantisationKind.Rational:
 						if (p.Length == 6)
 						{
-							// Rational forms that collapse to linear. For example, p = [0, 3, 6,
-							// 0, 0, 2] gives [6/2, 3/2] = [3, 1.5].
+							// Rational forms that collapse to linear or, with only p[4] left in
+							// the denominator, to reciprocally proportional. For example, p = [0,
+							// 3, 6, 0, 0, 2] gives [6/2, 3/2] = [3, 1.5].
 							if (p[0] == 0 && p[3] == 0 && p[4] == 0 && p[5] != 0)
 								quantisation = Get(QuantisationKind.Linear, [
 									p[2] / p[5],
 									p[1] / p[5],
 								], unitConverter, userOffset, userGain);
 							else if (p[0] == 0 && p[3] == 0 && p[5] == 0)
-								quantisation = Get(QuantisationKind.Linear, [
+								quantisation = Get(QuantisationKind.ReciprocallyProportional, [
 									p[1] / p[4],
 									p[2] / p[4],
 								], unitConverter, userOffset, userGain);

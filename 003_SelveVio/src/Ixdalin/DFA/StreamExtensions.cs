@@ -81,8 +81,7 @@ internal static class StreamExtensions
 		}
 
 		writer.Write(++length);
-		// BinaryWriter also writes its own length prefix ahead of the string bytes.
-		writer.Write(text);
+		writer.Write(text.ToCharArray());
 		writer.Write('\0');
 	}
 }

@@ -310,6 +310,12 @@ namespace Ixdalin.DFA.DarabFile
                 writer.Write(MuxInfo);
                 writer.Write(ChannelInfo);
                 writer.Write(EmbeddedStore);
+
+                // As on reading, old files and files whose ECU header follows the fixed block
+                // directly have no extended preface.
+                if (FileVersion <= FILE_V04 || EcuHeader.Offset == stream.Position)
+                    return stream.Position;
+
                 writer.Write(Version);
 
                 // All 32 mux sample counts are always written, whatever MuxSets is.
@@ -378,9 +384,9 @@ namespace Ixdalin.DFA.DarabFile
 
                 if (Version >= 14)
                 {
-                    // The version 14 comment slot is written from a default index (offset 0,
-                    // length 0), and the same fresh index is compared with Comment.
-                    FileIndex newComment = new();
+                    // The version 14 comment slot repeats Comment at 64-bit width, so the reader
+                    // takes it and the embedded store that follows.
+                    FileIndex newComment = Comment;
                     writer.Write(newComment, false);
                     bool bEmbeddedStoreIsAcurate = newComment.Offset >= Comment.Offset;
                     if (bEmbeddedStoreIsAcurate)

@@ -88,7 +88,7 @@ namespace Ixdalin.DFA.DarabFileWriter
 
         public void AppendBytes(ReadOnlySpan<byte> data)
         {
-            while (data.Length > 0)
+            while ((int)BytesToSamples(data.Length, BitCount) > 0)
             {
                 // Only whole samples are taken per pass, capped at the free room in the current
                 // page. A full page is flushed before the next pass.

@@ -82,11 +82,13 @@ namespace Ixdalin.DFA.DarabFileWriter
             {
                 string timeChannelName = $"Time-{pidBlockDef.Id + 1}";
                 // The time channel of each PID block is found by its name Time-{id+1}. If none
-                // exists, chDef is default.
+                // exists, the timeline creates one from the block's timestamp resolution.
                 sChannelDefinition chDef = Dcp.Channels.FirstOrDefault(c => (c.RecordingPidBlockNr == pidBlockDef.Id) && (c.Name == timeChannelName));
                 sDCPBlockDefinition dcpBlockDef = Dcp.DCPBlockDefinitions.find(pidBlockDef.DcpBlockId);
 
-                DarabFileWriterDiscreteTimeline tl = new DarabFileWriterDiscreteTimeline(this, pidBlockDef, dcpBlockDef, chDef);
+                DarabFileWriterDiscreteTimeline tl = chDef != null
+                    ? new DarabFileWriterDiscreteTimeline(this, pidBlockDef, dcpBlockDef, chDef)
+                    : new DarabFileWriterDiscreteTimeline(this, pidBlockDef, dcpBlockDef, DarabDataType.Unsigned, 32);
                 Timelines[pidBlockDef.Id] = tl;
             }
 
@@ -214,8 +216,8 @@ namespace Ixdalin.DFA.DarabFileWriter
             pidBlockDef.PidBlockNr = Dcp.PIDBlockDefinitions.NextId;
             pidBlockDef.DcpBlockId = dcpBlockDef.DcpBlockId;
             // Converts a period in seconds to ticks per second, e.g. 0.001 gives 1000. The cast
-            // truncates toward zero.
-            pidBlockDef.TimestampResolution = (uint)(1.0 / resolution);
+            // truncates toward zero; a period longer than one second keeps one tick per second.
+            pidBlockDef.TimestampResolution = Math.Max(1u, (uint)(1.0 / resolution));
             Dcp.PIDBlockDefinitions.Add(pidBlockDef);
 
             DarabFileWriterDiscreteTimeline tl = new DarabFileWriterDiscreteTimeline(this, pidBlockDef, dcpBlockDef, dataType, bitCount);

@@ -69,11 +69,8 @@ internal static partial class Compression
 
 	public static void ZIPCompress(Stream stream, Span<byte> data)
 	{
-		// Writes the two-byte zlib header by hand, since DeflateStream emits raw deflate only.
-		stream.WriteByte(0x78);
-		stream.WriteByte(0x9C);
-
-		using var zipStream = new DeflateStream(stream, CompressionMode.Compress, true);
+		// Writes the two-byte zlib header 0x789C, the deflate data and the Adler-32 trailer.
+		using var zipStream = new ZLibStream(stream, CompressionMode.Compress, true);
 
 		zipStream.Write(data);
 	}
@@ -159,9 +156,6 @@ internal static partial class Compression
 
 	public static Stream CreateZipStream(Stream stream, bool leaveOpen)
 	{
-		stream.WriteByte(0x78);
-		stream.WriteByte(0x9C);
-
-		return new DeflateStream(stream, CompressionMode.Compress, leaveOpen);
+		return new ZLibStream(stream, CompressionMode.Compress, leaveOpen);
 	}
 }

@@ -44,6 +44,10 @@ internal struct QuantisationDef
 		return (offset, gain);
 	}
 
+	public override bool Equals(object? obj)
+		=> obj is QuantisationDef other && Type == other.Type && Equals(UnitConverter, other.UnitConverter)
+			&& UserOffset.Equals(other.UserOffset) && UserGain.Equals(other.UserGain) && Parameters.AsSpan().SequenceEqual(other.Parameters);
+
 	public override int GetHashCode()
 	{
 		// FNV-style mixing: multiply by the FNV prime 16777619, then XOR each field.

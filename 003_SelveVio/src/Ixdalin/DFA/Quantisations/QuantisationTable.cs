@@ -43,11 +43,11 @@ namespace Ixdalin.DFA.Quantisations
 
         public override double RawToPhysical(double rawValue)
         {
-            // Finds the first pair whose raw value is above the input; index then points at the
-            // raw entry of that pair.
+            // Finds the first pair whose raw value is above the input (below it in a descending
+            // table); index then points at the raw entry of that pair.
             int index = 0;
             for (; index < P.Length; index += 2)
-                if (rawValue < P[index]) break;
+                if (P[0] <= P[^2] ? rawValue < P[index] : rawValue > P[index]) break;
 
             double qtPhysValue;
             if (_QuantisationDef.Type == QuantisationKind.InterpolatedTable)
@@ -71,8 +71,8 @@ namespace Ixdalin.DFA.Quantisations
             }
             else
             {
-                // Step table: the physical value of the last pair not above the input, or of the
-                // first pair when the input is below all of them.
+                // Step table: the physical value of the last pair not past the input, or of the
+                // first pair when the input is before all of them.
                 qtPhysValue = P[index == 0 ? 1 : index - 1];
             }
 
