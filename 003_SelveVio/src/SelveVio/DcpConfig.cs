@@ -59,10 +59,12 @@ namespace SelveVio
 
       foreach (var grp in this.ChannelGroups)
       {
+        // References to the removed channel are dropped; the others are shifted the same way so
+        // they keep pointing at the same channels.
+        grp.ChannelIds.RemoveAll(id => id == channel.Id);
         for (var i = 0; i < grp.ChannelIds.Count; i++)
         {
-          // Group references are shifted the same way so they keep pointing at the same channels.
-          if (grp.ChannelIds[i] >= channel.Id)
+          if (grp.ChannelIds[i] > channel.Id)
           {
             grp.ChannelIds[i]--;
           }
@@ -125,10 +127,12 @@ namespace SelveVio
       }
       using (var stream = new MemoryStream())
       {
-        var writer = new Writer(stream, notAttOpt: false);
-        writer.Serialize(this);
-        // GetBuffer returns the whole internal buffer, which can be longer than the written data.
-        return stream.GetBuffer();
+        using (var writer = new Writer(stream, notAttOpt: false))
+        {
+          writer.Serialize(this);
+        }
+        // ToArray returns only the written data, not the rest of the internal buffer.
+        return stream.ToArray();
       }
     }
   }

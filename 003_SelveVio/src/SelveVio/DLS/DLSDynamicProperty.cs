@@ -39,7 +39,7 @@ namespace SelveVio.DLS
 			}
 
 			// Remove recording mask if equal to the bit count of the data type
-			if ((Info.BitCount >= 8) && (BitShift == 0) && (Info.RecordingMask == (1ul << (int)Info.BitCount) - 1))
+			if ((Info.BitCount >= 8) && (BitShift == 0) && (Info.RecordingMask == (uint)(ulong.MaxValue >> (64 - (int)Info.BitCount))))
 				Info.RecordingMask = 0;
 		} // DLSDynamicProperty
 		#endregion Constructors

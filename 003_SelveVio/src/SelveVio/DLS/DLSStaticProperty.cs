@@ -19,14 +19,14 @@ namespace SelveVio.DLS
 	{
 		private DLSStatusBlockProperty _StatusBlockProperty = null;
 		private List<DLSStaticProperty> _Children = null;
-		private int[] Dimensions;
+		private int[] Dimensions = new int[0];
 		private int ArrayElementCount;
 		private int BlockIndex;
 		private int BlockOffset;
 		private int BitShift;
 		private uint _BitMask = 0;
 		private double _QuantisationOffset;
-		private double _QuantisationGain;
+		private double _QuantisationGain = 1.0;
 
 		internal DLSStatusBlockProperty StatusBlockProperty
 		{

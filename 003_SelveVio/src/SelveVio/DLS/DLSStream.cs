@@ -341,7 +341,7 @@ namespace SelveVio.DLS
         }
         // A trigger stamp already used for a lap change is replaced by the chunk stamp, so an old
         // trigger cannot shift the lap twice.
-        if (lTimeStamp == 0 || RawDataSource.LapTriggerTimeStamp <= LastAddedLapTriggerTime)
+        if (lTimeStamp == 0 || lTimeStamp <= LastAddedLapTriggerTime)
         {
           lTimeStamp = lDataSource.ChunkTimeStamp;
         }
@@ -495,6 +495,10 @@ namespace SelveVio.DLS
     {
       try
       {
+        // A retried load starts again from empty lists, so nothing is added twice.
+        _Blocks.Clear();
+        _MeasBlocks.Clear();
+        _Properties.Clear();
         _Properties.Add(StaticPrevious);
         _Properties.Add(StaticCurrent);
         _Properties.Add(DynamicPrevious);

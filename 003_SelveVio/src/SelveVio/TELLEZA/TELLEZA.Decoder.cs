@@ -60,7 +60,8 @@ namespace SelveVio.TELLEZA
         {
             // The counter is read and reset in one atomic step, so packets counted by the receiver
             // thread in the meantime are not lost.
-            var packetCntInSec = Stream == null ? 0 : Interlocked.Exchange(ref Stream.PacketCount, 0);
+            var stream = Stream;
+            var packetCntInSec = stream == null ? 0 : Interlocked.Exchange(ref stream.PacketCount, 0);
             this.PacketAverage.Push(packetCntInSec);
         }
 
@@ -126,6 +127,8 @@ namespace SelveVio.TELLEZA
             base.AfterActiveStreamChanged(prevStream);
             if (ActiveStream != null)
             {
+                // The recording of a previous stream ends before the new one replaces it.
+                this.Stream?.Dispose();
                 this.Stream = new TELLEZAStream(this.Car, ActiveStream as DLSStream);
                 // Recording starts before listeners hear of it, so BeginRecording handlers find
                 // the new stream already recording.

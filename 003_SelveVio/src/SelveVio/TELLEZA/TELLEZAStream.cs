@@ -205,13 +205,13 @@ namespace SelveVio.TELLEZA
 
     public void Dispose()
     {
-      // EndRecording must run while WdsCarStream is still attached; the handlers are removed
-      // afterwards so no chunk reaches the disposed file.
-      EndRecording();
+      // The handlers are removed before EndRecording disposes the file and detaches WdsCarStream,
+      // so no chunk or block reaches them afterwards.
       Stream.ChunkReceived -= Stream_ChunkReceived;
       Stream.BlockReceived -= Stream_BlockReceived;
       Stream.BeginOfLap -= Stream_BeginOfLap;
       Stream.EndOfLap -= Stream_EndOfLap;
+      EndRecording();
       Stream = null;
     }
 

@@ -235,6 +235,8 @@ namespace SelveVio.Telemetry
         var e = new MessageEventArgs(obj, messageData.Length, State);
         MessageMonitor?.Invoke(this, e);
         _MessageReceived?.Invoke(this, e);
+        // The service has served this connection, so its close is a plain disconnect, not TokenInUse.
+        WebSocketTaskActive = true;
       }
       catch (Exception e)
       {

@@ -21,9 +21,6 @@ namespace SelveVio.DirectLink.TELLEZA
         internal override void OnReceived(WebSocketClient webSocketClient, WebSocketClient.MessageEventArgs messageEventArgs)
         {
             var car = webSocketClient.UpdateCarDictionary<TELLEZACarInfo>(Name);
-            // Parsed before the emptiness check below, so a null or non-hex identifier throws here
-            // before anything is logged.
-            car.SetDcpConfig(ulong.Parse(DcpIdent, NumberStyles.HexNumber), Payload);
 
             if (DcpIdent.IsEmpty() || Payload is null || Payload.Length == 0)
             {
@@ -31,6 +28,8 @@ namespace SelveVio.DirectLink.TELLEZA
             }
             else
             {
+                // A non-hex identifier throws here before anything is logged.
+                car.SetDcpConfig(ulong.Parse(DcpIdent, NumberStyles.HexNumber), Payload);
                 Logging.Write(car.Name + " -  TELLEZADcpConfig received (Identifier: " + DcpIdent + ")", ConsoleColor.Green);
             }
 
