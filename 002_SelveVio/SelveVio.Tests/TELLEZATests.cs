@@ -184,6 +184,17 @@ namespace SelveVio.Tests
         }
 
         [Fact]
+        public void ChangedListenIPIsTakenByTheRunningStream()
+        {
+            StartWithDcp();
+            var car = Car.Clone();
+            car.ListenOnIP = "127.0.0.2";
+            Service.Config.AddCar(car);
+            // The receiver has left 127.0.0.1 for the new address
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, Car.ListenOnPort));
+        }
+
+        [Fact]
         public void PartitionedFrameOutOfOrderIsReassembledAndALostPartDropsOnlyThatFrame()
         {
             StartWithDcp();

@@ -68,12 +68,13 @@ namespace SelveVio.TELLEZA
         internal override IRawDataSource RawDataSource => this.Receiver;
         internal TELLEZAReceiver Receiver { get; private set; }
         internal ushort ListenOnPort { get => _ListenOnPort; set => ApplyPropertyValue(ref _ListenOnPort, value); }
-        internal string ListenOnIP;
+        internal string ListenOnIP { get => _ListenOnIP; set => ApplyPropertyValue(ref _ListenOnIP, value); }
 
         internal int UdpPacketCount;
         internal int UdpPacketLostCount;
 
         private ushort _ListenOnPort;
+        private string _ListenOnIP = "0.0.0.0";
 
         /// <summary>
         /// A null or empty value, or none set, selects a StreamConfigs folder under the system temp path instead.
@@ -173,7 +174,7 @@ namespace SelveVio.TELLEZA
         {
             // Boxing is involved for value types; a null reference member would throw here.
             if (member.Equals(value)) return;
-            // While started, changing the value restarts the receiver so the new port is used.
+            // While started, changing the value restarts the receiver so the new address is used.
             if (IsStarted == false) { member = value; return; }
             OnStop();
             member = value;
