@@ -88,34 +88,7 @@ public class ExternalTelemetryTests
     }
 
     [Fact]
-    public void ExtCarSkipsMalformedSampleGroups()
-    {
-        var car = StartExtCar(false);
-        try
-        {
-            using var sender = new ExtSender(car.ListenOnPort, false);
-            sender.SendDcpConfig(DcpJson);
-            WaitFor(() => ((ICar)car).CurrentStream != null);
-            sender.SendSampleGroup(0, Sample(0, 1, 0));
-            sender.SendSampleGroup(7, Sample(100, 2, 0));              // unknown group
-            sender.SendSampleGroup(0, [.. Sample(200, 3, 0), 0]);      // size mismatch
-            sender.SendSampleGroup(0, Sample(300, 4, 0), endMark: 0x00); // end mark missing
-            sender.Send([0x01, 0x02, 0x03]);                          // no command
-            sender.SendSampleGroup(0, Sample(400, 5, 0));
-
-            var stream = ((ICar)car).CurrentStream;
-            WaitFor(() => Values(stream, "speed").Length == 2);
-            Thread.Sleep(200);
-            Assert.Equal([1f, 5f], Values(stream, "speed"));
-        }
-        finally
-        {
-            car.Stop().Wait();
-        }
-    }
-
-    [Fact]
-    public void ExtCarPlacesTheQualityBlockAfterAFirstRecordAtZero()
+    public void ExtCarSkipsMalformedSampleGroupsAndPlacesTheQualityBlockAfterAFirstRecordAtZero()
     {
         var car = StartExtCar(false);
         try
@@ -127,6 +100,16 @@ public class ExternalTelemetryTests
             WaitFor(() => car.CurrentStream.PacketCount == 1);
             ((IWdsCar)car).UpdateStatistics();
             Assert.InRange((double)((ICar)car).CurrentTimestamp, 0, 60);
+            sender.SendSampleGroup(7, Sample(100, 2, 0));              // unknown group
+            sender.SendSampleGroup(0, [.. Sample(200, 3, 0), 0]);      // size mismatch
+            sender.SendSampleGroup(0, Sample(300, 4, 0), endMark: 0x00); // end mark missing
+            sender.Send([0x01, 0x02, 0x03]);                          // no command
+            sender.SendSampleGroup(0, Sample(400, 5, 0));
+
+            var stream = ((ICar)car).CurrentStream;
+            WaitFor(() => Values(stream, "speed").Length == 2);
+            Thread.Sleep(200);
+            Assert.Equal([1f, 5f], Values(stream, "speed"));
         }
         finally
         {
