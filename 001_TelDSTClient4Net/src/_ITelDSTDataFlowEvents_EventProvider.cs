@@ -29,7 +29,7 @@ internal sealed partial class _ITelDSTDataFlowEvents_EventProvider :
 
     private void Init()
     {
-        IConnectionPoint result = null;
+        IConnectionPoint connectionPoint = null;
         Guid guid = new Guid(new byte[]
         {
             49,
@@ -50,8 +50,8 @@ internal sealed partial class _ITelDSTDataFlowEvents_EventProvider :
             64
         });
         ((IConnectionPointContainer)this.m_wkConnectionPointContainer.Target).FindConnectionPoint(
-            ref guid, out result);
-        this.m_ConnectionPoint = (IConnectionPoint)result;
+            ref guid, out connectionPoint);
+        this.m_ConnectionPoint = connectionPoint;
         this.m_aEventSinkHelpers = new ArrayList();
     }
 
@@ -61,22 +61,22 @@ internal sealed partial class _ITelDSTDataFlowEvents_EventProvider :
       add
         {
             _ITelDSTDataFlowEvents_SinkHelper
-            _ITelDSTDataFlowEvents_SinkHelper; int cookie;
+            sinkHelper; int cookie;
             lock(this) {
                 // The connection point is null before the first add and after the last remove, so
                 // it is found again on demand.
                 if (this.m_ConnectionPoint == null) {
                     this.Init();
                 }
-                _ITelDSTDataFlowEvents_SinkHelper = new
+                sinkHelper = new
                 _ITelDSTDataFlowEvents_SinkHelper();
                 cookie = 0;
                 // Every subscriber gets its own sink and cookie. The cookie is kept on the sink
                 // because Unadvise needs it on removal.
-                this.m_ConnectionPoint.Advise(_ITelDSTDataFlowEvents_SinkHelper, out cookie);
-                _ITelDSTDataFlowEvents_SinkHelper.m_dwCookie = cookie;
-                _ITelDSTDataFlowEvents_SinkHelper.m_EventDelegate = value;
-                this.m_aEventSinkHelpers.Add(_ITelDSTDataFlowEvents_SinkHelper);
+                this.m_ConnectionPoint.Advise(sinkHelper, out cookie);
+                sinkHelper.m_dwCookie = cookie;
+                sinkHelper.m_EventDelegate = value;
+                this.m_aEventSinkHelpers.Add(sinkHelper);
             }
         }
       remove
@@ -84,31 +84,31 @@ internal sealed partial class _ITelDSTDataFlowEvents_EventProvider :
             lock(this) {
                 // The list is null in those same states, and remove then does nothing.
                 if (this.m_aEventSinkHelpers != null) {
-                    int num = this.m_aEventSinkHelpers.Count;
-                    for (int i = 0; i < num; i++)
+                    int sinkCount = this.m_aEventSinkHelpers.Count;
+                    for (int i = 0; i < sinkCount; i++)
                     {
                           
                         _ITelDSTDataFlowEvents_SinkHelper
-                        _ITelDSTDataFlowEvents_SinkHelper = (_ITelDSTDataFlowEvents_SinkHelper)this.m_aEventSinkHelpers[i];
+                        sinkHelper = (_ITelDSTDataFlowEvents_SinkHelper)this.m_aEventSinkHelpers[i];
                         // Subscribers are matched by delegate equality, and only the first match
                         // is removed. A handler added twice needs two removes.
-                        if (_ITelDSTDataFlowEvents_SinkHelper.m_EventDelegate != null &&
-                            _ITelDSTDataFlowEvents_SinkHelper.m_EventDelegate.Equals(value))
+                        if (sinkHelper.m_EventDelegate != null &&
+                            sinkHelper.m_EventDelegate.Equals(value))
                         {
                             this.m_aEventSinkHelpers.RemoveAt(i);
                             this.m_ConnectionPoint.Unadvise(
-                                _ITelDSTDataFlowEvents_SinkHelper.m_dwCookie);
-                            // num is the count taken before RemoveAt, so num <= 1 means the last
+                                sinkHelper.m_dwCookie);
+                            // sinkCount is taken before RemoveAt, so sinkCount <= 1 means the last
                             // subscriber just left. The connection point is then released and both
                             // fields are nulled, so the next add calls Init again.
-                            if (num <= 1)
+                            if (sinkCount <= 1)
                             {
                                 Marshal.ReleaseComObject(this.m_ConnectionPoint);
                                 this.m_ConnectionPoint = null;
                                 this.m_aEventSinkHelpers = null;
                             }
 
-                            // Stop here because RemoveAt has shifted the list and num is no longer
+                            // Stop here because RemoveAt has shifted the list and sinkCount is no longer
                             // its count.
                             break;
                         }
