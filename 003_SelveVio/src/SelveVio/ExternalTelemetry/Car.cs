@@ -219,14 +219,14 @@ public class Car : TraceableObject, IWdsCar, Data.IDataSourceOwner
                     while ((count = (client ?? listener).Receive(buffer)) > 0)
                     {
                         Interlocked.Add(ref BytesReceived, count);
-                        gq.AppendBytes(buffer.AsSpan(0, count));
+                        analyzer.AppendBytes(buffer.AsSpan(0, count));
                     }
                 }
                 catch (Exception ex) when (ex is ObjectDisposedException || ex is SocketException)
                 {
                 }
                 // A new TCP sender starts with a clean analyzer.
-                gq.Reset();
+                analyzer.Reset();
             }
         }
 

@@ -11,8 +11,8 @@ namespace SelveVio.Telemetry
     public abstract class DataSourceImpl<T> : TraceableObject, IDataSource where T : DataSourceImpl<T>, new()
     {
         private protected IDataSourceOwner Car { get; private set; }
-        private protected IStreamAnalyzer gq;
-        private protected IStreamAnalyzer Analyzer => gq;
+        private protected IStreamAnalyzer analyzer;
+        private protected IStreamAnalyzer Analyzer => analyzer;
         private protected int BytesReceived;
         private int PacketsReceived, LastBytesReceived, LastPacketsReceived;
         private DateTime StatisticsTimeUtc = DateTime.UtcNow;
@@ -47,8 +47,8 @@ namespace SelveVio.Telemetry
             if (IsStarted)
                 return;
             Car = carImpl;
-            gq = carImpl.CreateStreamAnalyzer(this);
-            if (gq is StreamAnalyzer streamAnalyzer)
+            analyzer = carImpl.CreateStreamAnalyzer(this);
+            if (analyzer is StreamAnalyzer streamAnalyzer)
             {
                 streamAnalyzer.DataReceived += (s, e) =>
                 {
@@ -65,8 +65,8 @@ namespace SelveVio.Telemetry
             catch (Exception ex)
             {
                 Logging.Write($"{Car.Name}: cannot start data source {GetType().Name}", ex, false);
-                gq?.Dispose();
-                gq = null;
+                analyzer?.Dispose();
+                analyzer = null;
             }
         }
 
@@ -76,8 +76,8 @@ namespace SelveVio.Telemetry
                 return;
             IsStarted = false;
             await OnStop().ConfigureAwait(false);
-            gq?.Dispose();
-            gq = null;
+            analyzer?.Dispose();
+            analyzer = null;
         }
 
         void IDataSource.UpdateStatistics()

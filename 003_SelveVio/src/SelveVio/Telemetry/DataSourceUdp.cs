@@ -92,7 +92,7 @@ namespace SelveVio.Telemetry
 					// Counts payload bytes only; Interlocked keeps the total consistent for
 					// readers on other threads.
 					_ = Interlocked.Add(ref BytesReceived, buffer.Length);
-					gq.AppendBytes(buffer);
+					analyzer.AppendBytes(buffer);
 				}
 				catch (Exception ex)
 				{

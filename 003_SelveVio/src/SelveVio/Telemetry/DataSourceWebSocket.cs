@@ -72,7 +72,7 @@ namespace SelveVio.Telemetry
 			if (e.JsonObject is TelemetryStreamingData streamingData && streamingData.Payload != null)
 			{
 				_ = System.Threading.Interlocked.Add(ref BytesReceived, streamingData.Payload.Length);
-				gq?.AppendBytes(streamingData.Payload);
+				analyzer?.AppendBytes(streamingData.Payload);
 			}
 			else if (e.JsonObject is IniFileTransfer && Car.EnableAutoIniFileContent && !Car.IniFileContent.AsSpan().SequenceEqual(CarInfo.IniFileContent))
 			{
