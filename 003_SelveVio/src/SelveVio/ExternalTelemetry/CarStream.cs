@@ -416,7 +416,7 @@ internal class CarStream
 		if (LapBeaconTimestamp != uint.MaxValue && LapNoReceived && OutingNoReceived)
 		{
 			// finish timestamp block recording
-			var timestamp2 = LapBeaconTimestamp;
+			var lapBeaconTimestamp = LapBeaconTimestamp;
 			LapBeaconTimestamp = uint.MaxValue;
 			LapNoReceived = false;
 			OutingNoReceived = false;
@@ -426,15 +426,15 @@ internal class CarStream
 			lapData.OutingNo = OutingNo;
 			lapData.LapNo = LapNo;
 
-			Span<sLapBeaconBlock> block2 = stackalloc sLapBeaconBlock[] { new() };
-			block2[0].LapNo = LapNo;
-			block2[0].OutingNo = OutingNo;
-			block2[0].LapTrig = 1;
-			AppendData(lapBlock, timestamp2, block2.AsBytes()); // append rising edge to LAP block
-			block2[0].LapTrig = 0;
+			Span<sLapBeaconBlock> lapBeaconBlock = stackalloc sLapBeaconBlock[] { new() };
+			lapBeaconBlock[0].LapNo = LapNo;
+			lapBeaconBlock[0].OutingNo = OutingNo;
+			lapBeaconBlock[0].LapTrig = 1;
+			AppendData(lapBlock, lapBeaconTimestamp, lapBeaconBlock.AsBytes()); // append rising edge to LAP block
+			lapBeaconBlock[0].LapTrig = 0;
 			// The falling edge is one raw tick after the rising edge, so laptrig shows a pulse of
 			// one tick.
-			AppendData(lapBlock, timestamp2 + 1, block2.AsBytes()); // append falling edge to LAP block
+			AppendData(lapBlock, lapBeaconTimestamp + 1, lapBeaconBlock.AsBytes()); // append falling edge to LAP block
 			PreviousLap.SendIfComplete(Car.Service, Car, WdsCarStream);
 		}
 
