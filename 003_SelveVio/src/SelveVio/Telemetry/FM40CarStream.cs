@@ -265,7 +265,7 @@ public abstract class FM40CarStream : IWdsCarStream, IDisposable
 	/// 2 bytes, matching the 16-bit quality channel.
 	/// </summary>
 	[StructLayout(LayoutKind.Sequential, Pack = 1)]
-	struct sStatisticdDataBlock
+	struct sStatisticDataBlock
     {
         public short Quality;
     }
@@ -362,10 +362,10 @@ public abstract class FM40CarStream : IWdsCarStream, IDisposable
             var currTimeStamp = carImpl.CurrTimeStamp
                 + (uint)(nowUtc.Subtract(carImpl.CurrTimeStampRealTimeUtc).TotalSeconds / (TimeChannelDef?.Gain ?? 0.001));
             var statisticBlock = Blocks[StatisticBlockDef.Id];
-            Span<sStatisticdDataBlock> statisticdDataBlocks = stackalloc sStatisticdDataBlock[1];
-            ((int)carImpl.BlocksPerSec).AssignTo(out statisticdDataBlocks[0].Quality);
+            Span<sStatisticDataBlock> statisticDataBlocks = stackalloc sStatisticDataBlock[1];
+            carImpl.BlocksPerSec.AssignTo(out statisticDataBlocks[0].Quality);
             
-            AppendData(currTimeStamp, 0, statisticBlock, statisticdDataBlocks.AsBytes());
+            AppendData(currTimeStamp, 0, statisticBlock, statisticDataBlocks.AsBytes());
             StatisticBlockDateTimeUtc = nowUtc;
         }
     }
