@@ -104,8 +104,7 @@ namespace SelveVio.Telemetry
         {
             get
             {
-                var dataSources = DataSources.ToArray();
-                return dataSources;
+                return DataSources.ToArray();
             }
             set
             {
@@ -533,10 +532,8 @@ namespace SelveVio.Telemetry
     {
         internal override SampleIndexType AppendChannelData()
         {
-            var data = Buffer;
-
             foreach (var channel in Channels.Cast<WdsFM40Channel>())
-                channel.AppendData(Samples, data);
+                channel.AppendData(Samples, Buffer);
 
             return base.AppendChannelData();
         }
@@ -629,7 +626,7 @@ namespace SelveVio.Telemetry
                     int cacheReadStart = (int)(seek - cacheStart);
                     // Example with a page of 4096 bytes: cacheStart 8192, seek 8200, localEndByte
                     // 8300 gives Min(4096, 108) - 8 = 100 bytes.
-                    int cacheReadLen = Math.Min((int)WdsCarStream.BinaryDataPageSize, (int)(localEndByte - cacheStart)) - cacheReadStart;
+                    int cacheReadLen = Math.Min(WdsCarStream.BinaryDataPageSize, (int)(localEndByte - cacheStart)) - cacheReadStart;
 
                     copyDataTo(
                         ChannelBase.SampleFromOffset(this.BitSize, seek),
@@ -644,7 +641,7 @@ namespace SelveVio.Telemetry
                     // Each cluster holds exactly one page, so the page index is the byte offset
                     // divided by the page size, e.g. offset 5000 with 4096-byte pages is cluster
                     // 1, starting at 4096.
-                    long cluster = (long)(seek / WdsCarStream.BinaryDataPageSize);
+                    long cluster = seek / WdsCarStream.BinaryDataPageSize;
                     long clusterStart = cluster * WdsCarStream.BinaryDataPageSize;
                     // Clusters is appended from the recording side, so it is read under the same
                     // lock used in AppendData.
@@ -656,7 +653,7 @@ namespace SelveVio.Telemetry
                     int clusterReadStart = (int)(seek - clusterStart);
                     // The read stops at the page end or at localEndByte, whichever is nearer; the
                     // loop then continues with the next cluster or the cache.
-                    int clusterReadLen = Math.Min((int)WdsCarStream.BinaryDataPageSize - clusterReadStart, (int)(localEndByte - seek));
+                    int clusterReadLen = Math.Min(WdsCarStream.BinaryDataPageSize - clusterReadStart, (int)(localEndByte - seek));
 
                     copyDataTo(
                         ChannelBase.SampleFromOffset(this.BitSize, seek),
