@@ -44,7 +44,7 @@ partial class WinTaxDataSource : Data.DataSourceImpl<WinTaxDataSource>, IStreamA
         // OnStop can await it.
         new Thread(() =>
         {
-            RunAquisition(StopAcquisition.Token);
+            RunAcquisition(StopAcquisition.Token);
             taskCompletionSource.SetResult(0);
         }).Start();
     }
@@ -56,7 +56,7 @@ partial class WinTaxDataSource : Data.DataSourceImpl<WinTaxDataSource>, IStreamA
         return AcquisitionTask;
     }
 
-    public void RunAquisition(CancellationToken stopThread)
+    public void RunAcquisition(CancellationToken stopThread)
     {
         bool initDcpConfig = true;
         WinTaxDataFlow? DataFlow = null;
@@ -66,7 +66,7 @@ partial class WinTaxDataSource : Data.DataSourceImpl<WinTaxDataSource>, IStreamA
             DataFlow.StartAcquisition(Car);
 
             int totalFrames = 0;
-            DateTime lastTableAcqisition = DateTime.Now;
+            DateTime lastTableAcquisition = DateTime.Now;
 
             while (stopThread.IsCancellationRequested == false)
             {
@@ -94,19 +94,20 @@ partial class WinTaxDataSource : Data.DataSourceImpl<WinTaxDataSource>, IStreamA
 
                 if (lapTriggerTimestamp.IsValid && Car.CurrentStream != null)
                 {
-                    // Converted from 100 ns units with a divisor of 10000, giving ms.
+                    // Converted from 100 ns units to 10000 ticks per second (0.1 ms), the timestamp
+                    // resolution of the sample groups.
                     Car.CurrentStream.ForceLapTriggerTimestamp = lapTriggerTimestamp.ToUInt32(10000);
                 }
 
                 if (totalFrames != newTotalFrames)
                 {
                     totalFrames = newTotalFrames;
-                    lastTableAcqisition = DateTime.Now;
+                    lastTableAcquisition = DateTime.Now;
                 }
 
                 // More data is expected until frames have stopped for twice BackFillDelay, but at
                 // least 5 s; with the default 0.3 the 5 s floor applies.
-                bool moreDataExpected = (DateTime.Now - lastTableAcqisition).TotalSeconds < Math.Max(Car.BackFillDelay * 2, 5);
+                bool moreDataExpected = (DateTime.Now - lastTableAcquisition).TotalSeconds < Math.Max(Car.BackFillDelay * 2, 5);
                 GetAndForwardChannelValues(DataFlow!, moreDataExpected);
             }
         }
