@@ -15,11 +15,11 @@ internal class SampleGroup : ExternalTelemetry.SampleGroup
         foreach (ChannelDefinition channelDef in channelDefs)
             channelDef.SampleGroupId = groupId;
 
-        ChannelDefinition channelDef1 = channelDefs.First();
-        int sampleRate = channelDef1.SampleRate;
-        tTimestamp firstTimestamp = new(channelDef1.Channel!.TimeStartOffset / 1e9);
+        ChannelDefinition firstChannelDef = channelDefs.First();
+        int sampleRate = firstChannelDef.SampleRate;
+        tTimestamp firstTimestamp = new(firstChannelDef.Channel!.TimeStartOffset / WinTaxDataFlow.BASE_NS);
         // Period in 0.1 us ticks, e.g. 100 Hz gives 100000; a sample rate of 0 throws.
-        tTimestamp samplePeriod = new((ulong)(10000000 / sampleRate)); // in 0.1us
+        tTimestamp samplePeriod = new((ulong)(tTimestamp.Resolution / sampleRate)); // in 0.1us
 
         Id = (ushort)groupId;
         // Resolution 10000 makes one timestamp tick 0.1 ms.

@@ -66,7 +66,7 @@ class WinTaxDataFlow : IDisposable
     public void UpdateAcquisitionStatus()
     {
         object acquisitionStatus = DataFlow.GetAcquisitionStatus();
-        AcqStatusBits = (uint)(int)DataFlow.AcquisitionStatusBitmask;
+        AcqStatusBits = (uint)DataFlow.AcquisitionStatusBitmask;
 
         if (acquisitionStatus is IList statusList)
         {
@@ -92,7 +92,7 @@ class WinTaxDataFlow : IDisposable
         {
             int index = -1;
             object data = null!;
-            LapProperties.GetPropertyIndex("Value", name, ref index);
+            LapProperties.GetPropertyIndex(LapProperty.TYPE_VALUE, name, ref index);
             // Missing or failing properties give default(T), e.g. 0.0 for double.
             if (index == -1) return default(T)!;
             LapProperties.GetPropertyData(index, ref data);
@@ -133,10 +133,10 @@ class WinTaxDataFlow : IDisposable
             double timestamp_calc = lapTimeBefore + frames * DST_FRAME_RATE_NS - lapTimeAfter;
             LapTriggerReceived = false;
             // Dividing nanoseconds by 100 gives 100 ns units, e.g. 6e9 ns becomes 60,000,000.
-            lapTriggerTimestamp = new tTimestamp((ulong)((double)timestamp / 100));
+            lapTriggerTimestamp = new tTimestamp((ulong)(timestamp / 100));
         }
     }
 
-    public double DeferredSecondFilled { get { return GetLapProperty<double>("DeferredSecondFilled"); } }
+    public double DeferredSecondFilled { get { return GetLapProperty<double>(LapProperty.DeferredSecondFilled); } }
 
 }
