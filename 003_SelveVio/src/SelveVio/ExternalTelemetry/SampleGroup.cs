@@ -152,7 +152,7 @@ internal class SampleGroup
                 channelDef.Id = channelDef.Name;
 
             // Create raw data references for each channel
-            channelDef.RawData = RawData.Get(channelDef.Type, (ulong)channelDef.RecordingMask);
+            channelDef.RawData = RawData.Get(channelDef.Type, channelDef.RecordingMask);
         }
     }
 

@@ -22,7 +22,7 @@ internal static class SwapExtensions
     public static uint Swap(this uint value)
     {
         // Reverses all four bytes, e.g. 0x11223344 becomes 0x44332211.
-        return (uint)((value << 24) | ((value & 0xff00) << 8) | ((value & 0xff0000) >> 8) | (value >> 24));
+        return (value << 24) | ((value & 0xff00) << 8) | ((value & 0xff0000) >> 8) | (value >> 24);
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
