@@ -8,9 +8,9 @@ internal static partial class Compression
 	/// Transposes records so byte k of every record lands in block k, each block count bytes long;
 	/// e.g. 3 records of 2 bytes become 0,2,4 then 1,3,5.
 	/// </summary>
-	private static void SortBytesX(byte[] dst, byte[] src, int bytes, uint RECORDSIZE)
+	private static void SortBytesX(byte[] dst, byte[] src, int bytes, uint recordSize)
 	{
-		long count = bytes / RECORDSIZE;
+		long count = bytes / recordSize;
 
 		int i = 0;
 		int j = 0;
@@ -19,7 +19,7 @@ internal static partial class Compression
 		{
 			int ofs = i;
 
-			for (uint k = 0; k < RECORDSIZE; k++)
+			for (uint k = 0; k < recordSize; k++)
 			{
 				dst[ofs] = src[j];
 
@@ -35,9 +35,9 @@ internal static partial class Compression
 	/// <summary>
 	/// Inverse of SortBytesX: gathers byte k of each record back from block k.
 	/// </summary>
-	private static void UnsortBytesX(byte[] dst, byte[] src, int bytes, uint RECORDSIZE)
+	private static void UnsortBytesX(byte[] dst, byte[] src, int bytes, uint recordSize)
 	{
-		long count = bytes / RECORDSIZE;
+		long count = bytes / recordSize;
 
 		int i = 0;
 		int j = 0;
@@ -46,7 +46,7 @@ internal static partial class Compression
 		{
 			int ofs = i;
 
-			for (uint k = 0; k < RECORDSIZE; k++)
+			for (uint k = 0; k < recordSize; k++)
 			{
 				dst[j] = src[ofs];
 
@@ -133,13 +133,13 @@ internal static partial class Compression
 			return;
 		}
 
-		var tmp = new byte[dstSize];
-		ZIPUncompress(tmp, ref dstSize, src, srcSize);
-		var tmp1 = new byte[dstSize];
+		var sortedBytes = new byte[dstSize];
+		ZIPUncompress(sortedBytes, ref dstSize, src, srcSize);
+		var unsortedBytes = new byte[dstSize];
 		// Wider samples were byte-sorted before compression and must be unsorted after inflating.
-		UnsortBytes(tmp1, tmp, dstSize, bitSize);
-		using var stream1 = new MemoryStream(tmp1);
-		dst.Read(dstOffset, dstSize, stream1);
+		UnsortBytes(unsortedBytes, sortedBytes, dstSize, bitSize);
+		using var unsortedStream = new MemoryStream(unsortedBytes);
+		dst.Read(dstOffset, dstSize, unsortedStream);
 	}
 	public static Stream OpenZipStream(byte[] data) => OpenZipStream(new MemoryStream(data, false));
 
