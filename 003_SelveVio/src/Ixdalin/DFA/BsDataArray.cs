@@ -136,10 +136,10 @@ internal class DataArrayInt8 : DataArray
 	/// </summary>
 	protected override void ToggleRawDataSign(Span<byte> dataPtr)
 	{
-		var tmp = MemoryMarshal.Cast<byte, sbyte>(dataPtr);
+		var samples = MemoryMarshal.Cast<byte, sbyte>(dataPtr);
 
-		for (int i = 0; i < tmp.Length; i++)
-			tmp[i] -= sbyte.MinValue;
+		for (int i = 0; i < samples.Length; i++)
+			samples[i] -= sbyte.MinValue;
 	}
 
 	public override void SetRawValue(SampleIndexRO index, double rawValue) => Data[index] = (sbyte)((sbyte)rawValue - sbyte.MinValue);
@@ -212,10 +212,10 @@ internal class DataArrayInt16 : DataArray
 
 	protected override void ToggleRawDataSign(Span<byte> dataPtr)
 	{
-		var tmp = MemoryMarshal.Cast<byte, short>(dataPtr);
+		var samples = MemoryMarshal.Cast<byte, short>(dataPtr);
 
-		for (int i = 0; i < tmp.Length; i++)
-			tmp[i] -= short.MinValue;
+		for (int i = 0; i < samples.Length; i++)
+			samples[i] -= short.MinValue;
 	}
 }
 
@@ -241,10 +241,10 @@ internal class DataArrayInt32 : DataArray
 
 	protected override void ToggleRawDataSign(Span<byte> dataPtr)
 	{
-		var tmp = MemoryMarshal.Cast<byte, int>(dataPtr);
+		var samples = MemoryMarshal.Cast<byte, int>(dataPtr);
 
-		for (int i = 0; i < tmp.Length; i++)
-			tmp[i] -= int.MinValue;
+		for (int i = 0; i < samples.Length; i++)
+			samples[i] -= int.MinValue;
 	}
 
 	public override DarabDataType DataType => DarabDataType.Signed;
@@ -330,10 +330,10 @@ internal class DataArrayInt64 : DataArray
 
 	protected override void ToggleRawDataSign(Span<byte> dataPtr)
 	{
-		var tmp = MemoryMarshal.Cast<byte, long>(dataPtr);
+		var samples = MemoryMarshal.Cast<byte, long>(dataPtr);
 
-		for (int i = 0; i < tmp.Length; i++)
-			tmp[i] -= long.MinValue;
+		for (int i = 0; i < samples.Length; i++)
+			samples[i] -= long.MinValue;
 	}
 }
 

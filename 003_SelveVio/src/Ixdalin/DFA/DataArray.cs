@@ -70,8 +70,7 @@ public abstract class DataArray
 	/// </summary>
 	internal void SetRawBytes(int dstOffset, ReadOnlySpan<byte> srcData)
 	{
-		var dstSpan = DataPtr;
-		srcData.CopyTo(dstSpan.Slice(dstOffset));
+		srcData.CopyTo(DataPtr.Slice(dstOffset));
 
 		if (DataType == DarabDataType.Signed)
 			ToggleRawDataSign(DataPtr.Slice(dstOffset, srcData.Length));
