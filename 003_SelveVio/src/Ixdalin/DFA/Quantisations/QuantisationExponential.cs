@@ -110,11 +110,11 @@ internal class QuantisationLogarithm : QuantisationVarParameters
 
 	public override double RawToPhysical(double rawValue)
 	{
-		double phiValue = P4IsZero
+		double phyValue = P4IsZero
 			? Math.Exp(((rawValue - P[6]) * P[5] - P[2]) / P[0]) / P[1]
 			: Math.Exp((P[2] / (rawValue - P[6]) - P[5]) / P[3]) / P[4];
 
-		return base.RawToPhysical(phiValue);
+		return base.RawToPhysical(phyValue);
 	}
 }
 

@@ -24,19 +24,19 @@ namespace Ixdalin.DFA.Quantisations
             RawDataCompareable = true;
             if (P.Length >= 4)
             {
-                Func<double, double, bool> __LE = (l, r) => (l <= r);
-                Func<double, double, bool> __BE = (l, r) => (l > r);
+                Func<double, double, bool> ascending = (l, r) => (l <= r);
+                Func<double, double, bool> descending = (l, r) => (l > r);
 
                 // The direction of each column is taken from its first and last entries, so a
                 // table may be ascending or descending.
-                Func<double, double, bool> __BE0 = P[0] <= P[^2] ? __LE : __BE;
-                Func<double, double, bool> __BE1 = P[1] <= P[^1] ? __LE : __BE;
+                Func<double, double, bool> rawInOrder = P[0] <= P[^2] ? ascending : descending;
+                Func<double, double, bool> physInOrder = P[1] <= P[^1] ? ascending : descending;
 
                 // Tables with fewer than two pairs keep the default of true; the loop stops at the
                 // first pair that breaks the order.
                 for (int i = 2; RawDataCompareable && i < P.Length; i += 2)
                 {
-                    RawDataCompareable = __BE0(P[i - 2], P[i]) && __BE1(P[i - 1], P[i + 1]);
+                    RawDataCompareable = rawInOrder(P[i - 2], P[i]) && physInOrder(P[i - 1], P[i + 1]);
                 }
             }
         }
