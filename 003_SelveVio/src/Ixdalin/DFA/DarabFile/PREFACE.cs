@@ -233,16 +233,16 @@ namespace Ixdalin.DFA.DarabFile
                 {
                     // Version 14 repeats the file indexes at 64-bit width. They replace the
                     // earlier values only when the comment offset has not moved backwards.
-                    FileIndex newComment = new(); ;
+                    FileIndex newComment = new();
                     reader.Read(out newComment, false);
-                    bool bEmbeddedStoreIsAcurate = newComment.Offset >= Comment.Offset;
-                    if (bEmbeddedStoreIsAcurate)
+                    bool bEmbeddedStoreIsAccurate = newComment.Offset >= Comment.Offset;
+                    if (bEmbeddedStoreIsAccurate)
                         Comment = newComment;
                     reader.Read(out EcuHeader, false);
                     reader.Read(out Signature, false);
                     reader.Read(out MuxInfo, false);
                     reader.Read(out ChannelInfo, false);
-                    if (bEmbeddedStoreIsAcurate)
+                    if (bEmbeddedStoreIsAccurate)
                         reader.Read(out EmbeddedStore, false);
                     else reader.Read(out newComment, false);
                     StatusBlockInfo.Length = reader.ReadInt64();
@@ -388,14 +388,14 @@ namespace Ixdalin.DFA.DarabFile
                     // takes it and the embedded store that follows.
                     FileIndex newComment = Comment;
                     writer.Write(newComment, false);
-                    bool bEmbeddedStoreIsAcurate = newComment.Offset >= Comment.Offset;
-                    if (bEmbeddedStoreIsAcurate)
+                    bool bEmbeddedStoreIsAccurate = newComment.Offset >= Comment.Offset;
+                    if (bEmbeddedStoreIsAccurate)
                         Comment = newComment;
                     writer.Write(EcuHeader, false);
                     writer.Write(Signature, false);
                     writer.Write(MuxInfo, false);
                     writer.Write(ChannelInfo, false);
-                    if (bEmbeddedStoreIsAcurate)
+                    if (bEmbeddedStoreIsAccurate)
                         writer.Write(EmbeddedStore, false);
                     else
                         writer.Write(newComment, false);

@@ -25,15 +25,15 @@ namespace Ixdalin.DFA.DarabFileWriter
         /// <summary>
         /// Rounds up to whole bytes, e.g. 3 samples of 12 bits give (36 + 7) / 8 = 5 bytes.
         /// </summary>
-        static int SamplesToBytes(long samples, uint BitCount)
+        static int SamplesToBytes(long samples, uint bitCount)
         {
-            return (int)((samples * BitCount + 7) / 8);
+            return (int)((samples * bitCount + 7) / 8);
         }
 
-        static SampleIndexType BytesToSamples(int bytes, uint BitCount)
+        static SampleIndexType BytesToSamples(int bytes, uint bitCount)
         {
             // Rounds down, so a trailing partial sample is not counted.
-            return (SampleIndexType)(bytes * 8 / BitCount);
+            return (SampleIndexType)(bytes * 8 / bitCount);
         }
 
 
@@ -166,7 +166,7 @@ namespace Ixdalin.DFA.DarabFileWriter
                     page = ms.ToArray();
             }
 
-            sPage p = new sPage { FileOffset = Writer.Reserve((long)page.Length), CompressedSize = page.Length };
+            sPage p = new sPage { FileOffset = Writer.Reserve(page.Length), CompressedSize = page.Length };
             Writer.Write(p.FileOffset, page);
             Pages.Add(p);
             ChannelDef.Samples += (int)RawDataSamples;

@@ -34,7 +34,7 @@ namespace Ixdalin.DFA.DarabFileWriter
             DCPBlockDef = dcpBlockDef;
 
             // e.g. a gain of 0.001 s gives 10000 ticks per raw step.
-            TimestampDivisor = (int)(1e7 * channelDef.Gain);
+            TimestampDivisor = (int)(Timestamp.ResolutionDbl * channelDef.Gain);
             Channel = writer.CreateChannel(channelDef, this) as DarabFileWriterChannel;
         }
 
@@ -53,7 +53,7 @@ namespace Ixdalin.DFA.DarabFileWriter
             channelDef.ViewMax = double.MaxValue;
 
             // e.g. a resolution of 1000 per second gives 10000 ticks per raw step.
-            TimestampDivisor = (int)(10000000 / pidBlockDef.TimestampResolution);
+            TimestampDivisor = (int)(Timestamp.Resolution / pidBlockDef.TimestampResolution);
 
             Channel = writer.CreateChannel(channelDef, this) as DarabFileWriterChannel;
         }

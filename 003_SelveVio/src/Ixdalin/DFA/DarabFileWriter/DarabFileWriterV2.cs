@@ -66,7 +66,7 @@ namespace Ixdalin.DFA.DarabFileWriter
         public void Initialize()
         {
             Preface.Intro = "Darab v1.00.000";
-            Preface.Version = 17;
+            Preface.Version = PREFACE.PREFACE_VERSION_CURRENT;
             Preface.FileVersion = PREFACE.FILE_V09;
             Preface.UseCompression = true;
             Preface.MemoryVersion = MemoryVersion.MEMORY_4MB_READER;
