@@ -24,7 +24,7 @@ namespace AttributeSerializer {
 
     internal AttributeDataType Type {
       get {
-        return (AttributeDataType)(ushort)(Value >> 12);
+        return (AttributeDataType)(Value >> 12);
       }
     }
 

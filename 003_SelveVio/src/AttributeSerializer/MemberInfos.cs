@@ -48,7 +48,7 @@ namespace AttributeSerializer
                     }
                     // Only instance fields and properties (public or not) that carry
                     // SerializeFieldAttribute take part; static members are never read or written.
-                    var memberInfos =
+                    var fieldInfos =
                         from mi in (
                             from f in type.GetFields(
                                     System.Reflection.BindingFlags.NonPublic | 
@@ -78,7 +78,7 @@ namespace AttributeSerializer
 
                     // ToDictionary throws ArgumentException when two members share an AttrId, so
                     // attribute ids must be unique per type, fields and properties together.
-                    infos = new MemberInfos(type, Enumerable.Empty<Info>().Concat(memberInfos).Concat(propertyInfos).ToDictionary(f => f.AttrId, f => f));
+                    infos = new MemberInfos(type, Enumerable.Empty<Info>().Concat(fieldInfos).Concat(propertyInfos).ToDictionary(f => f.AttrId, f => f));
                     // The cache is keyed by the exact runtime type and entries are never removed,
                     // so each type is reflected at most once per process.
                     MemberInfosByType[type] = infos;

@@ -51,7 +51,7 @@ namespace AttributeSerializer {
     public bool UTF8Encoding {
       get {
         // Reference comparison: only the shared Encoding.UTF8 instance counts as UTF-8.
-        return (object)Encoding == (object)System.Text.Encoding.UTF8;
+        return Encoding == System.Text.Encoding.UTF8;
       }
       set {
         Encoding = value ? System.Text.Encoding.UTF8 : Constants.ANSIEncoding;
@@ -238,7 +238,7 @@ namespace AttributeSerializer {
     }
 
     internal void WriteBlob<T>(ushort attrId, T value) where T : class, new() {
-      WriteBlob(attrId, Ixdalin.Types.Extract.GetBytes((object)value));
+      WriteBlob(attrId, Ixdalin.Types.Extract.GetBytes(value));
     }
 
     internal void WriteStruct(ushort attrId, object value) {
