@@ -230,15 +230,15 @@ namespace System
         /// </summary>
         public static System.Text.RegularExpressions.Regex WildcardStringToRegex(this string wildcardPattern)
         {
-            string s1 = wildcardPattern;
+            string regexPattern = wildcardPattern;
             // The backslash comes first so the escapes added later are not escaped a second time.
             foreach (var s in new[] { @"\", @".", @"(", @")", @"[", @"]", @"?", @"^", @"$", @"+" })
             {
-                s1 = s1.Replace(s, @"\" + s);
+                regexPattern = regexPattern.Replace(s, @"\" + s);
             }
-            s1 = s1.Replace(@"*", @".*");
+            regexPattern = regexPattern.Replace(@"*", @".*");
             // The pattern is not anchored, so it matches anywhere inside the input.
-            return new System.Text.RegularExpressions.Regex(s1);
+            return new System.Text.RegularExpressions.Regex(regexPattern);
         }
     }
 
