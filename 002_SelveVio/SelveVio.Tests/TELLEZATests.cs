@@ -172,7 +172,7 @@ namespace SelveVio.Tests
             dcp.Deserialize(data);
             Assert.Equal(["speed", "rpm", "fuel"], dcp.ChannelGroups.Single().ChannelIds.Select(id => dcp.Channels.find(id)?.Name));
             var written = new MemoryStream();
-            using (var writer = new Writer(written, notAttOpt: false)) writer.Serialize(dcp);
+            using (var writer = new Writer(written, serializeDefaults: false)) writer.Serialize(dcp);
             Assert.Equal(written.ToArray(), data);
         }
 

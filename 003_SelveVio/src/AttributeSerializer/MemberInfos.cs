@@ -204,7 +204,7 @@ namespace AttributeSerializer
                         TypeSerializer.Serialize(this, serializer, value, true);
                 }
                 else if (memberValue != null)
-                    TypeSerializer.Serialize(this, serializer, memberValue, serializer.NotAttOpt);
+                    TypeSerializer.Serialize(this, serializer, memberValue, serializer.SerializeDefaults);
 
             }
 

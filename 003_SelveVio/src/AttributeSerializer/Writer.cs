@@ -78,14 +78,14 @@ namespace AttributeSerializer {
     }
 
     /// <summary>
-    /// UTF-8 writer that leaves the stream open; notAttOpt false leaves out members holding their
+    /// UTF-8 writer that leaves the stream open; serializeDefaults false leaves out members holding their
     /// default value.
     /// </summary>
-    public Writer(Stream stream, bool notAttOpt = true) : this(stream, new SerializerArgs { UTF8Encoding = true }, true) {
-      NotAttOpt = notAttOpt;
+    public Writer(Stream stream, bool serializeDefaults = true) : this(stream, new SerializerArgs { UTF8Encoding = true }, true) {
+      SerializeDefaults = serializeDefaults;
     }
 
-    internal readonly bool NotAttOpt;
+    internal readonly bool SerializeDefaults;
 
     public void Dispose() {
       Stream baseStream = _Writer.BaseStream;

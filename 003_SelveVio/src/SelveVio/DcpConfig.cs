@@ -127,7 +127,7 @@ namespace SelveVio
       }
       using (var stream = new MemoryStream())
       {
-        using (var writer = new Writer(stream, notAttOpt: false))
+        using (var writer = new Writer(stream, serializeDefaults: false))
         {
           writer.Serialize(this);
         }
