@@ -50,7 +50,7 @@ namespace SelveVio.Components.Shared
         await ProtectedSessionStore.SetAsync(SessionStoreEntry, _IsCollapsed);
     }
 
-    public async void ToogleAsync()
+    public async void ToggleAsync()
     {
       await SetIsCollapsedAsync(!IsCollapsed);
     }
@@ -68,7 +68,7 @@ namespace SelveVio.Components.Shared
       builder.AddAttribute(5, "CustomIconName", "oi oi-chevron-bottom ms-2");
       builder.AddAttribute(6, "Class", "justify-content-end");
       builder.AddAttribute(7, "aria-hidden", "true");
-      builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToogleAsync));
+      builder.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, ToggleAsync));
       builder.CloseComponent();
       builder.CloseElement();
       builder.AddMarkupContent(9, "\r\n");
