@@ -61,15 +61,15 @@ namespace SelveVio.Components.Pages.Monitor
                 MaintainAspectRatio = false,
             };
 
-            var gridColor = "#404040";
-            var tickColor = "#C0C0C0";
+            var tickColor = "#404040";
+            var gridColor = "#C0C0C0";
 
-            lineChartOptions.Scales.X.Ticks = new ChartAxesTicks { Color = gridColor, TicksAlignment = TicksAlignment.Center };
-            lineChartOptions.Scales.X.Grid = new ChartAxesGrid { Color = tickColor };
+            lineChartOptions.Scales.X.Ticks = new ChartAxesTicks { Color = tickColor, TicksAlignment = TicksAlignment.Center };
+            lineChartOptions.Scales.X.Grid = new ChartAxesGrid { Color = gridColor };
 
-            lineChartOptions.Scales.Y.Ticks = new ChartAxesTicks { Color = gridColor };
-            lineChartOptions.Scales.Y.Grid = new ChartAxesGrid { Color = tickColor };
-            lineChartOptions.Scales.Y.Title = new ChartAxesTitle { Text = "KB/s", Color = gridColor, Display = true };
+            lineChartOptions.Scales.Y.Ticks = new ChartAxesTicks { Color = tickColor };
+            lineChartOptions.Scales.Y.Grid = new ChartAxesGrid { Color = gridColor };
+            lineChartOptions.Scales.Y.Title = new ChartAxesTitle { Text = "KB/s", Color = tickColor, Display = true };
 
             lineChartOptions.Plugins.Legend.Display = false;
 
@@ -187,9 +187,9 @@ namespace SelveVio.Components.Pages.Monitor
                     case NotifyCollectionChangedAction.Remove:
                         foreach (ICar car in (args.OldItems?.Cast<ICar>() ?? Enumerable.Empty<ICar>()))
                         {
-                            if (CarDataRates.TryGetValue(car, out var dataset))
+                            if (CarDataRates.TryGetValue(car, out var carDataRate))
                             {
-                                chartData.Datasets.Remove(dataset!.DataSet);
+                                chartData.Datasets.Remove(carDataRate!.DataSet);
                                 CarDataRates.Remove(car);
                                 changed = true;
                             }
