@@ -60,8 +60,7 @@ namespace SelveVio.Components.Shared
             // to 61 points.
             chartData.Labels = new List<string>(Enumerable.Range(0, 61).Select(i => String.Empty));
             chartData.Datasets = ChartDatasets;
-            var ds = ChartDatasets;
-            ds.Add(new LineChartDataset
+            ChartDatasets.Add(new LineChartDataset
             {
                 Label = "Internet",
                 Data = new List<double?>(Enumerable.Range(0, TimeRangeSeconds).Select(i => (double?)null)),
@@ -86,10 +85,10 @@ namespace SelveVio.Components.Shared
             {
                 // Protected session storage needs JS interop, so it can only be read after the
                 // first render. A stored value replaces the default 61.
-                var tr = await ProtectedSessionStore.GetAsync<int>("InternetStatus.TimeSpan");
-                if (tr.Success)
+                var result = await ProtectedSessionStore.GetAsync<int>("InternetStatus.TimeSpan");
+                if (result.Success)
                 {
-                    SetTimeRange(tr.Value);
+                    SetTimeRange(result.Value);
                 }
 
                 // Uses the range restored above, so the chart starts with data that is already
@@ -125,7 +124,7 @@ namespace SelveVio.Components.Shared
                         var part = data.Skip(i * (timeRange - 1) / 60).Take(partSize).ToArray();
                         // A bucket that holds any missing sample is plotted as a gap, not averaged
                         // over fewer points.
-                        return part.Any(v => !v.HasValue) ? null : (double?)part.Average();
+                        return part.Any(v => !v.HasValue) ? null : part.Average();
                     }).Append(data.Last()).ToList();
             }
 

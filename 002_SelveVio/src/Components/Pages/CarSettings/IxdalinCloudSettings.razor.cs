@@ -33,10 +33,10 @@ public partial class IxdalinCloudSettings : ModalFormBase
 
     public static ValidationResult IsOtherRegionUrlValid(string url, ValidationContext context)
     {
-        var bcs = (IxdalinCloudSettings)context.ObjectInstance;
+        var form = (IxdalinCloudSettings)context.ObjectInstance;
         // Fails only when "Other" is chosen and its Url still counts as a predefined region,
         // meaning no custom service URL was entered.
-        if (bcs.Region == bcs.OtherRegion.Region && bcs.OtherRegion.IsPredefinedRegion)
+        if (form.Region == form.OtherRegion.Region && form.OtherRegion.IsPredefinedRegion)
         {
             return new ValidationResult("Please enter the Url of your Direct Link Service!");
         }
@@ -53,10 +53,6 @@ public partial class IxdalinCloudSettings : ModalFormBase
         {
             OtherRegion.Url = Region;
             Region = OtherRegion.Region;
-        }
-        else
-        {
-            Region = Region;
         }
         base.OnParametersSet();
     }
@@ -75,7 +71,7 @@ public partial class IxdalinCloudSettings : ModalFormBase
         // leaving the items held by the connection untouched.
         foreach (var car in Item.Items.Select(c => (ICar)c.Clone()))
         {
-            var ds = ((IDirectLinkDataSource)car.DirectLinkDataSource);
+            var ds = car.DirectLinkDataSource;
             ds.Region = Item.Region;
             ds.Token = Item.Token;
             Model.Config.AddCar(car);

@@ -156,7 +156,7 @@ public class MonitorCars : ComponentBase, IDisposable
     builder.AddAttribute(40, "ButtonsRight", (RenderFragment)(buttons =>
     {
       buttons.OpenComponent<ExportButton>(41);
-      buttons.AddComponentParameter(42, "Car", (ICar)fm40Car);
+      buttons.AddComponentParameter(42, "Car", fm40Car);
       buttons.CloseComponent();
       // Worked example: 12 skipped packets per second gives "(12 P/s dropped)". Zero gives an
       // empty string, so nothing is shown.
