@@ -16,12 +16,12 @@ namespace SelveVio.Components.Shared
         public void Show(Type viewType, string[] argNames, object?[] argValues)
         {
             var guid = Guid.NewGuid();
-            ChildContents[guid] = new RenderFragment((RenderTreeBuilder x) =>
+            ChildContents[guid] = new RenderFragment((RenderTreeBuilder builder) =>
             {
-                x.OpenComponent(0, viewType);
+                builder.OpenComponent(0, viewType);
                 // The shown component must expose an "OnClose" EventCallback<eButton> parameter.
                 // Closing removes the fragment and forwards the result to FormClosed.
-                x.AddAttribute(1, "OnClose", new EventCallbackFactory().Create<ModalForm.eButton>(this, (ModalForm.eButton result) =>
+                builder.AddAttribute(1, "OnClose", new EventCallbackFactory().Create<ModalForm.eButton>(this, (ModalForm.eButton result) =>
                 {
                     ChildContents.Remove(guid);
                     FormClosed.InvokeAsync(result);
@@ -29,8 +29,8 @@ namespace SelveVio.Components.Shared
                 // Sequence numbers start at 2 after the component and OnClose. argNames and
                 // argValues must have the same length.
                 for (int i = 0; i < argNames.Length; i++)
-                    x.AddAttribute(i + 2, argNames[i], argValues[i]);
-                x.CloseComponent();
+                    builder.AddAttribute(i + 2, argNames[i], argValues[i]);
+                builder.CloseComponent();
             });
             // Show may be called from outside the component's own event handling, so a re-render
             // is requested explicitly.
@@ -42,10 +42,10 @@ namespace SelveVio.Components.Shared
         }
 
 
-        protected override void BuildRenderTree(RenderTreeBuilder __builder)
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
         {
-            foreach( var fr in ChildContents.Values )
-                __builder.AddContent(0, fr);
+            foreach( var childContent in ChildContents.Values )
+                builder.AddContent(0, childContent);
         }
     }
 }

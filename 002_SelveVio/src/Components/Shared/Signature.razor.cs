@@ -13,10 +13,10 @@ namespace SelveVio.Components.Shared
     protected override void OnInitialized()
     {
       // Copy each field so edits stay in this instance until Apply saves them.
-      AppSettings.Signature shadow = AppSettings.Default.Protection;
-      Protection.Enabled = shadow.Enabled;
-      Protection.Hint = shadow.Hint;
-      Protection.Password = shadow.Password;
+      AppSettings.Signature stored = AppSettings.Default.Protection;
+      Protection.Enabled = stored.Enabled;
+      Protection.Hint = stored.Hint;
+      Protection.Password = stored.Password;
       base.OnInitialized();
     }
 

@@ -316,7 +316,7 @@ public class FM40CarSettings : ModalFormBase
     /// fields hidden for the current stream type always pass. Websocket returns success for every
     /// member, so a stale port or address never blocks saving a websocket car.
     /// </summary>
-    public static ValidationResult Validation(object? sender, ValidationContext context)
+    public static ValidationResult Validation(object? value, ValidationContext context)
     {
         var form = (FM40CarSettings)context.ObjectInstance;
         switch (form.StreamType)
