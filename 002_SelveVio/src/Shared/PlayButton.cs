@@ -15,21 +15,21 @@ public class PlayButton : ComponentBase
    [Parameter]
    public EventCallback<MouseEventArgs> onclick { get; set; }
 
-   protected override void BuildRenderTree(RenderTreeBuilder __builder)
+   protected override void BuildRenderTree(RenderTreeBuilder builder)
    {
-      __builder.OpenComponent<Tooltip>(0);
-      __builder.AddAttribute(1, "Class", "d-inline-block");
-      __builder.AddAttribute(2, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(tooltipText));
-      __builder.AddAttribute(3, "role", "button");
-      __builder.AddAttribute(4, "ChildContent", (RenderFragment)(__builder2 =>
+      builder.OpenComponent<Tooltip>(0);
+      builder.AddAttribute(1, "Class", "d-inline-block");
+      builder.AddAttribute(2, "Title", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(tooltipText));
+      builder.AddAttribute(3, "role", "button");
+      builder.AddAttribute(4, "ChildContent", (RenderFragment)(content =>
       {
-         __builder2.OpenElement(5, "button");
-         __builder2.AddAttribute(6, "class", "btn btn-sm oi " + btnCssClass + " px-1");
-         __builder2.AddAttribute(7, "aria-hidden", "true");
-         __builder2.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnClick));
-         __builder2.CloseElement();
+         content.OpenElement(5, "button");
+         content.AddAttribute(6, "class", "btn btn-sm oi " + btnCssClass + " px-1");
+         content.AddAttribute(7, "aria-hidden", "true");
+         content.AddAttribute(8, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OnClick));
+         content.CloseElement();
       }));
-      __builder.CloseComponent();
+      builder.CloseComponent();
    }
 
    void OnClick(MouseEventArgs args)

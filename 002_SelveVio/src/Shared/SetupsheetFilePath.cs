@@ -16,33 +16,33 @@ public class SetupsheetFilePath : ComponentBase
    // https://blazor-university.com/components/two-way-data-binding/
    private string _FilePath = string.Empty;
 
-   protected override void BuildRenderTree(RenderTreeBuilder __builder)
+   protected override void BuildRenderTree(RenderTreeBuilder builder)
    {
-      __builder.OpenElement(0, "div");
-      __builder.AddAttribute(1, "class", "form-group row");
-      __builder.OpenElement(2, "label");
-      __builder.AddAttribute(3, "for", "setupSheet");
-      __builder.AddAttribute(4, "class", "col-sm-3 col-form-label text-right");
-      __builder.AddContent(5, "Setupsheet");
-      __builder.CloseElement();
-      __builder.AddMarkupContent(6, "\r\n  ");
-      __builder.OpenElement(7, "div");
-      __builder.AddAttribute(8, "class", "col-sm-8");
-      __builder.OpenComponent<InputText>(9);
-      __builder.AddAttribute(10, "id", "setupSheet");
-      __builder.AddAttribute(11, "class", "form-control");
-      __builder.AddAttribute(12, "aria-describedby", "emailHelp");
-      __builder.AddAttribute(13, "placeholder", "<Optional: File path of the setupsheet XML for this car>");
+      builder.OpenElement(0, "div");
+      builder.AddAttribute(1, "class", "form-group row");
+      builder.OpenElement(2, "label");
+      builder.AddAttribute(3, "for", "setupSheet");
+      builder.AddAttribute(4, "class", "col-sm-3 col-form-label text-right");
+      builder.AddContent(5, "Setupsheet");
+      builder.CloseElement();
+      builder.AddMarkupContent(6, "\r\n  ");
+      builder.OpenElement(7, "div");
+      builder.AddAttribute(8, "class", "col-sm-8");
+      builder.OpenComponent<InputText>(9);
+      builder.AddAttribute(10, "id", "setupSheet");
+      builder.AddAttribute(11, "class", "form-control");
+      builder.AddAttribute(12, "aria-describedby", "emailHelp");
+      builder.AddAttribute(13, "placeholder", "<Optional: File path of the setupsheet XML for this car>");
       // The field is bound to FilePath, so each edit goes through its setter and notifies the
       // parent.
-      __builder.AddAttribute(14, "Value", RuntimeHelpers.TypeCheck<string>(FilePath));
-      __builder.AddAttribute(15, "ValueChanged", RuntimeHelpers.TypeCheck<EventCallback<string>>(
+      builder.AddAttribute(14, "Value", RuntimeHelpers.TypeCheck<string>(FilePath));
+      builder.AddAttribute(15, "ValueChanged", RuntimeHelpers.TypeCheck<EventCallback<string>>(
          EventCallback.Factory.Create<string>(this,
-            RuntimeHelpers.CreateInferredEventCallback(this, __value => FilePath = __value, FilePath))));
-      __builder.AddAttribute(16, "ValueExpression", RuntimeHelpers.TypeCheck<Expression<Func<string>>>(() => FilePath));
-      __builder.CloseComponent();
-      __builder.CloseElement();
-      __builder.CloseElement();
+            RuntimeHelpers.CreateInferredEventCallback(this, value => FilePath = value, FilePath))));
+      builder.AddAttribute(16, "ValueExpression", RuntimeHelpers.TypeCheck<Expression<Func<string>>>(() => FilePath));
+      builder.CloseComponent();
+      builder.CloseElement();
+      builder.CloseElement();
    }
 
    [Parameter]
