@@ -1,6 +1,0 @@
-using Ixdalin.DFA;
-using Ixdalin.Tools;
-
-namespace SelveVio
-{
-}
