@@ -83,13 +83,13 @@ namespace SelveVio
         public string AliasName { get; set; }
 
         [XmlElement]
-        [DefaultValue(6000)]
+        [DefaultValue(Const.ServerPortPrimary)]
         public int ServerPort
         {
             get => _ServerPort;
             set => SetPropertyValue(ref _ServerPort, value);
         }
-        private int _ServerPort = 6000;
+        private int _ServerPort = Const.ServerPortPrimary;
 
         [XmlElement]
         public Credentials LoginCredentials { get; set; } = new Credentials();

@@ -308,7 +308,7 @@ public partial class Service
                 SaveConfigurationTimer ??= new Timer(state => SaveConfiguration(true));
 
                 // Wait before storing config (to allow multiple setting in a row)
-                _ = SaveConfigurationTimer.Change(500, Timeout.Infinite);
+                _ = SaveConfigurationTimer.Change(Const.SaveConfigDelay, Timeout.Infinite);
 
                 return;
             }
@@ -381,7 +381,7 @@ public partial class Service
             if (!(acceptClientTask.IsCompleted || runServiceSocketTask.IsCompleted))
             {
                 // Broadcast at least every 5 s
-                BroadcastTimer = new Timer(o => BroadcastServerInfo(), null, 0, 5000);
+                BroadcastTimer = new Timer(o => BroadcastServerInfo(), null, 0, Const.BroadcastInterval);
 
                 await Task.WhenAll([runServiceSocketTask, acceptClientTask]).ConfigureAwait(false);
 
@@ -681,13 +681,13 @@ public partial class Service
                 var bcastAddr = ipAddr.GetBroadcastAddress();
                 // Each broadcast address is sent the info on both 6001 and the alternative port
                 // 6066, which is also announced in AlternativeBcastPort.
-                var remoteEP = new IPEndPoint(bcastAddr, 6001);
+                var remoteEP = new IPEndPoint(bcastAddr, Const.ClientPort);
 
                 // ServiceUdpClient is checked above: the UDP socket can close before the TCP
                 // listener ends and the timer is disposed; it is disposed under this lock too.
                 SendServerInfo(ServiceUdpClient.Client, ipAddr.Address, remoteEP);
 
-                remoteEP = new IPEndPoint(bcastAddr, 6066);
+                remoteEP = new IPEndPoint(bcastAddr, Const.AlternativeClientPort);
 
                 SendServerInfo(ServiceUdpClient.Client, ipAddr.Address, remoteEP);
             }
@@ -721,7 +721,7 @@ public partial class Service
             serverInfo.ServerIP = serverIP.ToString();
             serverInfo.ServerPort = (ushort)AppSettings.Default.ServerPort;
             serverInfo.MulticastIP = "";
-            serverInfo.AlternativeBcastPort = 6066;
+            serverInfo.AlternativeBcastPort = Const.AlternativeClientPort;
 
             cars.Length.AssignTo(out serverInfo.CarCount);
         }

@@ -374,7 +374,7 @@ namespace SelveVio
             {
                 // Pages are read into this fixed stack buffer, so a PageLength above 32768 would
                 // make the slice below throw.
-                Span<byte> data = stackalloc byte[32768];
+                Span<byte> data = stackalloc byte[RawDataPageSize];
                 for (bool ok = true ; ok ; start++)
                 {
                     int length;
@@ -458,7 +458,7 @@ namespace SelveVio
 
             if (stream == null)
                 stream = new DataStreamWriter(Car.ActualProtection, AppSettings.Default.CompressRealtimeData);
-            else if (stream.BaseStream.Length + tCarData.HeaderSize + data.Length >= 1400
+            else if (stream.BaseStream.Length + tCarData.HeaderSize + data.Length >= Const.BufferSize
                   || DateTime.UtcNow.Subtract(LastCarDataFlushTimeUtc).TotalMilliseconds >= 200
                     )
             {
