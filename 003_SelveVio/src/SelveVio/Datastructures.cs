@@ -362,7 +362,7 @@ namespace SelveVio.Telemetry
 			this.Channels = channels;
 			this.TimeChannel = timeChannel;
 			// Stays null when no channel is named "xdist".
-			this.DistChannel = channels.FirstOrDefault(c => c.ChannelDef.Name == "xdist");
+			this.DistChannel = channels.FirstOrDefault(c => c.ChannelDef.Name == Constants.xDist);
 		}
 
 		internal void Initialize()

@@ -63,11 +63,11 @@ namespace SelveVio.DLS
 				if (type is null)
 					DataType = DataType.None;
 				else if (type == typeof(sbyte) || type == typeof(short) || type == typeof(int))
-					DataType = (DataType)(0x01000000 | (Marshal.SizeOf(type) * 8));
+					DataType = (DataType)((int)DataType.Int | (Marshal.SizeOf(type) * 8));
 				else if (type == typeof(byte) || type == typeof(ushort) || type == typeof(uint))
-					DataType = (DataType)(0x02000000 | (Marshal.SizeOf(type) * 8));
+					DataType = (DataType)((int)DataType.UInt | (Marshal.SizeOf(type) * 8));
 				else if (type == typeof(float) || type == typeof(double))
-					DataType = (DataType)(0x03000000 | (Marshal.SizeOf(type) * 8));
+					DataType = (DataType)((int)DataType.Real | (Marshal.SizeOf(type) * 8));
 				else
 				{
 					DataType = DataType.String;

@@ -532,8 +532,8 @@ namespace SelveVio.DLS
             // Time resolutions are in units of 100 ns (10,000,000 per second); with a condition
             // raster the coarser resolution gives the minimum frequency and the finer one the
             // maximum. For a resolution of 100,000 this is 100 Hz.
-            lBlock.MinFrequency = 10000000.0 / ((lDCPBlockDef.ConditionFactor == 0) || (lConditionedTimeResolution == 0) ? lMeasTimeResolution : Math.Max(lMeasTimeResolution, lConditionedTimeResolution));
-            lBlock.MaxFrequency = 10000000.0 / ((lDCPBlockDef.ConditionFactor == 0) || (lConditionedTimeResolution == 0) ? lMeasTimeResolution : Math.Min(lMeasTimeResolution, lConditionedTimeResolution));
+            lBlock.MinFrequency = tTimestamp.ResolutionDbl / ((lDCPBlockDef.ConditionFactor == 0) || (lConditionedTimeResolution == 0) ? lMeasTimeResolution : Math.Max(lMeasTimeResolution, lConditionedTimeResolution));
+            lBlock.MaxFrequency = tTimestamp.ResolutionDbl / ((lDCPBlockDef.ConditionFactor == 0) || (lConditionedTimeResolution == 0) ? lMeasTimeResolution : Math.Min(lMeasTimeResolution, lConditionedTimeResolution));
             if (item.IsHighspeedBlock)
             {
               lBlock.TimestampFrequency = 1.0 / item.TimestampFrequency / item.SampleFrequency;
@@ -556,7 +556,7 @@ namespace SelveVio.DLS
           // apart from the measurement channels and supplies TimeStampResolution.
           if (item.RecordingPidBlockNr == 4294967295U)
           {
-            item.Name = "xtime";
+            item.Name = Constants.xTime;
             item.RecordingPidBlockNr = 0xFFFFFFFF;
             item.RecordingMask = 0xFFFFFFFF;
             item.RecordingOffset = 0x00000000;

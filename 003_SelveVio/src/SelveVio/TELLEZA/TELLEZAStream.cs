@@ -124,7 +124,7 @@ namespace SelveVio.TELLEZA
       }
       // The shared time channel is taken out of the channel list; its definition is only a
       // template for the per-block Time channels and for the timestamp gain.
-      TimeChannelDef = DcpConfig.Channels.Find(c => string.Compare(c.Name, "xtime") == 0);
+      TimeChannelDef = DcpConfig.Channels.Find(c => string.Compare(c.Name, Constants.xTime) == 0);
       DcpConfig.RemoveChannel(TimeChannelDef);
 
       foreach (var pidBlockDef in DcpConfig.PIDBlockDefinitions)
@@ -416,7 +416,7 @@ namespace SelveVio.TELLEZA
     {
       DistChannelDef = new sChannelDefinition()
       {
-        Name = "xdist",
+        Name = Constants.xDist,
         Unit = "m",
         DataType = distSourceChannelDef.DataType,
         BitCount = Math.Max(32, distSourceChannelDef.BitCount),
