@@ -99,7 +99,7 @@ public partial class Service
         {
             // Cars are stopped under the Config lock, so a configuration reload cannot swap the
             // car list while they shut down.
-            Task.WhenAll(Config.Cars.Select(c => (c as IWdsCar).Stop())).Wait();
+            Task.WhenAll(Config.Cars.Select(c => c.Stop())).Wait();
         }
 
         if (Tasks.Count > 0)
@@ -358,7 +358,7 @@ public partial class Service
 
         IsRunning = true;
 
-        Config.CarsSafe.ForAll(c => (c as IWdsCar).Start());
+        Config.CarsSafe.ForAll(c => c.Start());
 
         // Wait some time to let the cars establish their connection
         Task.Delay(2000).Wait();

@@ -57,16 +57,14 @@ namespace SelveVio
             {
                 // Sub-stream cars are left out of the XML and also filtered on load, so only
                 // top-level cars are stored.
-                var cars = Cars.Where(car => (car is ISubStream) == false).ToArray();
-                return cars;
+                return Cars.Where(car => (car is ISubStream) == false).ToArray();
             }
             set
             {
                 Cars.Clear();
                 if (value != null)
                 {
-                    var list = value.OfType<IWdsCar>().Where(car => (car is ISubStream) == false);
-                    Cars.AddRange(list);
+                    Cars.AddRange(value.OfType<IWdsCar>().Where(car => (car is ISubStream) == false));
                 }
             }
         }
@@ -92,7 +90,7 @@ namespace SelveVio
             {
                 for (var idx= 0; idx < Cars.Count; idx++)
                 {
-                    var dstCar = Cars[idx] as IWdsCar; ;
+                    var dstCar = Cars[idx] as IWdsCar;
                     var srcCar = src.Cars.FirstOrDefault(c => (dstCar as TraceableObject)!.IsEqual(c));
                     // A car with no counterpart in the source is kept; only a same-identity car of
                     // a different type is dropped, because it cannot be copied in place.

@@ -643,9 +643,9 @@ namespace SelveVio
                 WdsCarStream  = this,
                 PidBlockSampleBegin = GetCurrentPidBlockSamples(),
             };
-            ((int)Laps.Count).AssignTo(out currLap.LapIndex);
-            ((ulong)lapNo).AssignTo(out currLap.LapNo);
-            ((ulong)outingNo).AssignTo(out currLap.OutingNo);
+            Laps.Count.AssignTo(out currLap.LapIndex);
+            lapNo.AssignTo(out currLap.LapNo);
+            outingNo.AssignTo(out currLap.OutingNo);
             Laps.Add(currLap);
             if (previousLap.LapData != null)
             {

@@ -42,8 +42,7 @@ namespace SelveVio.DLS
 		{
 			get
 			{
-				Channel[] channels = _Channels.ToArray();
-				return channels;
+				return _Channels.ToArray();
 			}
 		}
 		public int BlockCount { get { return _BlockCount; } }

@@ -225,8 +225,7 @@ namespace SelveVio.DLS
 		{
 			get
 			{
-				Property[] items = _Children.ToArray();
-				return items;
+				return _Children.ToArray();
 			}
 		}
 
@@ -270,8 +269,7 @@ namespace SelveVio.DLS
 					byte[] result = new byte[(elements + 7) / 8];
 
 					// Any out-of-range read falls into the catch and yields null.
-					int src = StatusBlockOffset;
-					Array.Copy(StatusBlockProperty.StatusBlock, src, result, 0, result.Length);
+					Array.Copy(StatusBlockProperty.StatusBlock, StatusBlockOffset, result, 0, result.Length);
 					return result;
 				}
 				catch

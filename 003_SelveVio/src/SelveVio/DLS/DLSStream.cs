@@ -99,8 +99,7 @@ namespace SelveVio.DLS
     {
       get
       {
-        Block[] lArray = _MeasBlocks.ToArray();
-        return lArray;
+        return _MeasBlocks.ToArray();
       }
     }
 
@@ -108,8 +107,7 @@ namespace SelveVio.DLS
     {
       get
       {
-        Channel[] lArray = _Channels.ToArray();
-        return lArray;
+        return _Channels.ToArray();
       }
     }
 

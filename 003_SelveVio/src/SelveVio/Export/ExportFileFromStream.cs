@@ -323,8 +323,7 @@ namespace SelveVio.Export
                         dfw.InitializeFromDcp();
                     }
 
-                    var dir = Path.GetDirectoryName(result.FilePath);
-                    Directory.CreateDirectory(dir);
+                    Directory.CreateDirectory(Path.GetDirectoryName(result.FilePath));
                     dfw.Create(tmpFilePath);
 
                     foreach (DarabFileWriterChannel dstChannel in dfw.Channels.Values)

@@ -258,7 +258,7 @@ namespace SelveVio.TELLEZA
       // TimestampLast change under one lock.
       lock (DcpConfigSync)
       {
-        TELLEZABlock block = (TELLEZABlock)Blocks[e.Block.Id];
+        TELLEZABlock block = Blocks[e.Block.Id];
         lock (block)
         {
           uint currTimestamp = 0;
@@ -449,7 +449,7 @@ namespace SelveVio.TELLEZA
 
       // Samples == 0 means no lap packet has been written yet, so the first lap starts at the
       // logging start with no trigger pulse.
-      TELLEZABlock block = (TELLEZABlock)Blocks[(int)LapBasedBlockDef.Id];
+      TELLEZABlock block = Blocks[(int)LapBasedBlockDef.Id];
       bool isFirstLap = block.Samples == 0;
       uint timestamp;
       if (isFirstLap)
@@ -500,7 +500,7 @@ namespace SelveVio.TELLEZA
         // units, so quality samples keep advancing when no data arrives.
         uint timestamp = TimestampLast + TimestampFirst - TimestampOffset + (uint)(DateTime.UtcNow.Subtract(RealtimeLastUtc).TotalSeconds / TimeChannelDef.Gain);
 
-        TELLEZABlock block = (TELLEZABlock)Blocks[(int)StatisticBlockDef.Id];
+        TELLEZABlock block = Blocks[(int)StatisticBlockDef.Id];
         Span<sStatisticDataBlock> statisticDataBlock = stackalloc sStatisticDataBlock[1];
         ref sStatisticDataBlock dataBlock = ref statisticDataBlock[0];
 
