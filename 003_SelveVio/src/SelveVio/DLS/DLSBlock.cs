@@ -159,12 +159,12 @@ namespace SelveVio.DLS
 		{
 			// Unpack the RLE data
 			int dst_len = blockHeader.BlockCount * Size;
-			Span<byte> data2 = new byte[dst_len];
-			if (!UnpackRLE(data, blockHeader.CompressedLen, data2, dst_len))
+			Span<byte> unpackedData = new byte[dst_len];
+			if (!UnpackRLE(data, blockHeader.CompressedLen, unpackedData, dst_len))
 				return false;
 
 			// Convert the data
-			return ConvertFinal(blockHeader, data2);
+			return ConvertFinal(blockHeader, unpackedData);
 		} // ConvertV5
 
 		bool ConvertFinal(IBlockHeader blockHeader, Span<byte> data)
@@ -173,9 +173,9 @@ namespace SelveVio.DLS
 			int len = blockHeader.BlockCount * Size;
 			if (blockHeader.Method >= 4)
 			{
-				Span<byte> data2 = new byte[len];
-				SortBlockData(data2, data, blockHeader.BlockCount, Size);
-				return ConvertFinal2(blockHeader, data2);
+				Span<byte> sortedData = new byte[len];
+				SortBlockData(sortedData, data, blockHeader.BlockCount, Size);
+				return ConvertFinal2(blockHeader, sortedData);
 			}
 			else
 				return ConvertFinal2(blockHeader, data);

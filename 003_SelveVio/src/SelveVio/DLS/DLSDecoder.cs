@@ -205,24 +205,24 @@ namespace SelveVio.DLS
 		#region IInternalDataSink
 		protected virtual DecodedStream GetStream(uint streamIdent, ulong dcpIdent)
 		{
-			DecodedStream ret = null;
+			DecodedStream stream = null;
 			try
 			{
 				// Lookup stream in list of streams
 				lock (Streams)
 				{
 					StreamID id = new StreamID() { StreamIdent = streamIdent, DCPIdent = dcpIdent };
-					if (!Streams.TryGetValue(id, out ret))
+					if (!Streams.TryGetValue(id, out stream))
 					{
-						ret = new DLSStream(this, streamIdent, dcpIdent);
-						Streams.Add(id, ret);
+						stream = new DLSStream(this, streamIdent, dcpIdent);
+						Streams.Add(id, stream);
 					}
 
 					// Remember used stream for per-chunk operations
-					CurrentStream = ret;
+					CurrentStream = stream;
 
 					// Update last received time for stream timeout feature
-					ret.LastReceiveTimeUtc = DateTime.UtcNow;
+					stream.LastReceiveTimeUtc = DateTime.UtcNow;
 				}
 			}
 			catch (Exception e)
@@ -230,7 +230,7 @@ namespace SelveVio.DLS
 				Logging.Write(e);
 				throw;
 			}
-			return ret;
+			return stream;
 		} // GetStream
 
 		#region IRawDataSink

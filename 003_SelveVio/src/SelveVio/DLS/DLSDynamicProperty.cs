@@ -106,26 +106,26 @@ namespace SelveVio.DLS
 		private double GetValue(ReadOnlySpan<byte> data)
 		{
 			double value;
-			ulong tmpValue;
+			ulong rawValue;
 			switch (BitSize)
 			{
 				case 1:
 				case 2:
 				case 4:
 				case 8:
-					tmpValue = data[0];
+					rawValue = data[0];
 					break;
 
 				case 16:
-					tmpValue = data.ToUInt16BigEndian();
+					rawValue = data.ToUInt16BigEndian();
 					break;
 
 				case 32:
-					tmpValue = data.ToUInt32BigEndian();
+					rawValue = data.ToUInt32BigEndian();
 					break;
 
 				case 64:
-					tmpValue = data.ToUInt64BigEndian();
+					rawValue = data.ToUInt64BigEndian();
 					break;
 
 				default:
@@ -133,9 +133,9 @@ namespace SelveVio.DLS
 			}
 
 			if (Info.RecordingMask > 0)
-				tmpValue = (uint)tmpValue & Info.RecordingMask;
+				rawValue = (uint)rawValue & Info.RecordingMask;
 			if (BitShift > 0)
-				tmpValue >>= BitShift;
+				rawValue >>= BitShift;
 
 			switch (Info.DataType)
 			{
@@ -143,10 +143,10 @@ namespace SelveVio.DLS
 					switch (Info.BitCount)
 					{
 						case 32:
-							value = BitConverter.ToSingle(BitConverter.GetBytes((uint)tmpValue), 0);
+							value = BitConverter.ToSingle(BitConverter.GetBytes((uint)rawValue), 0);
 							break;
 						case 64:
-							value = BitConverter.ToDouble(BitConverter.GetBytes(tmpValue), 0);
+							value = BitConverter.ToDouble(BitConverter.GetBytes(rawValue), 0);
 							break;
 						default:
 							throw new NotSupportedException();
@@ -154,14 +154,14 @@ namespace SelveVio.DLS
 					break;
 
 				case DarabDataType.Unsigned:
-					value = tmpValue;
+					value = rawValue;
 					break;
 
 				case DarabDataType.Signed:
 					ulong msb = 1ul << ((int)Info.BitCount - 1);
-					if ((tmpValue & msb) != 0)
-						tmpValue |= ~(msb - 1);
-					value = (long)tmpValue;
+					if ((rawValue & msb) != 0)
+						rawValue |= ~(msb - 1);
+					value = (long)rawValue;
 					break;
 
 				default:

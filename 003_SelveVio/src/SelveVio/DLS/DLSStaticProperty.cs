@@ -265,8 +265,8 @@ namespace SelveVio.DLS
 
 					// Sizes are in bits and rounded up to whole bytes, e.g. 16 bits x 3 elements =
 					// 48 bits = 6 bytes; a scalar counts as one element.
-					int elements = stride * Math.Max(1, ArrayElementCount);
-					byte[] result = new byte[(elements + 7) / 8];
+					int bitCount = stride * Math.Max(1, ArrayElementCount);
+					byte[] result = new byte[(bitCount + 7) / 8];
 
 					// Any out-of-range read falls into the catch and yields null.
 					Array.Copy(StatusBlockProperty.StatusBlock, StatusBlockOffset, result, 0, result.Length);
@@ -339,9 +339,9 @@ namespace SelveVio.DLS
 					{
 						// Sign-extends from the top bit of the declared width, e.g. a 16-bit
 						// 0xFFFE becomes -2.
-						ulong temp = (1ul << (((int)DataType & 0xFF) - 1));
-						if ((BinValue & temp) != 0)
-							BinValue |= ~(temp - 1);
+						ulong signBit = (1ul << (((int)DataType & 0xFF) - 1));
+						if ((BinValue & signBit) != 0)
+							BinValue |= ~(signBit - 1);
 						value = (long)BinValue;
 						break;
 					}

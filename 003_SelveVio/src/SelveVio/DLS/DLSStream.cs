@@ -255,11 +255,11 @@ namespace SelveVio.DLS
             switch (lBlockType)
             {
               case 2:
-                sHeaderStatusBlock lC;
-                lData.ToObject<sHeaderStatusBlock>(0, lData.Length, out lC);
-                if (lC.ident == "StateData V")
+                sHeaderStatusBlock lStatusHeader;
+                lData.ToObject<sHeaderStatusBlock>(0, lData.Length, out lStatusHeader);
+                if (lStatusHeader.ident == "StateData V")
                 {
-                  int lHeaderLen = Marshal.SizeOf(lC);
+                  int lHeaderLen = Marshal.SizeOf(lStatusHeader);
                   int lBlockSize = (int)lEmbedded.blockSize;
                   // The size is checked against both the state data header and the bytes actually
                   // received, so the copy below cannot run past the span.
@@ -291,9 +291,9 @@ namespace SelveVio.DLS
                 }
                 break;
               case 3:
-                sDataLoggerInfo lS;
-                lData.ToObject<sDataLoggerInfo>(0, lData.Length, out lS);
-                CarInfoProperty.Value = lS.Car;
+                sDataLoggerInfo lLoggerInfo;
+                lData.ToObject<sDataLoggerInfo>(0, lData.Length, out lLoggerInfo);
+                CarInfoProperty.Value = lLoggerInfo.Car;
                 break;
               case 4:
                 LapTriggerTimeData = lData.ToUInt32BigEndian();
