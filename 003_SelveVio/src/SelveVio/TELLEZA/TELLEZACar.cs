@@ -43,25 +43,25 @@ namespace SelveVio.TELLEZA
 
         void IWdsCar.CopyFrom(IWdsCar srcCar)
         {
-            TELLEZACar HSTsrcCar = srcCar as TELLEZACar;
+            TELLEZACar tellezaSrcCar = srcCar as TELLEZACar;
             // The cast yields null for any other car type, and the member copies below would then
             // throw.
-            this.CopyFrom(HSTsrcCar);
+            this.CopyFrom(tellezaSrcCar);
             // An already assigned Id is kept; the source Id is taken only when this car still has
             // zero.
-            if (this.Id == 0) this.Id = HSTsrcCar.Id;
-            this.Name = HSTsrcCar.Name;
-            this.ListenOnIP = HSTsrcCar.ListenOnIP;
-            this.ListenOnPort = HSTsrcCar.ListenOnPort;
-            this.DirectLinkName = HSTsrcCar.DirectLinkName;
-            this.DirectLinkRegion = HSTsrcCar.DirectLinkRegion;
-            this.DirectLinkToken = HSTsrcCar.DirectLinkToken;
+            if (this.Id == 0) this.Id = tellezaSrcCar.Id;
+            this.Name = tellezaSrcCar.Name;
+            this.ListenOnIP = tellezaSrcCar.ListenOnIP;
+            this.ListenOnPort = tellezaSrcCar.ListenOnPort;
+            this.DirectLinkName = tellezaSrcCar.DirectLinkName;
+            this.DirectLinkRegion = tellezaSrcCar.DirectLinkRegion;
+            this.DirectLinkToken = tellezaSrcCar.DirectLinkToken;
             // The list reference is shared with the source, not copied, so edits to one car's
             // entries show in the other.
-            this.DistSources = HSTsrcCar.DistSources;
-            this.Protection = HSTsrcCar.Protection;
-            this.SetupsheetFilePath = HSTsrcCar.SetupsheetFilePath;
-            this.UserConfigFolder = HSTsrcCar.UserConfigFolder;
+            this.DistSources = tellezaSrcCar.DistSources;
+            this.Protection = tellezaSrcCar.Protection;
+            this.SetupsheetFilePath = tellezaSrcCar.SetupsheetFilePath;
+            this.UserConfigFolder = tellezaSrcCar.UserConfigFolder;
         }
 
         void IDisposable.Dispose()

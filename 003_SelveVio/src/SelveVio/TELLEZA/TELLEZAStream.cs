@@ -298,11 +298,11 @@ namespace SelveVio.TELLEZA
         }
         // The offset moves this packet one block period past the last known time, so the time
         // keeps increasing after the sender's clock resets.
-        uint bs = block.TimestampLast - block.TimestampPrev; // Übertragungsgeschwindigkeit
-        uint ct = TimestampFirst + TimestampLast + bs - currTimestamp; // Zeitdifferenz zwischen letztem-letztem und aktuellem Datenpacket
-        TimestampOffset += ct;
-        currTimestamp += ct;
-        System.Logging.Write($"{Car.Name} - Warning - Time Offset changed From: {(TimestampOffset - ct) * block.TimeChannel.ChannelDef.Gain:0.0000} Now: {TimestampOffset * block.TimeChannel.ChannelDef.Gain:0.0000}", false);
+        uint blockPeriod = block.TimestampLast - block.TimestampPrev; // Übertragungsgeschwindigkeit
+        uint offsetIncrease = TimestampFirst + TimestampLast + blockPeriod - currTimestamp; // Zeitdifferenz zwischen letztem-letztem und aktuellem Datenpacket
+        TimestampOffset += offsetIncrease;
+        currTimestamp += offsetIncrease;
+        System.Logging.Write($"{Car.Name} - Warning - Time Offset changed From: {(TimestampOffset - offsetIncrease) * block.TimeChannel.ChannelDef.Gain:0.0000} Now: {TimestampOffset * block.TimeChannel.ChannelDef.Gain:0.0000}", false);
       }
       block.TimestampPrev = block.TimestampLast;
       block.TimestampLast = currTimestamp;
@@ -328,11 +328,11 @@ namespace SelveVio.TELLEZA
       RealtimeLastUtc = datetimeNow;
 
       block.CopyToBuffer(currTimestamp, currDistance, blockData);
-      var changedChannelsMask = block.AppendChannelData();
+      var sampleIndex = block.AppendChannelData();
 
       // append packet to messbuffer
       uint rawDataPosition = WdsCarStream.StoreRawPacket(currTimestamp, currDistance, block);
-      WdsCarStream.SendCarData(ref CarDataBufferStream, rawDataPosition, block, block.ReadOnlyBuffer, changedChannelsMask);
+      WdsCarStream.SendCarData(ref CarDataBufferStream, rawDataPosition, block, block.ReadOnlyBuffer, sampleIndex);
 
       // While the previous lap is still open for this block, the new lap's first sample index
       // keeps moving forward until a sample reaches the previous lap's end time.
