@@ -328,26 +328,26 @@ namespace SelveVio
                     subnet = null;
                     // The text must be "address/prefix" with exactly one slash, an IPv4 address and a
                     // prefix from 0 to 32.
-                    var r = text.Split('/', StringSplitOptions.None);
+                    var parts = text.Split('/', StringSplitOptions.None);
 
-                    if(r.Length != 2)
+                    if(parts.Length != 2)
                         return false;
-                    if(!IPAddress.TryParse(r[0], out var addr) || addr.AddressFamily != AddressFamily.InterNetwork)
+                    if(!IPAddress.TryParse(parts[0], out var addr) || addr.AddressFamily != AddressFamily.InterNetwork)
                         return false;
-                    if(!int.TryParse(r[1], out var mask) || mask < 0 || mask > 32)
+                    if(!int.TryParse(parts[1], out var prefix) || prefix < 0 || prefix > 32)
                         return false;
 
                     // Builds the mask from the prefix. For /24, -1 << 8 gives 0xFFFFFF00; the shift is
                     // done in 64 bits so that /0 gives 0. HostToNetworkOrder puts the bytes in the
                     // order IPAddress(long) expects, which yields 255.255.255.0; the unsigned cast
                     // keeps /25 to /32, whose last mask byte has its top bit set, positive.
-                    var m = (uint)IPAddress.HostToNetworkOrder((int)(-1L << 32 - mask));
+                    var mask = (uint)IPAddress.HostToNetworkOrder((int)(-1L << 32 - prefix));
 
                     subnet = new Subnet
                     {
                         Addr = addr,
-                        Prefix = mask,
-                        Mask = new IPAddress(m),
+                        Prefix = prefix,
+                        Mask = new IPAddress(mask),
                     };
 
                     return true;
@@ -412,7 +412,7 @@ namespace SelveVio
                         return subnet;
                     })
                     .Where(subnet => subnet != null && IsPermitted(PrivateSubNets, MakeSubnetIP(subnet.Addr, subnet.Mask))
-                                                    && IsPermitted(PrivateSubNets, MakeBroadbastIP(subnet.Addr, subnet.Mask)))
+                                                    && IsPermitted(PrivateSubNets, MakeBroadcastIP(subnet.Addr, subnet.Mask)))
                     .ToList();
             }
 
@@ -491,7 +491,7 @@ namespace SelveVio
                 return new IPAddress(a);
             }
 
-            private static IPAddress MakeBroadbastIP(IPAddress addr, IPAddress mask)
+            private static IPAddress MakeBroadcastIP(IPAddress addr, IPAddress mask)
             {
                 var a = addr.GetAddressBytes();
                 var m = mask.GetAddressBytes();

@@ -403,7 +403,7 @@ public partial class Service
                 await Task.WhenAll([runServiceSocketTask, acceptClientTask]).ConfigureAwait(false);
 
                 StopServicePorts = new CancellationTokenSource();
-                using var registeration = StopServicePorts.Token.Register(() => tcs.SetResult());
+                using var registration = StopServicePorts.Token.Register(() => tcs.SetResult());
 
                 await tcs.Task.ConfigureAwait(false);
             }
@@ -475,7 +475,7 @@ public partial class Service
 
         // AcceptTcpClientAsync takes no token here, so stopping the listener is what ends a
         // pending accept.
-        using var registeration = cancelToken.Register(() => tcpListener.Stop());
+        using var registration = cancelToken.Register(() => tcpListener.Stop());
 
         while (true)
         {

@@ -395,8 +395,8 @@ namespace SelveVio
                     {
                         var oldPos = FileData.Position;
                         FileData.Position = fileOffset;
-                        var ret1 = FileData.Read(rawData);
-                        Debug.Assert(ret1 == rawData.Length);
+                        var readLength = FileData.Read(rawData);
+                        Debug.Assert(readLength == rawData.Length);
                         FileData.Position = oldPos;
                     }
 

@@ -192,27 +192,27 @@ namespace SelveVio.Receiver
             default:
               Logging.Write($"Invalid FrameKind at offset {(byte)(simpleFrame.FrameKind)}: {dataIndex}");
               Logging.Write("  ChunkData: ");
-              var tmp = new StringBuilder(chunkDataPtr.Length * 3);
+              var hexDump = new StringBuilder(chunkDataPtr.Length * 3);
               try
               {
                 for (int i = 0; i < chunkDataPtr.Length; i++)
                 {
                   if ((i & 0x1f) == 0)
                   {
-                    if (tmp.Length > 0)
-                      Logging.Write(tmp.ToString());
-                    tmp.Length = 0;
+                    if (hexDump.Length > 0)
+                      Logging.Write(hexDump.ToString());
+                    hexDump.Length = 0;
                     // Offsets are printed one-based in hex, 32 bytes per line, e.g. the second
                     // line starts at 0021.
-                    tmp.AppendFormat("  {0:x4}", i + 1);
+                    hexDump.AppendFormat("  {0:x4}", i + 1);
                   }
-                  tmp.AppendFormat(" {0:x2}", chunkDataPtr[i]);
+                  hexDump.AppendFormat(" {0:x2}", chunkDataPtr[i]);
                 }
-                Logging.Write(tmp.ToString());
+                Logging.Write(hexDump.ToString());
               }
               catch
               { }
-              Logging.Write(" ChunkData: " + tmp.ToString());
+              Logging.Write(" ChunkData: " + hexDump.ToString());
               return;
           }
           dataPtr = dataPtr.Slice(dataSize);
