@@ -11,7 +11,7 @@ namespace SelveVio.Receiver
   /// </summary>
   internal interface IRawDataSink
   {
-    void ChunkProcessed(IRawDataSource source, bool DataAvailable = true);
+    void ChunkProcessed(IRawDataSource source, bool packetLost = true);
     /// <summary>
     /// The span is valid only during the call; a sink that keeps data must copy it.
     /// </summary>

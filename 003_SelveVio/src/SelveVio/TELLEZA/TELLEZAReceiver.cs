@@ -43,7 +43,7 @@ namespace SelveVio.TELLEZA
         void Receiver.IRawDataSink.BlockReceived(Receiver.IRawDataSource source, in Span<byte> data) => Sink.BlockReceived(data);
 
         // The flag reports lost data (a dropped datagram or an unfinished partitioned block).
-        void Receiver.IRawDataSink.ChunkProcessed(Receiver.IRawDataSource source, bool DataAvailable) => Sink.ChunkProcessed(DataAvailable);
+        void Receiver.IRawDataSink.ChunkProcessed(Receiver.IRawDataSource source, bool packetLost) => Sink.ChunkProcessed(packetLost);
     }
 
     internal class TELLEZAReceiverUDP : TELLEZAReceiver
