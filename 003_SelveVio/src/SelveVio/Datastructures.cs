@@ -27,7 +27,7 @@ namespace SelveVio
 	/// </summary>
 	internal struct tDcpInfo
 	{
-		public uint32_t ServerId;       /// Id of the donnected server
+		public uint32_t ServerId;       /// Id of the connected server
 		public uint16_t CarId;          /// Id of the car
 		public byte CarStreamId;        /// Id of the stream
 		public bool CarIdValid;         /// Valid car Id
@@ -68,7 +68,7 @@ namespace SelveVio
 
 	internal struct tCarData
 	{
-		public uint32_t ServerId;               /// Id of donnected server
+		public uint32_t ServerId;               /// Id of connected server
 		public uint16_t CarId;                  /// Id of car
 		public byte CarStreamId;                /// Id of stream
 		public byte DcpVersion;                 /// Version of DCP file

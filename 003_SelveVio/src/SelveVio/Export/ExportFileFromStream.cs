@@ -61,7 +61,7 @@ namespace SelveVio.Export
         {
             get
             {
-                // If the user has set a speceific file path the template is overridden
+                // If the user has set a specific file path the template is overridden
                 if (!string.IsNullOrEmpty(_FilePath)) return _FilePath;
 
                 // Get full destination file and directory path with placeholders replaced by values

@@ -52,7 +52,7 @@ namespace SelveVio.Receiver
   [StructLayout(LayoutKind.Sequential, Pack = 1)]
   unsafe struct PartitionedFrame
   {
-    public FrameKind FrameKind;         // allways 0x02 (0x01 ==> Simple Frame)
+    public FrameKind FrameKind;         // always PartitionedBlock (SimpleBlock ==> Simple Frame)
     public uint32 BlockIdent;
     public uint32 DataObjectSize;    // Gesamtgröße des zu fragmentierenden Objektes
     public uint16 BlockPartCount;    // Anzahl der Fragmente des Objektes

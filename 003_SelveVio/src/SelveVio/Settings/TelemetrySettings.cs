@@ -14,7 +14,7 @@ namespace SelveVio.Settings
 		public WebSocketSettings WebSocket { get; set; } = new();
 
 		/// <summary>
-		/// Webscoket sellings.
+		/// WebSocket settings.
 		/// <para>Note: all URIs must end with a slash, otherwise
 		/// 'Uri.Combine' method will fail.</para>
 		/// </summary>
