@@ -211,7 +211,7 @@ public partial class ClientMonitor : ComponentBase, IDisposable
     {
       builder.OpenElement(44, "div");
       builder.AddAttribute(45, "class", "col-auto align-self-end");
-      foreach (var endpoint in context.IPAdresses)
+      foreach (var endpoint in context.IPAddresses)
       {
         builder.OpenElement(46, "li");
         builder.OpenElement(47, "div");

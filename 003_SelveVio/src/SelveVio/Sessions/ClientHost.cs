@@ -16,7 +16,7 @@ public class ClientHost
 
     public string HostName { get; private init; }
     public string FullAppName { get; private init; }
-    public List<IPAddress> IPAdresses { get; } = new();
+    public List<IPAddress> IPAddresses { get; } = new();
     public int Port { get; private set; }
     public DateTime LastSeenUtc { get; private set; }
     public DateTime LastSeenLocal => LastSeenUtc.ToLocalTime();
@@ -36,8 +36,8 @@ public class ClientHost
             var host = ClientHosts.FirstOrDefault(h => string.Equals(h.HostName, clientInfo.ClientName, StringComparison.OrdinalIgnoreCase) && h.FullAppName == fullAppName);
             if (host == null)
                 ClientHosts.Add(host = new ClientHost { HostName = clientInfo.ClientName, FullAppName = fullAppName });
-            if (!host.IPAdresses.Contains(endPoint.Address))
-                host.IPAdresses.Add(endPoint.Address);
+            if (!host.IPAddresses.Contains(endPoint.Address))
+                host.IPAddresses.Add(endPoint.Address);
             host.Port = endPoint.Port;
             host.Touch();
             host.ClientEndpointValidUtc = endpointValid ? host.LastSeenUtc : DateTime.MinValue;
