@@ -110,7 +110,7 @@ namespace SelveVio.TELLEZA
             BytesPerSecond = CarImpl.CurrentDatarate;
             PacketsPerSecond = CarImpl.PacketsPerSecond;
             // A statistics block is appended only while a receiver exists and a stream is active.
-            if (CarImpl.ReceiptionIsActive) CurrentCarStream?.AppendStatisticBlock(CarImpl);
+            if (CarImpl.ReceptionIsActive) CurrentCarStream?.AppendStatisticBlock(CarImpl);
         }
         void IWdsCar.RepeatData(ClientSession clientSession, tRepeatData repeatData)
         {

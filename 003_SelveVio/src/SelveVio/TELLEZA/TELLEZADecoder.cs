@@ -52,7 +52,7 @@ namespace SelveVio.TELLEZA
 
         #region Internal interface
         internal bool IsStarted { get; private set; }
-        internal bool ReceiptionIsActive => Receiver != null;
+        internal bool ReceptionIsActive => Receiver != null;
         private RollingAverage PacketAverage = new RollingAverage(5 /*rollingSeconds*/);
         internal int PacketsPerSecond => this.PacketAverage.AveragePerSec;
 
@@ -93,7 +93,7 @@ namespace SelveVio.TELLEZA
             if (IsDirectLink) this.Receiver = new TELLEZAReceiverDirectLink(this, 500, DirectLink_Name, DirectLink_Region, DirectLink_Token);
             else this.Receiver = new TELLEZAReceiverUDP(500, 1024 * 1024, ListenOnIP, ListenOnPort);
             // If the receiver fails to open, it is dropped and the base start is skipped, so
-            // ReceiptionIsActive stays false.
+            // ReceptionIsActive stays false.
             if (!this.Receiver.Open(this))
             {
                 this.Receiver = null;
