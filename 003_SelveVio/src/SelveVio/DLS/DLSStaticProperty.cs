@@ -85,14 +85,14 @@ namespace SelveVio.DLS
 			{
 				// "a:b" sets an indexed address and "b" a plain offset; any other shape leaves the
 				// address unchanged.
-				string[] Splitted = value.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
-				if ((Splitted.Length == 0) || (Splitted.Length > 2))
+				string[] parts = value.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries);
+				if ((parts.Length == 0) || (parts.Length > 2))
 					return;
-				if (Splitted.Length == 2)
-					BlockIndex = StringToInt(Splitted[0]);
-				else if (Splitted.Length == 1)
+				if (parts.Length == 2)
+					BlockIndex = StringToInt(parts[0]);
+				else if (parts.Length == 1)
 					BlockIndex = -1;
-				BlockOffset = StringToInt(Splitted[Splitted.Length - 1]);
+				BlockOffset = StringToInt(parts[parts.Length - 1]);
 			}
 		}
 

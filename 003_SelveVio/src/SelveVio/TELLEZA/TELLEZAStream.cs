@@ -357,7 +357,7 @@ namespace SelveVio.TELLEZA
     /// </summary>
     private void ChangeByteOrder(TELLEZABlock block, byte[] data)
     {
-      byte[] tempData = data.ToArray();
+      byte[] original = data.ToArray();
       foreach (var channel in block.Channels)
       {
         var channelDef = channel.ChannelDef;
@@ -369,7 +369,7 @@ namespace SelveVio.TELLEZA
         int src = (int)channelDef.RecordingOffset;
         int dst = (int)channelDef.RecordingOffset + size - 1;
         for (int i = 0; i < size; ++i, --dst, ++src)
-          data[dst] = tempData[src];
+          data[dst] = original[src];
       }
     }
 

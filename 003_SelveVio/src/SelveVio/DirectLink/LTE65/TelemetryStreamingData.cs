@@ -33,14 +33,14 @@ namespace SelveVio.DirectLink.LTE65
                 carInfo.IniFileContent = Constants.ANSIEncoding.GetBytes(Payload);
                 using (StringReader stringReader = new StringReader(Payload))
                 {
-                    Ixdalin.Tools.IniFile tempIni = new Ixdalin.Tools.IniFile(null);
-                    tempIni.Load(stringReader);
+                    Ixdalin.Tools.IniFile iniFile = new Ixdalin.Tools.IniFile(null);
+                    iniFile.Load(stringReader);
 
                     // The version is taken from the first section named Blocks.<hex>; it is used
                     // for logging only.
-                    var versions = tempIni.Sections.Select(section => System.Text.RegularExpressions.Regex.Match(section.Name, @"^Blocks\.(?<version>[0-9A-F]*)$"));
+                    var versions = iniFile.Sections.Select(section => System.Text.RegularExpressions.Regex.Match(section.Name, @"^Blocks\.(?<version>[0-9A-F]*)$"));
                     var activeVersion = versions.FirstOrDefault(m => m.Success);
-                    var projectKey = tempIni.GetString("Global", "ProjectKey", "").ToUpper();
+                    var projectKey = iniFile.GetString("Global", "ProjectKey", "").ToUpper();
                     carInfo.ProjectKey = projectKey;
                     var version = activeVersion != null ? activeVersion.Groups["version"].Value.ToUpper() : "<not found>";
 
