@@ -837,30 +837,30 @@ public partial class Service
         var success = true;
         List<EndPoint> alreadySentToEndPoints = new();
 
-        foreach (var clientSessionObj in clientSessions)
+        foreach (var session in clientSessions)
         {
             try
             {
                 switch (socketKind)
                 {
                     case SocketKind.Tcp:
-                        SendWDSPacket(clientSessionObj, buffer);
+                        SendWDSPacket(session, buffer);
                         break;
 
                     case SocketKind.Udp:
                     {
                         // With UDP broadcast on, sessions that share a broadcast endpoint receive
                         // one packet between them.
-                        if (AppSettings.Default.Network.UseUDPBroadcast && (clientSessionObj.BcastEndPoint != null))
+                        if (AppSettings.Default.Network.UseUDPBroadcast && (session.BcastEndPoint != null))
                         {
-                            if (!alreadySentToEndPoints.Contains(clientSessionObj.BcastEndPoint))
+                            if (!alreadySentToEndPoints.Contains(session.BcastEndPoint))
                             {
-                                alreadySentToEndPoints.Add(clientSessionObj.BcastEndPoint);
-                                SendWDSPacket(ServiceUdpClient.Client, clientSessionObj.BcastEndPoint, buffer, callerName);
+                                alreadySentToEndPoints.Add(session.BcastEndPoint);
+                                SendWDSPacket(ServiceUdpClient.Client, session.BcastEndPoint, buffer, callerName);
                             }
                         }
                         else
-                            SendWDSPacket(ServiceUdpClient.Client, clientSessionObj.UdpEndPoint, buffer, callerName);
+                            SendWDSPacket(ServiceUdpClient.Client, session.UdpEndPoint, buffer, callerName);
 
                         break;
                     }

@@ -116,10 +116,10 @@ namespace SelveVio.Receiver
       uint ident = frame.BlockIdent;
       ushort count = frame.BlockPartCount, index = frame.BlockPartIndex, size = frame.BlockPartSize;
       uint offset = frame.BlockPartOffset, objectSize = frame.DataObjectSize;
-      if (!PartitionedObjects.TryGetValue(ident, out var obj) || obj.Data.Length != objectSize || obj.BlockPartsList.Length != count)
+      if (!PartitionedObjects.TryGetValue(ident, out var partitionedObject) || partitionedObject.Data.Length != objectSize || partitionedObject.BlockPartsList.Length != count)
       {
-        obj = new PartitionedObject() { Info = frame, BlockPartsList = new byte[count], Data = new byte[objectSize] };
-        PartitionedObjects[ident] = obj;
+        partitionedObject = new PartitionedObject() { Info = frame, BlockPartsList = new byte[count], Data = new byte[objectSize] };
+        PartitionedObjects[ident] = partitionedObject;
         if (PartitionedObjects.Count > 8)
         {
           PartitionedObjects.Remove(PartitionedObjects.Keys.Min());
@@ -128,16 +128,16 @@ namespace SelveVio.Receiver
       }
       if (index >= count || offset + size > objectSize)
         return;
-      data.Slice(PartitionedFrame.StructSize, size).CopyTo(obj.Data.AsSpan((int)offset));
-      if (obj.BlockPartsList[index] == 0)
+      data.Slice(PartitionedFrame.StructSize, size).CopyTo(partitionedObject.Data.AsSpan((int)offset));
+      if (partitionedObject.BlockPartsList[index] == 0)
       {
-        obj.BlockPartsList[index] = 1;
-        obj.BlockPartsReceived++;
+        partitionedObject.BlockPartsList[index] = 1;
+        partitionedObject.BlockPartsReceived++;
       }
-      if (obj.BlockPartsReceived == count)
+      if (partitionedObject.BlockPartsReceived == count)
       {
         PartitionedObjects.Remove(ident);
-        RawDataSink.BlockReceived(this, obj.Data);
+        RawDataSink.BlockReceived(this, partitionedObject.Data);
       }
     }
   }
