@@ -35,7 +35,7 @@ namespace SelveVio.Telemetry
         internal int BlocksPerSec { get; private set; }
         internal int SkippedBlocksPerSec { get; private set; }
         internal int BytesPerSecond { get; private set; }
-        internal bool ReceiptionIsActive => DateTime.UtcNow.Subtract(CurrTimeStampRealTimeUtc).TotalSeconds < 2;
+        internal bool ReceptionIsActive => DateTime.UtcNow.Subtract(CurrTimeStampRealTimeUtc).TotalSeconds < 2;
 
         public IStreamAnalyzer CreateStreamAnalyzer(IDataSource dataSource)
         {

@@ -347,7 +347,7 @@ namespace SelveVio.Telemetry
             CarImpl.UpdateStatistics();
 
             // A statistics block is appended to the stream only while data is being received.
-            if (CarImpl.ReceiptionIsActive)
+            if (CarImpl.ReceptionIsActive)
                 CurrentCarStream?.AppendStatisticBlock(CarImpl);
         }
         public int PacketsPerSecond => CarImpl.BlocksPerSec;
